@@ -13,6 +13,14 @@ public sealed class ApiException : Exception
     public int? NextIndex { get; }
     public string? Detail { get; }
 
+    public ApiException(int status, string? code, int? nextIndex = null, string? detail = null) : base(MessageFor(status, code))
+    {
+        Status = status;
+        Code = code;
+        NextIndex = nextIndex;
+        Detail = NormalizeDetail(detail);
+    }
+
     private static string? NormalizeDetail(string? value)
     {
         // Null or whitespace-only detail becomes null, so "?? fallback" chains in callers pick

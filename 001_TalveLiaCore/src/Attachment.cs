@@ -3,6 +3,7 @@ namespace TalveLia.Core;
 public sealed record Attachment(string Name, byte[] Data, string Mime)
 {
     public const int MaxFiles = 10;
+    public long Size => Data.LongLength;
     public static Attachment FromBytes(string name, byte[] data)
     {
         // A blank name falls back to "file", but the MIME type still comes from the name as

@@ -110,7 +110,7 @@ public sealed class ClientSettings
         set => updateChannel = UpdateChannels.Normalize(value);
     }
 
-    public ConnectionProfile Upsert(string? id, string name, string server, string token, string preset)
+    public ConnectionProfile Upsert(string? id, string name, string server, string token, string preset = "default")
     {
         // The server is parsed first, so an invalid address throws before the other checks. It is
         // stored as the normalized absolute URI, which the comparison below relies on.

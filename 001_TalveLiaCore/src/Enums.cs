@@ -47,6 +47,7 @@ public enum OnboardingStage
     AgentDiscovery,
     VoiceChoice,
     Completed,
+    AlreadyConfiguredProfiles,
 }
 
 public enum PasteStatus

@@ -127,21 +127,15 @@ public sealed class PendingManagedServerRentalAdapter : IManagedServerRentalAdap
     public Task<ManagedServerQuote> GetQuoteAsync(CancellationToken ct = default) =>
         Task.FromResult(new ManagedServerQuote(
             Region: "Алматы (Selectel kz-1 / kz-1a)",
-            RegionId: "kz-1",
-            SegmentId: "kz-1a",
-            LocationId: "",
-            TariffId: "",
-            Plan: "Selectel — управляемая ВМ",
-            Config: "Минимальная конфигурация (уточняется сервисом аренды)",
-            IndicativeHourlyPriceRub: null,
-            DefaultAdminTtl: null,
-            AdminTtlIsConfigurable: true,
-            IsCached: true,
-            DataPending: false,
-            TermsLink: "https://key.rental.example",
-            PricingNote: "Модель оплаты Selectel — pay-as-you-go с почасовым списанием. Выключение ВМ НЕ останавливает биллинг: по окончании демо ВМ, диски, публичный IP и сетевые ресурсы удаляются полностью.",
-            SpendCapNote: "Жёсткий spend cap провайдером не заявляется; контроль расходов обеспечивается TTL, квотами активных демо и показом ориентировочной стоимости до создания.",
-            ConfiguredModelsNote: "Аренда включает только ВМ и сервер TalveLia. Бесплатных ИИ-агентов в аренде нет: для работы Kimi, Codex, Antigravity и Claude требуются собственный вход, подписка или API-ключ."));
+            RegionCode: "kz-1",
+            Segment: "kz-1a",
+            ProviderLabel: "Selectel — управляемая ВМ",
+            ConfigSummary: "Минимальная конфигурация (уточняется сервисом аренды)",
+            PriceQuote: null,
+            DemoTtl: null,
+            StopBillingNotice: "Модель оплаты Selectel — pay-as-you-go с почасовым списанием. Выключение ВМ НЕ останавливает биллинг: по окончании демо ВМ, диски, публичный IP и сетевые ресурсы удаляются полностью.",
+            SpendCapNotice: "Жёсткий spend cap провайдером не заявляется; контроль расходов обеспечивается TTL, квотами активных демо и показом ориентировочной стоимости до создания.",
+            AgentNotice: "Аренда включает только ВМ и сервер TalveLia. Бесплатных ИИ-агентов в аренде нет: для работы Kimi, Codex, Antigravity и Claude требуются собственный вход, подписка или API-ключ."));
 
     public Task<ManagedServerInstance> CreateAsync(ManagedRentalConfirmation confirmation, CancellationToken ct = default)
     {

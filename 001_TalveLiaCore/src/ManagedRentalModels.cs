@@ -7,23 +7,3 @@ public enum ManagedRentalPlanMode
     Permanent,
 }
 
-/// <summary>Managed-rental account/provider state.</summary>
-public enum ManagedRentalStatus
-{
-    /// <summary>
-    /// Idle comes first, so a default-initialized status reads as Idle.
-    /// </summary>
-    Idle,
-    Unavailable,
-    LoginRequired,
-    QuoteReady,
-    ApprovalRequired,
-    Provisioning,
-    Installing,
-    Ready,
-    Expiring,
-    Expired,
-    Deleting,
-    Deleted,
-    Error,
-}

@@ -60,7 +60,7 @@ public sealed class ManagedRentalStateMachine
         LastError = null;
         // Only the pre-creation and error states move to QuoteReady. A quote refresh during
         // provisioning or while running keeps the current status.
-        if (Status is ManagedRentalStatus.NotCreated or ManagedRentalStatus.QuoteReady or ManagedRentalStatus.Error)
+        if (Status is ManagedRentalStatus.Idle or ManagedRentalStatus.QuoteReady or ManagedRentalStatus.Error)
         {
             Status = ManagedRentalStatus.QuoteReady;
         }
@@ -105,15 +105,15 @@ public sealed class ManagedRentalStateMachine
         Status = ManagedRentalStatus.Provisioning;
         // Both delete flags are sent as true because both confirmations were checked above.
         return new ManagedRentalConfirmation(
-            ConfirmedByUser: true,
+            ConfirmCostAndTtl: true,
             ConfirmDeleteOnExpiry: true,
-            Mode: mode,
+            RequestedMode: mode,
             Region: Quote.Region,
-            ConfigurationLabel: Quote.ConfigSummary,
+            ConfigSummary: Quote.ConfigSummary,
             QuoteId: Quote.QuoteId,
-            IdempotencyKey: pendingRequestId,
-            DisplayName: "Мой демо-сервер",
-            DomainPreference: "sslip");
+            RequestId: pendingRequestId,
+            Company: "Мой демо-сервер",
+            HttpsMode: "sslip");
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public sealed class ManagedRentalStateMachine
             throw new InvalidOperationException("Переход на постоянную аренду требует явного подтверждения.");
         }
 
-        if (Instance is null || Status is not (ManagedRentalStatus.Running or ManagedRentalStatus.ExpiringSoon))
+        if (Instance is null || Status is not (ManagedRentalStatus.Ready or ManagedRentalStatus.Expiring))
         {
             throw new InvalidOperationException("Переход на постоянную аренду доступен только для работающего демо-сервера.");
         }

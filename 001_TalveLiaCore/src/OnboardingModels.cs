@@ -56,14 +56,14 @@ public sealed class OnboardingSshDraft : IDisposable
             : new TalveLia.Core.OwnServer.SshAuth.Password((Password ?? Array.Empty<char>()).ToArray());
 
         return new TalveLia.Core.OwnServer.OwnServerRequest(
-            Host: Host.Trim(),
-            Port: Port,
-            User: Username.Trim(),
-            Auth: auth,
-            Company: string.IsNullOrWhiteSpace(Company) ? "Мой сервер" : Company.Trim(),
-            HttpsMode: HttpsMode,
-            Domain: HttpsMode == TalveLia.Core.OwnServer.OwnServerHttpsMode.Domain ? Domain?.Trim() : null,
-            LeEmail: string.IsNullOrWhiteSpace(LeEmail) ? null : LeEmail.Trim());
+            host: Host.Trim(),
+            port: Port,
+            username: Username.Trim(),
+            auth: auth,
+            company: string.IsNullOrWhiteSpace(Company) ? "Мой сервер" : Company.Trim(),
+            https: HttpsMode,
+            domain: HttpsMode == TalveLia.Core.OwnServer.OwnServerHttpsMode.Domain ? Domain?.Trim() : null,
+            leEmail: string.IsNullOrWhiteSpace(LeEmail) ? null : LeEmail.Trim());
     }
 
     /// <summary>

@@ -17,4 +17,22 @@ public sealed class PasteWorkflow
         this.api = api;
         this.state = state;
     }
+
+    /// <summary>Uploads the PNG, then inserts its server path into the session, without Enter.</summary>
+    public async Task<PasteResult> PasteImageAsync(byte[] png, SessionContext session, IProgress<double> progress, CancellationToken ct)
+    {
+        // One paste at a time: a second one while the first uploads is refused, not queued.
+        if (Interlocked.Exchange(ref busy, 1) == 1) return new(PasteStatus.Rejected, null, session, "Предыдущая вставка ещё выполняется.");
+        try
+        {
+            var path = await new ImageUpload(api).UploadAsync(png, progress, ct);
+            if (!state.CanDeliver(session))
+                return new(PasteStatus.SavedOnly, path, session, "Файл сохранён на сервере, но сессия сменилась: путь не вставлен.");
+            try { await api.InsertPathsAsync(session, [path], ct); }
+            catch (Exception ex) when (!ct.IsCancellationRequested && ex is HttpRequestException or TaskCanceledException)
+            { return new(PasteStatus.Unknown, path, session, "Файл сохранён на сервере; вставка пути не подтверждена."); }
+            return new(PasteStatus.Inserted, path, session, "Путь к изображению вставлен. Enter отправляется вручную.");
+        }
+        finally { Volatile.Write(ref busy, 0); }
+    }
 }

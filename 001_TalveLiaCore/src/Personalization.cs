@@ -46,9 +46,3 @@ public sealed class HotkeyBinding
         return string.Join("+", new[] { "Ctrl", "Alt", "Shift" }.Where(modifiers.Contains).Append(key));
     }
 }
-
-public sealed class QuickCommand
-{
-    public string Name { get; set; } = "";
-    public string Text { get; set; } = "";
-}

@@ -70,11 +70,11 @@ public sealed record QuotaChip(string Cli, string Text, string Hint)
         }
         if (leastPct is null || least is null)
             return new QuotaSummary("Квоты", LoadLevel.Unknown, "", null);
-        // At 10 or below the level is High, up to 25 it is Medium, and above that Low. So 25 is
-        // Medium and 25.5 is Low.
-        var level = leastPct.Value <= 10 ? LoadLevel.High
-                  : leastPct.Value <= 25 ? LoadLevel.Medium
-                  : LoadLevel.Low;
+        // At 10 or below the level is Critical, up to 25 it is Warning, and above that Normal. So
+        // 25 is Warning and 25.5 is Normal.
+        var level = leastPct.Value <= 10 ? LoadLevel.Critical
+                  : leastPct.Value <= 25 ? LoadLevel.Warning
+                  : LoadLevel.Normal;
         // With cx at 40 and cl at 12.5, the chip reads "Квоты · cl 12%". Math.Round rounds to even
         // here. The status bar reads "cx 40% · cl 12%".
         return new QuotaSummary($"Квоты · {least} {Math.Round(leastPct.Value).ToString(CultureInfo.InvariantCulture)}%",

@@ -19,4 +19,18 @@ public sealed record SessionResultPage(
     long Offset,
     [property: JsonPropertyName("next_offset")] long? NextOffset,
     string Content,
-    bool Truncated);
+    bool Truncated,
+    SessionResultPageEncoding Encoding = SessionResultPageEncoding.Text)
+{
+    /// <summary>The preview text; for an undecodable page it is whatever the server could show.</summary>
+    public string Text => Content;
+}
+
+/// <summary>How the server decoded the page: plain text, or a format the preview cannot show.</summary>
+[JsonConverter(typeof(JsonStringEnumConverter<SessionResultPageEncoding>))]
+public enum SessionResultPageEncoding
+{
+    [JsonStringEnumMemberName("text")] Text,
+    [JsonStringEnumMemberName("binary")] Binary,
+    [JsonStringEnumMemberName("invalid_utf16")] InvalidUtf16,
+}

@@ -44,6 +44,13 @@ public static class UpdateHandshake
             : "…" + oneLine[^(maxLength - 1)..];
     }
 
+    /// <summary>The console's OEM code page, in which the helper's PowerShell writes its output.</summary>
+    public static System.Text.Encoding OemEncoding()
+    {
+        EnsureCodePages();
+        return System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+    }
+
 #pragma warning disable CA1416
     private static void EnsureCodePages() => _ = CodePagesRegistered.Value;
     private static bool RegisterCodePages()

@@ -2,8 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace TalveLia.Core;
 
-public enum UpdateFolderState { Missing, Empty, Installed, Foreign }
-
 /// <summary>
 /// Checks a folder chosen as the update install target. Problem returns a user-facing message, or
 /// null when the folder can be used.

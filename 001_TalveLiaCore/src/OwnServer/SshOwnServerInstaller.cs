@@ -110,9 +110,11 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
         byte[]? healthBytes;
         try
         {
-            using HttpRequestMessage request = new(HttpMethod.Get, r.Url + "client/v1/account/me");
-            HttpRequestMessage apRequest = ApRequest.CreateOnly(request, key);
-            HttpResponseMessage response = await verifyHttp.SendAsync(apRequest, HttpCompletionOption.ResponseHeadersRead, limit.Token).ConfigureAwait(false);
+            // The installed server's own status route, asked with the new token: only that server
+            // and that token answer it. Url carries no trailing slash.
+            using HttpRequestMessage request = new(HttpMethod.Get, r.Url + "/api/v1/status");
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
+            HttpResponseMessage response = await verifyHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token).ConfigureAwait(false);
             using HttpResponseMessage _ = response;
             if (!response.IsSuccessStatusCode)
             {
@@ -122,11 +124,10 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
             }
 
             healthBytes = await ReadBoundedAsync(response, limit.Token).ConfigureAwait(false);
-            ApResult result = ApResponse.Verify(response, healthBytes, key);
-            if (!result.Valid)
+            if (!IsJsonObject(healthBytes))
             {
                 return (false, null,
-                    "Сервер ответил иначе, чем установщик Аплотерм-Сервер. Установка завершена, но проверьте адрес.",
+                    "Сервер ответил иначе, чем сервер TalveLia. Установка завершена, но проверьте адрес.",
                     false);
             }
         }
@@ -159,12 +160,18 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
         {
             buffer.Write(chunk, 0, read);
             // Stops after the read that crosses Max, so the buffer holds at most Max plus one 8
-            // KiB chunk. A longer body reaches ApResponse.Verify cut short.
+            // KiB chunk. A longer body is cut short and fails the JSON check.
             if (buffer.Length > Max)
                 break;
         }
 
         return buffer.ToArray();
+    }
+
+    private static bool IsJsonObject(byte[] body)
+    {
+        try { using JsonDocument document = JsonDocument.Parse(body); return document.RootElement.ValueKind == JsonValueKind.Object; }
+        catch (JsonException) { return false; }
     }
 
     // The version the just-verified health body reports, or null when the body is unreadable or
@@ -517,7 +524,7 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
         {
             // Redact BEFORE parsing: a line parsed raw would reach the log un-redacted.
             string line = redactor.Redact(rawLine);
-            switch (InstallLineParser.Parse(line, isStdout: stream == StreamKind.Stdout))
+            switch (InstallLineParser.Parse(line, fromStdout: stream == StreamKind.Stdout))
             {
                 // Order matters: this guarded case must precede the bare ResultFile case below,
                 // which swallows every later one.
