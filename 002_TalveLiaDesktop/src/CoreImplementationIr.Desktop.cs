@@ -39,7 +39,7 @@ public partial class MainWindow : System.Windows.Window
         TalveLia.Core.VoicePressAction action = TalveLia.Core.VoicePressBehavior.DecideRelease(voiceRecordingAtPress, (System.DateTime.UtcNow - voicePressStarted));
         voiceRecordingAtPress = false;
         if (System.Windows.Input.Mouse.Captured == MicButton) MicButton.ReleaseMouseCapture();
-        if (action == TalveLia.Core.VoicePressAction.FinishRecording && recorder != null) MicClick(this, new System.Windows.RoutedEventArgs());
+        if (action == TalveLia.Core.VoicePressAction.StopAndRecognize && recorder != null) MicClick(this, new System.Windows.RoutedEventArgs());
         e.Handled = true;
     }
     private void MicLostMouseCapture(
@@ -58,7 +58,7 @@ public partial class MainWindow : System.Windows.Window
         TalveLia.Core.VoicePressAction action = TalveLia.Core.VoicePressBehavior.DecideRelease(voiceRecordingAtPress, (System.DateTime.UtcNow - voicePressStarted));
         voiceMouseDown = false;
         voiceRecordingAtPress = false;
-        if (action == TalveLia.Core.VoicePressAction.FinishRecording && recorder != null) MicClick(this, new System.Windows.RoutedEventArgs());
+        if (action == TalveLia.Core.VoicePressAction.StopAndRecognize && recorder != null) MicClick(this, new System.Windows.RoutedEventArgs());
     }
     private void WindowDeactivated(
         object? sender,
@@ -699,7 +699,7 @@ public partial class MainWindow : System.Windows.Window
                 if (pendingUpdateJob != null && pendingUpdate != null)
                 {
                     lastUpdateCheck = now;
-                    if (updateBanner.State != UpdateBannerKind.Installing)
+                    if (updateBanner.State != UpdateBannerKind.Launching)
                     {
                         updateBanner.OnCheckStarted();
                         RefreshUpdateBanner();

@@ -69,7 +69,7 @@ public partial class FirstRunOnboardingView : UserControl
         this.onProfileSavedAsync = onProfileSavedAsync;
         this.onOpenAgentManagerAsync = onOpenAgentManagerAsync;
         this.onCompleted = onCompleted;
-        stateMachine = new OnboardingStateMachine(virtualServerEnabled: false);
+        stateMachine = new OnboardingStateMachine(hasConfiguredProfile: false);
         SshAdapterStatusText.Text = adapter.SshAdapterStatus;
         RentAdapterStatusText.Text = adapter.RentalAdapter.AdapterStatus;
         // onboardVoiceUpdating stops OnboardVoiceProviderSelected from storing the still-empty
@@ -297,7 +297,7 @@ public partial class FirstRunOnboardingView : UserControl
             PrivateKeyBytes = SshKeyRadio.IsChecked == true && sshKeyBytes is not null ? sshKeyBytes.ToArray() : null,
             Passphrase = SshKeyRadio.IsChecked == true ? SshPassphraseBox.Password.ToCharArray() : null,
             Company = SshCompanyBox.Text.Trim(),
-            HttpsMode = SshDomainRadio.IsChecked == true ? OwnServerHttpsMode.PublicDomain : OwnServerHttpsMode.SslipIo,
+            HttpsMode = SshDomainRadio.IsChecked == true ? OwnServerHttpsMode.Domain : OwnServerHttpsMode.Sslip,
             Domain = SshDomainRadio.IsChecked == true ? SshDomainBox.Text.Trim() : null,
             LeEmail = string.IsNullOrWhiteSpace(SshEmailBox.Text) ? null : SshEmailBox.Text.Trim()
         };
@@ -510,7 +510,7 @@ public partial class FirstRunOnboardingView : UserControl
             SetStatus(RentFeedbackText, ManagedRentalStatusInfo.DisplayLabel(inst.Status), "OkBrush");
             // Polling is started only while the machine is being built or booted. Other statuses
             // are final enough to show as they are.
-            if (inst.Status is ManagedRentalStatus.BuildingVm or ManagedRentalStatus.BootingOs)
+            if (inst.Status is ManagedRentalStatus.Provisioning or ManagedRentalStatus.Installing)
             {
                 StartRentalPolling(inst.InstanceId);
             }
@@ -539,7 +539,7 @@ public partial class FirstRunOnboardingView : UserControl
         }
         try
         {
-            rentalState.RequireUpgradeConfirmation(confirmed: true);
+            rentalState.RequireUpgradeConfirmation(explicitUserConfirmation: true);
             busy = true;
             UpdateBusyState();
             var up = await adapter.RentalAdapter.UpgradeToPermanentAsync(rentalState.Instance.InstanceId, true, lifetimeCts.Token);
@@ -611,7 +611,7 @@ public partial class FirstRunOnboardingView : UserControl
                 RenderRentalState();
                 // The loop stops as soon as the status leaves building or booting, whether it is
                 // ready or failed.
-                if (fresh.Status is not (ManagedRentalStatus.BuildingVm or ManagedRentalStatus.BootingOs))
+                if (fresh.Status is not (ManagedRentalStatus.Provisioning or ManagedRentalStatus.Installing))
                 {
                     break;
                 }
@@ -713,10 +713,10 @@ public partial class FirstRunOnboardingView : UserControl
                             (!quote.AccountLoginRequired || quote.AccountBound);
         RentCreateButton.IsEnabled = !busy && quoteBindable && RentConfirmCostCheck.IsChecked == true &&
                                    RentConfirmDeleteCheck.IsChecked == true &&
-                                   rentalState.Status is ManagedRentalStatus.Draft or ManagedRentalStatus.Terminated or ManagedRentalStatus.Failed;
+                                   rentalState.Status is ManagedRentalStatus.QuoteReady or ManagedRentalStatus.Deleted or ManagedRentalStatus.Error;
         // The explanation is shown only if the feedback line is empty, so it does not overwrite an
         // earlier error.
-        if (rentalState.Status == ManagedRentalStatus.Draft && !quoteBindable && string.IsNullOrWhiteSpace(RentFeedbackText.Text))
+        if (rentalState.Status == ManagedRentalStatus.QuoteReady && !quoteBindable && string.IsNullOrWhiteSpace(RentFeedbackText.Text))
         {
             if (!adapter.RentalAdapter.IsConfigured)
             {
@@ -727,7 +727,7 @@ public partial class FirstRunOnboardingView : UserControl
                 SetStatus(RentFeedbackText, "Для создания арендованной ВМ требуется вход через TelmedexKey.", "Text2Brush");
             }
         }
-        RentRefreshButton.Visibility = !busy && inst is not null && rentalState.Status is not (ManagedRentalStatus.None or ManagedRentalStatus.Terminated)
+        RentRefreshButton.Visibility = !busy && inst is not null && rentalState.Status is not (ManagedRentalStatus.Idle or ManagedRentalStatus.Deleted)
             ? Visibility.Visible
             : Visibility.Collapsed;
         RentUpgradeButton.Visibility = !busy && inst is {PlanMode: ManagedRentalPlanMode.Demo, Status: ManagedRentalStatus.Provisioning or ManagedRentalStatus.Ready}
@@ -945,7 +945,7 @@ public partial class FirstRunOnboardingView : UserControl
         var spec = VoiceProviderCatalog.GetOrDefault(onboardVoiceProviderId);
         int? timeout = null;
         // The timeout is validated only when its field is shown. A hidden timeout is sent as null.
-        if (spec.ShowTimeout && !VoiceProviderValidation.TryParseTimeout(OnboardVoiceTimeoutBox.Text, out timeout, out error))
+        if (spec.ShowTimeout && !VoiceProviderValidation.TryParseTimeout(OnboardVoiceTimeoutBox.Text, ref timeout, out error))
         {
             draft = VoiceProviderCatalog.DefaultDraft(spec.Id);
             return false;
@@ -1078,11 +1078,11 @@ public partial class FirstRunOnboardingView : UserControl
                 SubtitleText.Text = "Установка TalveLia на ваш сервер по SSH";
                 ShowOnlyPanel(OwnServerSshPanel);
                 break;
-            case OnboardingStage.VerifyHostKey:
+            case OnboardingStage.HostKeyConfirmation:
                 SubtitleText.Text = "Обязательная проверка ключа хоста SSH";
                 ShowOnlyPanel(HostKeyPanel);
                 break;
-            case OnboardingStage.Installing:
+            case OnboardingStage.InstallingServer:
                 SubtitleText.Text = "Установка и запуск TalveLia на сервере";
                 ShowOnlyPanel(InstallingPanel);
                 break;

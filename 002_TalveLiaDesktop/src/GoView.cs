@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using TalveLia.Core;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace TalveLia.Desktop;
 

@@ -270,7 +270,7 @@ public partial class MainWindow : Window
     ShowAttachResult(AttachNoticeKind.Success, "Сессия уже дублируется в Telegram: " + (status.TopicName ?? "без названия") + ".");
     return;
    }
-   ShowAttachResult(AttachNoticeKind.Pending, "Запрошена тема в Telegram…");
+   ShowAttachResult(AttachNoticeKind.Progress, "Запрошена тема в Telegram…");
    // Polls up to 20 times, 1.5 s apart: about 30 s. Statuses other than active, failed and stopped
    // keep polling. Every await is followed by a Current check so a reconnect silences the result.
    for (int attempt = 0; attempt < 20; attempt++)
@@ -280,14 +280,14 @@ public partial class MainWindow : Window
     var checked_ = await client.TelegramMirrorStatusAsync(source, ct);
     if (!Current(client, epoch)) return;
     if (checked_.Status == "active") { ShowAttachResult(AttachNoticeKind.Success, "Тема в Telegram создана: " + (checked_.TopicName ?? "без названия") + "."); return; }
-    if (checked_.Status == "failed") { ShowAttachResult(AttachNoticeKind.Failure, "Тема не создана: " + (checked_.Error ?? "неизвестная ошибка")); return; }
+    if (checked_.Status == "failed") { ShowAttachResult(AttachNoticeKind.Error, "Тема не создана: " + (checked_.Error ?? "неизвестная ошибка")); return; }
     if (checked_.Status == "stopped") { ShowAttachResult(AttachNoticeKind.Info, "Дублирование остановлено."); return; }
    }
-   if (Current(client, epoch)) ShowAttachResult(AttachNoticeKind.Failure, "Бот пока не ответил. Тема появится, когда он заработает.");
+   if (Current(client, epoch)) ShowAttachResult(AttachNoticeKind.Error, "Бот пока не ответил. Тема появится, когда он заработает.");
   }
   catch (Exception error)
   {
-   if (Current(client, epoch)) ShowAttachResult(AttachNoticeKind.Failure, SafeError(error));
+   if (Current(client, epoch)) ShowAttachResult(AttachNoticeKind.Error, SafeError(error));
   }
  }
  private async Task HandoffSessionAsync(SessionInfo source, string targetCli)

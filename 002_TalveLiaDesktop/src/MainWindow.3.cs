@@ -14,7 +14,7 @@ namespace TalveLia.Desktop
             try
             {
                 var m = this; var theme = m.RenderTheme; var custom = m.CurrentCustomTheme; var background = custom?.Definition.Decorations.TerminalBackground;
-                var animate = m.animationDecision.Update(m.RequestedTerminalAnimation);
+                m.animationDecision.Update(m.RequestedTerminalAnimation); var animate = m.animationDecision.Current;
                 // The key identifies the posted background, e.g. theme "snow" with image "bg.gif"
                 // gives "snow:bg.gif". It is "none" when there is no custom theme, no background,
                 // or decorations are off.

@@ -41,9 +41,9 @@ public partial class MainWindow : Window
         var epoch = catalog.Generation;
         var menu = new ContextMenu { PlacementTarget = PinnedFoldersButton, Placement = PlacementMode.MousePoint };
         menu.Items.Add(new MenuItem { Header = $"{profile.Name} · {client.Profile.BaseUri.Authority}", IsEnabled = false });
-        // Only pins whose server fingerprint is compatible with this profile's certificate are
-        // listed, ordered by project id with ordinal comparison.
-        foreach (var folder in settings.PinnedFolders.Where(folder => WorkspaceCatalog.CompatibleWithProfile(folder.ServerFingerprintSha256, profile.ServerCertificateFingerprint)).OrderBy(folder => folder.ProjectId, StringComparer.Ordinal))
+        // Only pins saved for this profile and its server are listed, ordered by project id with
+        // ordinal comparison.
+        foreach (var folder in settings.PinnedFolders.Where(folder => folder.ForProfile(profile)).OrderBy(folder => folder.ProjectId, StringComparer.Ordinal))
         {
             var project = workspace.Projects.FirstOrDefault(p => p.Id == folder.ProjectId);
             var projectPath = project is null ? "Проект недоступен" : ProjectTree.Path(workspace.Projects, folder.ProjectId);
@@ -154,14 +154,14 @@ public partial class MainWindow : Window
     {
         var brush = LevelBrush(chip.Level);
         chip.Value.SetResourceReference(TextBlock.ForegroundProperty,
-            serverLoadDensity > 0 || chip.Level is LoadLevel.Warning or LoadLevel.Danger ? brush : "Text2Brush");
+            serverLoadDensity > 0 || chip.Level is LoadLevel.Warning or LoadLevel.Critical ? brush : "Text2Brush");
     }
 
     private static string LevelBrush(LoadLevel level) => level switch
     {
-        LoadLevel.Danger => "DangerBrush",
+        LoadLevel.Critical => "DangerBrush",
         LoadLevel.Warning => "WaitBrush",
-        LoadLevel.Ok => "OkBrush",
+        LoadLevel.Normal => "OkBrush",
         _ => "Text3Brush",
     };
 
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = gauge.Hint + updated,
             };
-            value.SetResourceReference(TextBlock.ForegroundProperty, gauge.Level is LoadLevel.Warning or LoadLevel.Danger
+            value.SetResourceReference(TextBlock.ForegroundProperty, gauge.Level is LoadLevel.Warning or LoadLevel.Critical
                 ? LevelBrush(gauge.Level) : "Text2Brush");
             StatusLoadPanel.Children.Add(label);
             StatusLoadPanel.Children.Add(value);
@@ -406,7 +406,7 @@ public partial class MainWindow : Window
                 Tag = profile.Id,
                 ToolTip = profile.Server,
             };
-            button.Click += ProfileRowClick;
+            button.Click += Profile_Click;
             ServerProfilesPanel.Children.Add(button);
         }
         if (settings.Profiles.Count == 0)
@@ -418,39 +418,6 @@ public partial class MainWindow : Window
             });
         // The offline state is shown only when no client is connected.
         if (api is null) ShowServer(SelectedProfile(), ServerState.Offline);
-    }
-
-    private async void ProfileRowClick(object sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: string id }) return;
-        ClosePopups(null, EventArgs.Empty);
-        // The check comes after closing the popups, so re-selecting the current profile just
-        // dismisses the menu.
-        if (id == settings.SelectedId || connecting || profileChanging || closing) return;
-        profileChanging = true;
-        ProfileControls(false);
-        CancelVoice();
-        try
-        {
-            // Read before ReleaseConnectionAsync, which resets the workspace this value comes
-            // from.
-            var currentReady = SelectedReady;
-            await ReleaseConnectionAsync();
-            // The new selection is saved only after the old connection is fully released.
-            settings.SelectedId = id;
-            SecretStore.SaveSettings(settings);
-            RefreshProfiles();
-            await ConnectSelectedAsync(currentReady);
-        }
-        catch (Exception error)
-        {
-            Status.Text = SafeError(error);
-        }
-        finally
-        {
-            profileChanging = false;
-            ProfileControls(true);
-        }
     }
 
     /// <summary>

@@ -20,7 +20,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using TalveLia.Core;
-using TalveLia.Layout;
 using Microsoft.Web.WebView2.Core;
 using NAudio.Wave;
 using Color = System.Windows.Media.Color;
@@ -82,7 +81,7 @@ public partial class MainWindow : Window
         var project = p.Id == null ? null : workspace.Projects.FirstOrDefault(x => x.Id == p.Id);
         var hint = project == null ? p.Path : string.Join("\n", new[] { p.Path, project.Cwd }.Concat(project.ObsidianRefs).Where(x => !string.IsNullOrWhiteSpace(x)));
         // The sentinel "*" means no project target, so it never highlights a row.
-        return new ProjectRow(p, hint, project?.Icon, project?.Bold == true, selectedProject != null && selectedProject != "*" && p.Id == selectedProject, p.Branch == ProjectBranch.Root, SidebarGuideList.From(p.Chain, target, workspace.Projects));
+        return new ProjectRow(p, hint, project?.Icon, project?.Bold == true, selectedProject != null && selectedProject != "*" && p.Id == selectedProject, p.Branch == 0, SidebarGuideList.From(p.Chain, target, workspace.Projects));
       }
       default:
       {

@@ -174,11 +174,10 @@ public partial class MainWindow {
   foreach(var notice in notifications.Items)
   {var button=new Button{Content=new TextBlock{Text=$"{notice.At:HH:mm} · {notice.Session.Title}\n{notice.Message}",TextWrapping=System.Windows.TextWrapping.Wrap},HorizontalContentAlignment=System.Windows.HorizontalAlignment.Left,FontWeight=notice.Read?FontWeights.Normal:FontWeights.SemiBold,Padding=new Thickness(8),ToolTip=notice.Session.SessionId};
    button.Click+=async(_,_)=>
-   {notice.Read=true;UpdateBell();NotificationPopup.IsOpen=false;var row=SessionRows.First(r=>r.Info.Cli==notice.Session.Cli&&r.Info.SessionId==notice.Session.SessionId);SessionList.SelectedItem=row;await OpenRowAsync(row);
-    // Opening a session from a notification moves a docked command panel to overlay mode and saves
-    // that choice.
-    if(settings.View.CommandPanel=="dock"){settings.View.CommandPanel="overlay";SecretStore.SaveSettings(settings);SetPanel(false,false);}
-    HostInput.Focus();
+   {notice.Read=true;UpdateBell();NotificationPopup.IsOpen=false;var row=shownRows.FirstOrDefault(r=>r.Info.Cli==notice.Session.Cli&&r.Info.SessionId==notice.Session.SessionId);SessionList.SelectedItem=row;
+    // A session hidden by the current filter has no row, so it is opened directly.
+    if(row is null)await OpenAsync(notice.Session);else await OpenRowAsync(row);
+    FocusTerminal();
    };NotificationsPanel.Children.Add(button);}
   if(notifications.Items.Count==0)NotificationsPanel.Children.Add(new TextBlock{Text="Новых событий пока нет",Margin=new Thickness(8)});
   // The list is rebuilt on every click, and the popup is toggled, so a second click closes it.

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -73,7 +74,7 @@ public partial class MainWindow : Window {
   readonly Dictionary<long, TaskCompletionSource> acknowledgements = new();
   readonly WindowsAnimationPreferences animationPreferences = new(null);
 
-  public MainWindow(Func<DateOnly> clock) {
+  public MainWindow(Func<DateOnly>? clock = null) {
     // A null clock falls back to the local calendar date.
     localDate = clock ?? (() => DateOnly.FromDateTime(DateTime.Now));
     themeResolver = new NewYearThemeResolver(localDate);
@@ -288,10 +289,10 @@ public partial class MainWindow : Window {
     } finally { candidateApi?.Dispose(); connecting = false; ProfileControls(true); }
     // This runs after success, failure and the early return alike.
     RestoreInitialWorkspace();
-    if (goMode && api is not null && goView is null) ShowGoView();
+    if (goMode && api is not null && goView is null) ShowGoView(null);
   }
   async void RefreshClick(object sender, RoutedEventArgs e) { ServerPopup.IsOpen = false; await RefreshSessionsAsync(true); }
-  async Task RefreshSessionsAsync(bool manual) {
+  async Task RefreshSessionsAsync(bool manual = false) {
     // The client, epoch and token are captured before the await. A result is applied only if all
     // three still match, so a reply from a previous server or profile is ignored.
     var requestedApi = api;
@@ -330,7 +331,7 @@ public partial class MainWindow : Window {
   async Task OpenAsync(SessionInfo session, bool force = false) {
     if (goMode) { ShowSessionInGo(session); return; }
     SetSelectedPane(TerminalPaneSlot.Primary);
-    bool already = catalog.Opened is var current && current?.Cli == session.Cli && current?.SessionId == session.SessionId;
+    bool already = catalog.Opened is var opened && opened?.Cli == session.Cli && opened?.SessionId == session.SessionId;
     if (!force && already && (opening || active is not null && bridge is not null)) {
       if (active is not null) RequestTerminalFocus(active, Keyboard.FocusedElement);
       return;

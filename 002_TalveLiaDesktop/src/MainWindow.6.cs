@@ -118,14 +118,14 @@ public partial class MainWindow : Window
             if (type == "dropEmpty")
             {
                 ShowAttachResult(
-                    AttachNoticeKind.Failed,
+                    AttachNoticeKind.Error,
                     "Не удалось получить файлы из перетаскивания. Попробуйте ещё раз или кнопку «📎 Файлы».");
                 return;
             }
             if (type == "dropUnsupported")
             {
                 ShowAttachResult(
-                    AttachNoticeKind.Failed,
+                    AttachNoticeKind.Error,
                     "Эта версия WebView2 не передаёт перетащенные файлы. " +
                         "Перетащите их на список сессий или обновите WebView2 Runtime.");
                 return;
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
                 // failure notice.
                 if (client is null)
                 {
-                    ShowAttachResult(AttachNoticeKind.Failed,
+                    ShowAttachResult(AttachNoticeKind.Error,
                         "Сначала подключитесь к серверу.");
                     return;
                 }
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
                 var targetCli = FleetText.String(data, "targetCli");
                 // This is built from the raw message fields rather than the looked-up session, so
                 // the finally block can clear the page's handoff state even when the lookup fails.
-                var handedSession = new SessionInfo(cli, sid, null, null);
+                var handedSession = new SessionInfo(cli, sid, null, null, false);
                 try
                 {
                     var source = WorkspaceFindSession(cli, sid);
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
             }
             if (type == "openMonitor")
             {
-                await OpenMonitorFromFleetAsync(data);
+                await HandleMonitorMessageAsync(data);
                 return;
             }
             // Both open commands share the same lookup and differ only in which opener is called.
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
                 var route = new FleetPostRoute();
                 // Only POST is accepted besides GET, and the path must parse as a FleetPostRoute,
                 // otherwise the request is answered with 400.
-                if (method != "POST" || !FleetPostRoute.TryParse(relative, ref route))
+                if (method != "POST" || !FleetPostRoute.TryParse(relative, out route))
                     throw new ArgumentException();
                 if (route.Action == "state")
                 {
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
             if (type == "dropFiles" || type == "dropEmpty" || type == "dropUnsupported")
             {
                 ShowAttachResult(
-                    AttachNoticeKind.Failed, "Не удалось прикрепить файлы: " + SafeError(ex));
+                    AttachNoticeKind.Error, "Не удалось прикрепить файлы: " + SafeError(ex));
                 return;
             }
             // Errors are posted only while the connection is current and the fleet view is

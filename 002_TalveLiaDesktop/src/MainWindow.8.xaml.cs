@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             bool refreshed = false;
             foreach (var selected in selection)
             {
-                var restored = ResolveMonitorSession(selected);
+                var restored = WorkspaceFindSession(selected.Cli, selected.SessionId);
                 // The list is refreshed at most once per request, however many selected sessions
                 // are missing.
                 if (restored is null && !refreshed)
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                     await RefreshSessionsAsync(false);
                     // A refresh from another epoch must not bind the current values.
                     if (client != api || sessionEpoch != catalog.Generation || closing) return;
-                    restored = ResolveMonitorSession(selected);
+                    restored = WorkspaceFindSession(selected.Cli, selected.SessionId);
                 }
                 if (restored is not null) opened.Add(restored);
             }
@@ -123,6 +123,7 @@ public partial class MainWindow : Window
         // Blocks another profile switch or connect while the old connection is released.
         profileChanging = true;
         ProfileControls(false);
+        CancelVoice();
         var mustConnect = false;
         try
         {

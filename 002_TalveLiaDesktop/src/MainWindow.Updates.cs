@@ -15,6 +15,9 @@ using TalveLia.Core;
 namespace TalveLia.Desktop;
 
 public partial class MainWindow : Window {
+    // How long the helper gets to write its "started" marker; PowerShell start-up under antivirus
+    // scanning can take many seconds.
+    private static readonly TimeSpan UpdateHandshakeTimeout = TimeSpan.FromSeconds(30);
     private void AcknowledgeUpdateStartup() {
         if (startupUpdateReceipt == null || closing || DateTime.UtcNow > updateStartupDeadline) {
             updateStartupClock.Stop();

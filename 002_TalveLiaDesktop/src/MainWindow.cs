@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                 // The receipt is tied to the session generation and a 32-hex-digit request id,
                 // which the terminal echoes back to confirm the paste.
                 quickCommandPasteReceipt = new TerminalPasteReceipt(Guid.NewGuid().ToString("N"),
-                    active.Generation, close: true);
+                    active.Generation, submit: true);
                 quickCommandPasteName = command.Name;
                 Post(new
                 {
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
             {
                 new InterfaceSettings { QuickCommands = [command] }.Validated();
                 quickCommandPasteReceipt = new TerminalPasteReceipt(Guid.NewGuid().ToString("N"),
-                    secondaryActive.Generation, close: true);
+                    secondaryActive.Generation, submit: true);
                 quickCommandPasteName = command.Name;
                 PostSecondary(new
                 {
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
                             || uri.GetLeftPart(UriPartial.Authority) != FleetOrigin)
                             args.Response = core.Environment.CreateWebResourceResponse(Stream.Null, 403, "Forbidden", "");
                     };
-                    core.WebMessageReceived += FleetMessage;
+                    core.WebMessageReceived += FleetView_WebMessageReceived;
                     // Navigation resets page state, so theme, mode and active session are re-sent
                     // after each load.
                     core.NavigationCompleted += (_, _) => { ApplyFleetAppearance(); PublishFleetMode(); PublishFleetActive(); };
@@ -472,118 +472,6 @@ public partial class MainWindow : Window
             if (fleetInitialized) FleetView.CoreWebView2.ExecuteScriptAsync("document.body.textContent='Подключитесь к серверу';");
         }
 
-        [SuppressMessage("Style", "CA1031:Do not catch general exception types",
-            Justification = "A malformed JavaScript message must not crash the WPF shell.")]
-        async void FleetMessage(object sender, CoreWebView2WebMessageReceivedEventArgs args)
-        {
-            try
-            {
-                var message = JsonDocument.Parse(args.WebMessageAsJson).RootElement;
-                var client = api;
-                // Captures the client and catalog generation before any await. Later checks
-                // compare against them to notice a reconnect.
-                var epoch = catalog.Generation;
-                var type = message.GetProperty("type").GetString();
-                var sessionsReady = connected && client is not null;
-                if (type == "seen") RefreshNotificationForActiveSession();
-                if (type == "drop")
-                {
-                    // Drops are handled before the epoch check, so a drop message needs no epoch
-                    // field.
-                    await DropFromFleetAsync(args, message, client!, epoch);
-                    return;
-                }
-                // Messages carrying a stale epoch are ignored. A missing epoch throws and is
-                // reported by the general catch.
-                if (message.GetProperty("epoch").GetInt64() != catalog.Generation || client is null || closing) return;
-                if (type == "saveCard")
-                {
-                    await SaveFleetCardAsync(message, client, epoch);
-                    return;
-                }
-                if (type == "moveGroup")
-                {
-                    await MoveFleetGroupAsync(message, client, epoch);
-                    return;
-                }
-                if (!sessionsReady || !message.TryGetProperty("target", out var target)) return;
-                var cli = target.GetProperty("cli").GetString();
-                var sessionId = target.GetProperty("sessionId").GetString();
-                if (cli is null || sessionId is null) return;
-                if (type is "restore" or "terminate" or "delete" or "rename")
-                {
-                    // An unknown session triggers one refresh of the list before giving up.
-                    var session = FindSession(cli, sessionId);
-                    if (session is null)
-                    {
-                        await RefreshSessionsAsync(false);
-                        session = FindSession(cli, sessionId);
-                    }
-                    // The refresh awaited, so the connection and generation are checked again
-                    // before acting.
-                    if (client != api || epoch != catalog.Generation || closing)
-                    {
-                        PostFleetError("connection-changed");
-                        return;
-                    }
-                    if (session is null)
-                    {
-                        PostFleetError(type == "restore" ? "session-not-found" : "action-failed");
-                        return;
-                    }
-                    if (type != "restore")
-                    {
-                        await RunFleetActionAsync(client, epoch, session,
-                            message.GetProperty("id").GetString()!, type == "rename"
-                                ? message.GetProperty("value").GetString() : null);
-                        return;
-                    }
-                    // Sessions with a server tab key are restored in the browser rather than in a
-                    // local tab.
-                    if (!string.IsNullOrWhiteSpace(session.ServerTabKey))
-                    {
-                        await RestoreFleetSessionToBrowserAsync(session, client, epoch);
-                        return;
-                    }
-                    var localKey = session.Key;
-                    var tab = FindTab(localKey);
-                    // An existing tab is reconnected without awaiting.
-                    if (tab is not null) { _ = ConnectTabAsync(tab); return; }
-                    await OpenAsync(session, false);
-                    // The restore counts as failed unless the same session ends up active on the
-                    // same connection.
-                    if (client != api || epoch != catalog.Generation || closing || active?.Cli != cli || active.SessionId != sessionId)
-                        PostFleetError("session-not-restorable");
-                }
-                else if (type == "new" && client.Capabilities.CanCreateLocal)
-                {
-                    await CreateCliAsync(null, cli, message.GetProperty("id").GetString()!);
-                    // Creation counts as failed if no local session became active, the cli
-                    // differs, or the active LocalId still equals the id the page sent.
-                    if (client != api || epoch != catalog.Generation || closing || active is null
-                        || active.Cli != cli || active.Server || active.LocalId == sessionId)
-                        PostFleetError("session-not-restorable");
-                }
-                else PostFleetError("invalid-message");
-            }
-            catch (COMException) { }
-            catch (InvalidOperationException) { }
-            catch (JsonException) { }
-            catch (Exception exception)
-            {
-                // Reporting the error can itself fail, so the failure is logged instead of thrown
-                // from an async void handler.
-                try
-                {
-                    PostFleetError(SafeError(exception));
-                }
-                catch (Exception inner)
-                {
-                    DiagnosticLog.WriteException("Fleet message", inner);
-                }
-            }
-        }
-
         async Task DropFromFleetAsync(CoreWebView2WebMessageReceivedEventArgs args, JsonElement message, ApiClient client, long epoch)
         {
             var paths = new List<string>();
@@ -598,7 +486,7 @@ public partial class MainWindow : Window
             }
             var cli = FleetText.String(message, "cli", "");
             var sid = FleetText.String(message, "sessionId", "");
-            SessionInfo? Target() => FindSession(cli, sid);
+            SessionInfo? Target() => WorkspaceFindSession(cli, sid);
             // No target at all attaches to the current session. A target with only cli or only
             // sessionId is rejected.
             if (cli.Length > 0 || sid.Length > 0)

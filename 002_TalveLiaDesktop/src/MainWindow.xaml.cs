@@ -90,11 +90,11 @@ public partial class MainWindow : Window
     private bool sessionPanelOpen;
     private bool workspaceAvailable;
     private Point dragOrigin;
-    private (string, DateTime) dragHover;
+    private (string Id, DateTime Since) dragHover;
     private bool launchBusy;
     private long detailGeneration;
     private bool hasQuotaData;
-    private (long, string, string)? detailTarget;
+    private (long Epoch, string Cli, string Id)? detailTarget;
     private const string LocalOrigin = "https://app.talvelia.invalid";
     private NewYearDecorationOverlay? newYearDecorations;
     private WindowAnimationPreferenceMonitor? animationPreferenceMonitor;
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
     private bool attachDrainRunning;
     private bool attachOfferBusy;
     private UploadRecoveryState? pendingRecovery;
-    private readonly NewYearThemeResolver themeResolver = new();
+    private readonly NewYearThemeResolver themeResolver;
     private string? lastAppliedEffectiveTheme;
     private string? lastPostedTerminalBackgroundKey;
     private bool? lastPostedTerminalAnimation;
@@ -223,14 +223,14 @@ public partial class MainWindow : Window
         }
         var queued = pendingAttach.Count;
         var existing = attachNoticeState.Current;
-        if (existing?.Kind == AttachNoticeKind.Uploading)
+        if (existing?.Kind == AttachNoticeKind.Progress)
         {
             // Strips the earlier queue suffix so the count is replaced, not stacked: "a.png · В
             // очереди: 2" becomes "a.png" and is then recombined with the new count.
             var caption = existing.Text.Split(" · В очереди:", 2, StringSplitOptions.None)[0];
-            ShowAttachResult(AttachNoticeKind.Uploading, AttachFeedback.CombineWithQueue(caption, queued));
+            ShowAttachResult(AttachNoticeKind.Progress, AttachFeedback.CombineWithQueue(caption, queued));
         }
-        else ShowAttachResult(AttachNoticeKind.Notice, AttachFeedback.QueueText(queued));
+        else ShowAttachResult(AttachNoticeKind.Info, AttachFeedback.QueueText(queued));
         ScheduleAttachDrain();
     }
 
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
         // result is queued, not pasted.
         if (clipboardBusy || launchBusy || attachOfferBusy) { await QueueBusyPasteAsync(); return; }
         if (fromSecondary ?? SecondarySelected) await PasteSecondaryAsync(false);
-        else await PasteAsync(modal: false);
+        else await PasteAsync(textOnly: false);
     }
 
     // Reads the clipboard immediately and enqueues the result with the
@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         ClipboardContent content;
         try
         {
-            content = await ClipboardPaste.ReadAsync(profileCancel!.Token, modal: false);
+            content = await ClipboardPaste.ReadAsync(profileCancel!.Token, textOnly: false);
         }
         catch (Exception ex) { ShowAttachResult(AttachNoticeKind.Error, SafeError(ex)); return; }
         try
@@ -379,12 +379,12 @@ public partial class MainWindow : Window
             }
             if (content.Files is { Length: > 0 } files)
             {
-                QueuePending(new PendingAttach(files, null, "", FromClipboard: false, target, client));
+                QueuePending(new PendingAttach(files, null, "", Screenshot: false, target, client));
                 return;
             }
             // Clipboard content that is neither an image nor files is not queued; the user is told
             // to wait and paste again.
-            ShowAttachResult(AttachNoticeKind.Notice,
+            ShowAttachResult(AttachNoticeKind.Info,
                 "Дождитесь завершения текущей загрузки или запуска, затем вставьте изображение или файлы.");
         }
         catch (ArgumentException ex) { ShowAttachResult(AttachNoticeKind.Error, ex.Message); }
@@ -439,7 +439,7 @@ public partial class MainWindow : Window
             BringToFront(hideSelf ? previousState : null);
             if (!chosen) { Status.Text = "Снимок отменён."; return; }
             await OfferNewSessionAsync([Attachment.FromBytes($"screenshot-{DateTime.Now:yyyyMMdd-HHmmss}.png", region.Png!)],
-                "Снимок области", fromClipboard: true);
+                "Снимок области", screenshot: true);
         }
         finally
         {

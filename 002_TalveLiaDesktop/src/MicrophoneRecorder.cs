@@ -2,6 +2,7 @@ using NAudio.Wave;
 using MmException = NAudio.MmException;
 using TalveLia.Core;
 using System.Diagnostics;
+using System.IO;
 
 namespace TalveLia.Desktop;
 

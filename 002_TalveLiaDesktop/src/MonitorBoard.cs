@@ -29,6 +29,7 @@ public static class MonitorHotkeys {
 public sealed partial class MonitorBoard {
     private readonly List<MonitorSlotState> slots;
     private int? zoomedFrom;
+    public bool IsZoomed => zoomedFrom is not null;
     private int rotationCursor;
 
     public MonitorBoard(MonitorLayout layout) {

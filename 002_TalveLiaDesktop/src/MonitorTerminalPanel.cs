@@ -604,10 +604,10 @@ public sealed class MonitorTerminalPanel : UserControl
                 {
                     var animatedTask = ThemeImageData.ToDataUrlAsync(
                         custom, background, DisplayWidth(view.ActualWidth),
-                        DisplayHeight(view.ActualHeight), animated: true);
+                        DisplayHeight(view.ActualHeight), animate: true);
                     var staticTask = ThemeImageData.ToDataUrlAsync(
                         custom, background, DisplayWidth(view.ActualWidth),
-                        DisplayHeight(view.ActualHeight), animated: false);
+                        DisplayHeight(view.ActualHeight), animate: false);
                     // ConfigureAwait(true) resumes on the UI thread, which the following field
                     // updates and Post need.
                     await Task.WhenAll(animatedTask, staticTask).ConfigureAwait(true);

@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace TalveLia.Desktop;
 
-public enum MonitorVoiceCommandKind { Select, Zoom, Restore, Swap, Grid, Pin, Unpin }
 public sealed record MonitorVoiceCommand(MonitorVoiceCommandKind Kind, int? First = null, int? Second = null);
 
 public static class MonitorVoiceCommandParser

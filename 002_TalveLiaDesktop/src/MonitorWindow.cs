@@ -2,6 +2,7 @@ namespace TalveLia.Desktop;
 
 using TalveLia.Core;
 using Microsoft.Web.WebView2.Core;
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -750,14 +751,15 @@ public sealed class MonitorWindow : Window
     {
         if (command is null) { status.Text = "Команда монитора не распознана. В терминал ничего не отправлено."; return; }
         // Spoken slot numbers are 1-based and converted to 0-based. Pin and Unpin without a number
-        // act on the active slot. Grid joins rows and columns, e.g. 2 and 3 become "2x3".
+        // act on the active slot. Grid is spoken as rows then columns, but preset names are
+        // columns x rows, e.g. 2 and 3 become "3x2".
         var ok = command.Kind switch
         {
             MonitorVoiceCommandKind.Select when command.First is { } number => TrySelectVoice(number),
             MonitorVoiceCommandKind.Zoom => board.Zoom(),
             MonitorVoiceCommandKind.Restore => board.RestoreZoom(),
             MonitorVoiceCommandKind.Swap when command.First is { } first && command.Second is { } second => board.MoveOrSwap(first - 1, second - 1),
-            MonitorVoiceCommandKind.Grid when command.First is { } rows && command.Second is { } columns => board.SetGrid(rows + "x" + columns),
+            MonitorVoiceCommandKind.Grid when command.First is { } rows && command.Second is { } columns => board.SetGrid(columns + "x" + rows),
             MonitorVoiceCommandKind.Pin => board.SetPinned((command.First ?? board.ActiveSlot + 1) - 1, true),
             MonitorVoiceCommandKind.Unpin => board.SetPinned((command.First ?? board.ActiveSlot + 1) - 1, false),
             _ => false
@@ -884,6 +886,8 @@ public sealed class MonitorWindow : Window
         SaveLayout();
         foreach (var panel in panels.Values.ToArray())
             await panel.DisposeAsync();
+        // Lets the Close posted after teardown through OnClosing instead of cancelling it again.
+        shutdownComplete = true;
     }
     private async void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
     {

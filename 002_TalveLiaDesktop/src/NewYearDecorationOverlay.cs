@@ -64,7 +64,7 @@ internal sealed class NewYearDecorationOverlay
             // Switching to a built-in theme invalidates any custom decode still in flight.
             _customRenderVersion++;
             var state = NewYearThemeRules.DecorationState(theme, enabled, garland.ActualWidth);
-            if (state == NewYearDecorationState.None)
+            if (state == NewYearDecorationState.Hidden)
             {
                 StopAnimation();
                 garland.Visibility = Visibility.Collapsed;
@@ -74,7 +74,7 @@ internal sealed class NewYearDecorationOverlay
             garland.Visibility = Visibility.Visible;
             // The sprig area is shown only for the fir theme.
             ornament.Visibility = theme == "fir" ? Visibility.Visible : Visibility.Collapsed;
-            if (state == NewYearDecorationState.BackgroundOnly)
+            if (state == NewYearDecorationState.VisibleAwaitingLayout)
             {
                 StopAnimation();
                 return;

@@ -29,7 +29,7 @@ public sealed record SessionRow(SessionInfo Info, string Project = "Без пр�
     };
     public SessionActivity Activity => SessionActivity.From(Info);
     public SidebarStatusGroup StatusGroup => SidebarDisplay.Classify(Activity);
-    public bool IsQuietPause => StatusGroup == SidebarStatusGroup.Paused;
+    public bool IsQuietPause => StatusGroup == SidebarStatusGroup.Pause;
     public bool IsWaiting => StatusGroup == SidebarStatusGroup.Waiting;
     public bool IsError => StatusGroup == SidebarStatusGroup.Error;
     /// <summary>

@@ -31,7 +31,7 @@ public sealed class SidebarGuideList : IReadOnlyList<SidebarGuide>, IEquatable<S
     public static SidebarGuideList From(IReadOnlyList<string> ancestors, string? target,
         IReadOnlyList<Core.WorkspaceProject> projects) => ancestors.Count == 0 ? Empty
         : new SidebarGuideList(Core.SidebarGuides.Compute(ancestors, target, projects, ProjectRow.Step)
-            .Select(g => new SidebarGuide(g.X, g.Ancestor, g.Active)).ToArray());
+            .Select(g => new SidebarGuide(g.X, g.Id, g.Active)).ToArray());
 
     public int Count => Items.Length;
     public SidebarGuide this[int index] => Items[index];

@@ -20,7 +20,7 @@ public sealed record SidebarSectionRow(
     public string Accent => Group switch
     {
         Core.SidebarStatusGroup.Waiting => "wait",
-        Core.SidebarStatusGroup.NeedsInput => "danger",
+        Core.SidebarStatusGroup.Error => "danger",
         Core.SidebarStatusGroup.Working => "ok",
         Core.SidebarStatusGroup.Standby => "standby",
         _ => ""
