@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 namespace TalveLia.Core;
 
 /// <summary>What the connected server offers beyond the base API.</summary>
-public sealed record ApiCapabilities(bool CanCreateLocal = false);
 
 public sealed class ApiClient : IVoiceConfigClient, IDisposable
 {
@@ -43,7 +42,6 @@ public sealed class ApiClient : IVoiceConfigClient, IDisposable
 
     public ServerProfile Profile { get; }
     public string Token { get; }
-    public ApiCapabilities Capabilities { get; } = new();
 
     /// <summary>A server file path the client may show or insert: absolute, one line, bounded.</summary>
     public static void ValidatePath(string path)
@@ -77,8 +75,9 @@ public sealed class ApiClient : IVoiceConfigClient, IDisposable
             projectId is null ? "workspace/projects" : "workspace/projects/" + ServerProfile.Segment(projectId),
             new { name = draft.Name, cwd = draft.Cwd, obsidian_refs = draft.ObsidianRefs, context = draft.Context, parent_id = draft.ParentId,
                 bold = draft.Bold, color = draft.Color, icon = draft.Icon, create_directory = draft.CreateDirectory }, ct);
-    public Task<WorkspaceLaunch> LaunchProjectAsync(string projectId, string cli, string prompt, CancellationToken ct) =>
-        SendAsync<WorkspaceLaunch>(HttpMethod.Post, "workspace/projects/" + ServerProfile.Segment(projectId) + "/launch?wait_for_session=true", new { cli, prompt }, ct);
+    /// <param name="cwd">A folder inside the project (a pinned folder); null starts in the project's own.</param>
+    public Task<WorkspaceLaunch> LaunchProjectAsync(string projectId, string cli, string prompt, CancellationToken ct, string? cwd = null) =>
+        SendAsync<WorkspaceLaunch>(HttpMethod.Post, "workspace/projects/" + ServerProfile.Segment(projectId) + "/launch?wait_for_session=true", new { cli, prompt, cwd }, ct);
     public Task<TrainingDashboard> TrainingAsync(SessionInfo session, bool examples, CancellationToken ct) =>
         SendAsync<TrainingDashboard>(HttpMethod.Get, Route(session) + "/training?examples=" + (examples ? "true" : "false"), null, ct);
 

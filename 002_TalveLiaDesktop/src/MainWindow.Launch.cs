@@ -53,19 +53,19 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The menu was built for one client, generation and profile; a click after any of them
-    /// changed is dropped. The session starts in the folder's project.
+    /// changed is dropped. The session starts in the folder's project, in that folder.
     /// </summary>
     private async Task LaunchFolderAsync(ApiClient client, long epoch, string profileId, PinnedFolder folder, string cli)
     {
         if (!Current(client, epoch) || SelectedProfile() is not { } profile || profile.Id != profileId || !folder.ForProfile(profile)) return;
-        await LaunchInProjectAsync(folder.ProjectId, cli, "");
+        await LaunchInProjectAsync(folder.ProjectId, cli, "", folder.Cwd);
     }
 
     /// <summary>
     /// Starts a session (in a project when projectId is set), waits until the server lists it,
     /// then opens it. launchBusy is shared with handoffs, so only one launch runs at a time.
     /// </summary>
-    private async Task LaunchInProjectAsync(string? projectId, string cli, string prompt)
+    private async Task LaunchInProjectAsync(string? projectId, string cli, string prompt, string? cwd = null)
     {
         var client = api;
         long epoch = catalog.Generation;
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                var launch = await client.LaunchProjectAsync(projectId, cli, prompt, ct);
+                var launch = await client.LaunchProjectAsync(projectId, cli, prompt, ct, cwd);
                 (cli, sessionId, error) = (launch.Cli ?? cli, launch.SessionId, launch.Error);
             }
             if (!Current(client, epoch)) return;
