@@ -80,6 +80,7 @@ public partial class MainWindow : Window {
     themeResolver = new NewYearThemeResolver(localDate);
     animationDecision = new LiveAnimationDecision(animationPreferences);
     InitializeComponent();
+    BuildVisualTree();
     RegisterModuleNavigationEntry("attention", AttentionPanel);
     newYearDecorations = new NewYearDecorationOverlay(GarlandCanvas, FirOrnamentCanvas, animationPreferences) {
       RenderError = message => Status.Text = message

@@ -170,6 +170,19 @@ public partial class MainWindow : Window
     private StackPanel ViewPanel = new();
     private StackPanel CustomThemesPanel = new();
     private TextBlock NewYearHint = new();
+    private Button MinimizeButton = new();
+    private Button CloseButton = new();
+    private Button NewProjectButton = new();
+    private Button DiscardVoiceButton = new();
+    private Button CopyVoiceButton = new();
+    private Button CopyPathButton = new();
+    private Button CloseRightDockButton = new();
+    private Button OpenSessionResultsButton = new();
+    private Button CopySessionIdButton = new();
+    private Button ReadNotificationsButton = new();
+    private Button ServerSettingsButton = new();
+    private Button AgentConnectionsButton = new();
+    private Button OwnServerButton = new();
 
     /// <summary>
     /// Every control already exists through its field initializer, so this only connects handlers
@@ -207,11 +220,9 @@ public partial class MainWindow : Window
         SearchButton.Click += SearchClick;
         SettingsButton.Click += ViewMenuClick;
 
-        var minimizeButton = new Button();
-        minimizeButton.Click += MinimizeClick;
+        MinimizeButton.Click += MinimizeClick;
         MaximizeButton.Click += MaximizeClick;
-        var closeButton = new Button();
-        closeButton.Click += CloseClick;
+        CloseButton.Click += CloseClick;
 
         CodeButton.Click += CodeClick;
         GoButton.Click += GoClick;
@@ -224,8 +235,7 @@ public partial class MainWindow : Window
         BodyGrid.ColumnDefinitions.Add(FleetColumn);
 
         SidebarDensityToggle.Click += SidebarDensityClick;
-        var newProjectButton = new Button();
-        newProjectButton.Click += NewProjectClick;
+        NewProjectButton.Click += NewProjectClick;
         PinnedFoldersButton.Click += PinnedFoldersClick;
         NewSessionAgentButton.Click += NewSessionAgentClick;
         NewSessionButton.Click += NewSessionClick;
@@ -262,17 +272,14 @@ public partial class MainWindow : Window
         SecondaryCloseButton.Click += CloseSecondaryViewClick;
         SecondaryTerminal.GotFocus += SecondaryTerminalGotFocus;
 
-        var discardVoiceButton = new Button();
-        discardVoiceButton.Click += DiscardVoiceClick;
-        var copyVoiceButton = new Button();
-        copyVoiceButton.Click += CopyVoiceClick;
+        DiscardVoiceButton.Click += DiscardVoiceClick;
+        CopyVoiceButton.Click += CopyVoiceClick;
         InsertVoiceButton.Click += InsertVoiceClick;
         SendVoiceButton.Click += SendVoiceClick;
 
         ForgetRecoveryButton.Click += ForgetRecoveryClick;
         RecoverButton.Click += RecoverClick;
-        var copyPathButton = new Button();
-        copyPathButton.Click += CopyPathClick;
+        CopyPathButton.Click += CopyPathClick;
         HidePathButton.Click += HidePathClick;
 
         MicButton.PreviewMouseLeftButtonDown += MicMouseDown;
@@ -291,31 +298,24 @@ public partial class MainWindow : Window
 
         FleetSplitter.DragCompleted += FleetResized;
         FleetDensityToggle.Click += FleetDensityClick;
-        var closeRightDockButton = new Button();
-        closeRightDockButton.Click += CloseRightDockClick;
+        CloseRightDockButton.Click += CloseRightDockClick;
         DockTabFleet.Checked += DockTabChoice;
         DockTabSession.Checked += DockTabChoice;
 
-        var openSessionResultsButton = new Button();
-        openSessionResultsButton.Click += OpenSessionResultsClick;
-        var copySessionIdButton = new Button();
-        copySessionIdButton.Click += CopySessionIdClick;
+        OpenSessionResultsButton.Click += OpenSessionResultsClick;
+        CopySessionIdButton.Click += CopySessionIdClick;
 
         ReleaseVersionText.MouseLeftButtonUp += VersionClick;
         SessionIdText.MouseLeftButtonUp += SessionIdClick;
 
-        var readNotificationsButton = new Button();
-        readNotificationsButton.Click += ReadNotificationsClick;
+        ReadNotificationsButton.Click += ReadNotificationsClick;
 
         ReconnectButton.Click += ReconnectClick;
         DisconnectButton.Click += DisconnectClick;
         RefreshButton.Click += RefreshClick;
-        var serverSettingsButton = new Button();
-        serverSettingsButton.Click += SettingsClick;
-        var agentConnectionsButton = new Button();
-        agentConnectionsButton.Click += AgentConnectionsClick;
-        var ownServerButton = new Button();
-        ownServerButton.Click += OwnServerClick;
+        ServerSettingsButton.Click += SettingsClick;
+        AgentConnectionsButton.Click += AgentConnectionsClick;
+        OwnServerButton.Click += OwnServerClick;
 
         SidebarSaveCleanTarget.DragOver += SidebarCleanDragOver;
         SidebarSaveCleanTarget.DragLeave += SidebarCleanDragLeave;
