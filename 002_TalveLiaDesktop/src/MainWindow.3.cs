@@ -312,6 +312,8 @@ namespace TalveLia.Desktop
             var value = CopyView(settings.View); value.RightDockTab = tab;
             sessionPanelOpen = tab == "session";
             SetView(value);
+            // The fleet tab opens the fleet when only the session panel was showing, as OpenRightDockTabAsync does.
+            if (tab == "fleet" && !fleetShowing && api is not null) FleetClick(this, new System.Windows.RoutedEventArgs());
             // The session panel is refreshed after the view has been applied.
             if (tab == "session") await RefreshSessionPanelAsync();
         }

@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         SessionList.PreviewMouseLeftButtonDown += SessionDragStart;
         SessionList.PreviewMouseMove += SessionDragMove;
         SessionList.PreviewMouseRightButtonUp += SessionContextMenu;
-        SessionList.KeyDown += SessionListKeyDown;
+        SessionList.PreviewKeyDown += SessionListKeyDown;
         SidebarSplitter.DragCompleted += SidebarResized;
 
         TerminalSurfaceGrid.ColumnDefinitions.Add(PrimaryTerminalColumn);

@@ -208,7 +208,7 @@ public partial class MainWindow
         return await AttachmentUpload.UploadAllAsync(
             client,
             files,
-            new Progress<double>(value => UploadProgress.Value = value),
+            new Progress<double>(value => UploadProgress.Value = value * 100),
             ct);
     }
 

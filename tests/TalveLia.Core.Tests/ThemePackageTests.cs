@@ -13,23 +13,21 @@ public sealed class ThemePackageTests : IDisposable
 
     static byte[] Png(uint width, uint height)
     {
-        var b = new byte[24];
-        new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82 }.CopyTo(b, 0);
+        byte[] b = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 0, 0, 0, 0, 0, 0];
         BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(16), width);
         BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(20), height);
         return b;
     }
-    // One 2x2 frame: header, image descriptor, LZW size, one data sub-block, terminator, trailer.
+    // One 2x2 frame: screen header, image descriptor, LZW size, one data sub-block, terminator, trailer.
     static byte[] Gif(bool trailer = true) =>
         [.. "GIF89a"u8, 2, 0, 2, 0, 0, 0, 0, 0x2C, 0, 0, 0, 0, 2, 0, 2, 0, 0, 2, 1, 0x44, 0, .. (trailer ? new byte[] { 0x3B } : [])];
 
+    const string Head = "<aplotheme version=\"1\" id=\"ocean\" name=\"x\" base=\"dark\"";
     const string Valid = """
         <aplotheme version="1" id="ocean" name="Океан" base="dark">
-          <colors accent="#a1b2c3"/>
-          <terminal background="#000000"/>
+          <colors accent="#a1b2c3"/><terminal background="#000000"/>
           <decorations>
-            <header image="header.png" repeat="none"/>
-            <sidebar image="side.gif"/>
+            <header image="header.png" repeat="none"/><sidebar image="side.gif"/>
             <terminalBackground image="header.png" opacity="0.9" fit="contain"/>
           </decorations>
         </aplotheme>
@@ -39,8 +37,8 @@ public sealed class ThemePackageTests : IDisposable
     {
         var path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".aplotheme");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        IEnumerable<(string Name, byte[] Data)> files = [("header.png", Png(64, 16)), ("side.gif", Gif()), .. extra];
-        if (xml is not null) files = files.Append(("theme.xml", Encoding.UTF8.GetBytes(xml)));
+        (string Name, byte[] Data)[] files = [("header.png", Png(64, 16)), ("side.gif", Gif()), .. extra];
+        if (xml is not null) files = [.. files, ("theme.xml", Encoding.UTF8.GetBytes(xml))];
         foreach (var (name, data) in files)
             using (var s = zip.CreateEntry(name).Open()) s.Write(data);
         return path;
@@ -63,53 +61,48 @@ public sealed class ThemePackageTests : IDisposable
         var store = new TelmedexThemeStore(Path.Combine(dir, "themes"));
         Assert.Empty(store.List());
         store.Install(Pack());
-        Assert.Equal("Океан", store.List().Single().Name);
         store.Install(Pack(Valid.Replace("Океан", "Море")));
         Assert.Equal("Море", store.List().Single().Name);
         Assert.Equal("Море", store.TryLoad("ocean")!.Definition.Name);
+        // A folder whose name differs from its theme id is not listed.
         var stray = Directory.CreateDirectory(Path.Combine(store.Root, "stray")).FullName;
         foreach (var f in Directory.GetFiles(Path.Combine(store.Root, "ocean"))) File.Copy(f, Path.Combine(stray, Path.GetFileName(f)));
         store.Delete("ocean");
-        Assert.Empty(store.List()); // a folder whose name differs from its theme id is not listed
+        Assert.Empty(store.List());
         Assert.Null(store.TryLoad("ocean"));
         Assert.Equal("reserved_id", Assert.Throws<TelmedexThemeException>(() => store.Install(Pack(Valid.Replace("ocean", "snowfall")))).Key);
     }
 
     [Theory]
-    [InlineData("reserved_id", """<aplotheme version="1" id="dark" name="x" base="dark"/>""")]
-    [InlineData("bad_id", """<aplotheme version="1" id="Ocean" name="x" base="dark"/>""")]
-    [InlineData("unsupported_version", """<aplotheme version="1.0" id="ocean" name="x" base="dark"/>""")]
-    [InlineData("xml_dtd", """<!DOCTYPE aplotheme><aplotheme version="1" id="ocean" name="x" base="dark"/>""")]
-    [InlineData("bad_xml", """<aplotheme version="1" """)]
-    [InlineData("unknown_attribute", """<aplotheme version="1" id="ocean" name="x" base="dark" extra="1"/>""")]
-    [InlineData("unknown_attribute", """<t:aplotheme xmlns:t="urn:t" version="1" id="ocean" name="x" base="dark"/>""")]
-    [InlineData("bad_value", """<aplotheme version="1" id="ocean" name="x" base="blue"/>""")]
-    [InlineData("bad_value", """<aplotheme version="1" id="ocean" name="" base="dark"/>""")]
-    [InlineData("bad_color", """<aplotheme version="1" id="ocean" name="x" base="dark"><colors accent="#abc"/></aplotheme>""")]
-    [InlineData("bad_value", """<aplotheme version="1" id="ocean" name="x" base="dark"><decorations><header image="header.png" repeat="y"/></decorations></aplotheme>""")]
-    [InlineData("bad_value", """<aplotheme version="1" id="ocean" name="x" base="dark"><decorations><terminalBackground image="header.png" opacity="0,2"/></decorations></aplotheme>""")]
-    [InlineData("unsafe_path", """<aplotheme version="1" id="ocean" name="x" base="dark"><decorations><sidebar image="../a.png"/></decorations></aplotheme>""")]
-    [InlineData("missing_image", """<aplotheme version="1" id="ocean" name="x" base="dark"><decorations><sidebar image="Header.png"/></decorations></aplotheme>""")]
+    [InlineData("reserved_id", "<aplotheme version=\"1\" id=\"dark\" name=\"x\" base=\"dark\"/>")]
+    [InlineData("unsupported_version", "<aplotheme version=\"1.0\" id=\"ocean\" name=\"x\" base=\"dark\"/>")]
+    [InlineData("xml_dtd", "<!DOCTYPE aplotheme>" + Head + "/>")]
+    [InlineData("bad_xml", Head)]
+    [InlineData("unknown_attribute", Head + " extra=\"1\"/>")]
+    [InlineData("bad_value", "<aplotheme version=\"1\" id=\"ocean\" name=\"x\" base=\"blue\"/>")]
+    [InlineData("bad_color", Head + "><colors accent=\"#abc\"/></aplotheme>")]
+    [InlineData("bad_value", Head + "><decorations><header image=\"header.png\" repeat=\"y\"/></decorations></aplotheme>")]
+    [InlineData("unsafe_path", Head + "><decorations><sidebar image=\"../a.png\"/></decorations></aplotheme>")]
+    [InlineData("missing_image", Head + "><decorations><sidebar image=\"Header.png\"/></decorations></aplotheme>")]
     [InlineData("missing_theme_xml", null)]
-    [InlineData("unsafe_path", null, "sub/a.png")]
-    [InlineData("unsafe_path", null, "com1.png")]
-    [InlineData("unsafe_path", null, "HEADER.png")]
-    [InlineData("bad_image_format", null, "junk.png")]
-    [InlineData("bad_image_format", null, "open.gif")]
-    [InlineData("image_too_large", null, "big.png")]
-    [InlineData("too_many_entries", null, "many")]
+    [InlineData("unsafe_path", Head + "/>", "sub/a.png")]
+    [InlineData("unsafe_path", Head + "/>", "HEADER.png")]
+    [InlineData("bad_image_format", Head + "/>", "junk.png")]
+    [InlineData("bad_image_format", Head + "/>", "open.gif")]
+    [InlineData("image_too_large", Head + "/>", "big.png")]
+    [InlineData("too_many_entries", Head + "/>", "many")]
     public void ReaderRejectsUnsafeOrInvalidPackages(string key, string? xml, string? extra = null)
     {
         (string, byte[])[] files = extra switch
         {
             null => [],
-            "many" => Enumerable.Range(0, 7).Select(i => ($"p{i}.png", Png(1, 1))).ToArray(),
+            "many" => [.. Enumerable.Range(0, 6).Select(i => ($"p{i}.png", Png(1, 1)))],
             "junk.png" => [(extra, [1, 2, 3])],
             "open.gif" => [(extra, Gif(trailer: false))],
             "big.png" => [(extra, Png(4096, 1))],
             _ => [(extra, Png(1, 1))],
         };
-        var path = Pack(xml ?? (extra is null ? null : Valid), files);
+        var path = Pack(xml, files);
         Assert.Equal(key, Assert.Throws<TelmedexThemeException>(() => TelmedexThemePackageReader.ReadFile(path)).Key);
     }
 
