@@ -559,7 +559,8 @@ internal sealed class State(string defaultCwd, string uploadRoot)
         lock (this)
         {
             if (projectId is null) cwd = DefaultCwd;
-            else if (Projects.TryGetValue(projectId, out var project)) cwd = project.cwd;
+            // A pinned folder inside the project may name its own cwd.
+            else if (Projects.TryGetValue(projectId, out var project)) cwd = StubServer.Str(b, "cwd") ?? project.cwd;
             else return StubServer.Error(404, "project_not_found", "Проект не найден.");
         }
         var x = Launch(cli, StubServer.Str(b, "prompt") ?? "", cwd, projectId);

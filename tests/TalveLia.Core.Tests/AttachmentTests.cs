@@ -45,6 +45,6 @@ public sealed class AttachmentTests : IDisposable
         Assert.Equal("Сравни\n\nФайлы:\n/u/a\n/u/b", AttachmentPrompt.Build(" Сравни ", ["/u/a", "/u/b"], true));
         Assert.Throws<ArgumentException>(() => AttachmentPrompt.Build("x", [], false));
         Assert.Throws<ArgumentException>(() => AttachmentPrompt.Build("x", ["rel/a"], false));
-        Assert.Throws<ArgumentException>(() => AttachmentPrompt.Build(new string('x', 16_000), ["/a"], false));
+        Assert.Throws<ArgumentException>(() => AttachmentPrompt.Build(new string('x', 15_990), ["/a"], false));
     }
 }
