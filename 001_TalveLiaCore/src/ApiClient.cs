@@ -13,8 +13,6 @@ using System.Text.RegularExpressions;
 
 namespace TalveLia.Core;
 
-/// <summary>What the connected server offers beyond the base API.</summary>
-
 public sealed class ApiClient : IVoiceConfigClient, IDisposable
 {
     private const int MaxBody = 16 * 1024 * 1024;
