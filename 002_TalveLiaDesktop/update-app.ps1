@@ -81,7 +81,7 @@ try {
     }
     $closed = $true
     [void][IO.Directory]::CreateDirectory($target)
-    # The previous copy stays in the job folder; CleanUpdates keeps jobs that hold one.
+    # The previous copy stays in the job folder; CleanUpdates keeps an unfinished job that holds one.
     if (Get-ChildItem -LiteralPath $target -Force) {
         [void][IO.Directory]::CreateDirectory($previous)
         Get-ChildItem -LiteralPath $target -Force | Copy-Item -Destination $previous -Recurse -Force

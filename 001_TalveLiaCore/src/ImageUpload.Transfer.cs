@@ -13,7 +13,6 @@ public sealed partial class ImageUpload
         if (data.Length is < 1 or > MaxUploadBytes) throw new ArgumentException($"Файл «{name}» пустой или больше 25 МиБ.");
         var sha256 = Convert.ToHexStringLower(SHA256.HashData(data));
         var created = await Retry(() => api.CreateUploadAsync(name, mime, data.Length, ct), ct);
-        ServerProfile.Segment(created.UploadId);
         if (created.ChunkSize < 1 || data.Length > created.MaxSize) throw new InvalidDataException("Сервер не принимает файл такого размера.");
         var chunks = (data.Length + created.ChunkSize - 1) / created.ChunkSize;
         for (var index = 0; index < chunks;)
@@ -25,16 +24,12 @@ public sealed partial class ImageUpload
             catch (ApiException ex) when (ex.Status == 409 && ex.NextIndex is { } next && next >= 0 && next <= chunks) { index = next; }
             progress?.Report(Math.Min(1.0, (double)index / chunks));
         }
+        // Completing is exactly what a recovery does: complete, then check the path, size and sum.
         var recovery = new CompletionRecovery(created.UploadId, sha256, data.Length);
-        UploadCompleted done;
-        try { done = await Retry(() => api.CompleteAsync(created.UploadId, sha256, ct), ct); }
+        try { return await RecoverAsync(recovery, ct); }
         // Past the last chunk the server may have stored the file without the answer reaching us.
-        catch (Exception ex) when (!ct.IsCancellationRequested && ex is HttpRequestException or TaskCanceledException or TimeoutException)
+        catch (Exception ex) when (!ct.IsCancellationRequested && ex is HttpRequestException or TaskCanceledException)
         { throw new UploadCompletionUnknownException(recovery); }
-        ApiClient.ValidatePath(done.Path);
-        if (done.Size != data.Length || !string.Equals(done.Sha256, sha256, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("Не совпадает размер или контрольная сумма файла.");
-        return done.Path;
     }
 
     /// <summary>Repeats a call on transient failures (network, 408, 429, 5xx) with a short backoff.</summary>

@@ -33,7 +33,7 @@ public partial class MainWindow {
   // flag.
   AddMenu(menu,standby?"Вернуть из ожидания":"В режим ожидания",()=>SetSessionFlagsAsync(s,hidden,archived,!standby));
   AddMenu(menu,hidden?"Показать сессию":"Скрыть сессию",()=>SetSessionFlagsAsync(s,!hidden,archived));AddMenu(menu,archived?"Вернуть из архива":"Архивировать",()=>SetSessionFlagsAsync(s,hidden,!archived));
-  AddMenu(menu,"Панель сессии",async()=>{await OpenRowAsync(row);sessionPanelOpen=true;settings.View.RightDockTab="session";ApplyModules();SyncViewPanel();await RefreshSessionPanelAsync();});
+  AddMenu(menu,"Панель сессии",async()=>{await OpenRowAsync(row);await OpenRightDockTabAsync("session");});
   if(s.Alive)AddMenu(menu,"Остановить процесс…",async()=>{if(MessageBox.Show(this,$"Остановить процесс сессии «{s.Title??s.SessionId}»?","TalveLia",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes)return;await client.SessionActionAsync(s,"kill",null,profileCancel.Token);if(epoch==catalog.Generation)await RefreshSessionsAsync(true);});
   SessionList.ContextMenu=menu;menu.PlacementTarget=SessionList;menu.IsOpen=true;e.Handled=true;
  }

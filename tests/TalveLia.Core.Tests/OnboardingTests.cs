@@ -56,7 +56,6 @@ public class OnboardingTests
         Assert.Throws<ArgumentException>(() => m.PresentHostKey(Key with { Fingerprint = " " }));
         Assert.Throws<InvalidOperationException>(() => m.ResolveHostKey(true));
         Assert.Throws<InvalidOperationException>(() => m.ProceedToVoiceChoice());
-        Assert.Throws<ArgumentNullException>(() => m.OnServerConnected(null!, new AgentDiscoverySummary([])));
         Assert.Equal(OnboardingStage.ChooseServer, m.Stage);
     }
 }

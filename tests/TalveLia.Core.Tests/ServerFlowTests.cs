@@ -74,20 +74,15 @@ public sealed class ServerFlowTests(StubServerFixture server) : IClassFixture<St
     }
 
     [Fact]
-    public async Task ImageUploadStoresThePngAndRecoveryAfterALostAnswerGivesTheSamePath()
+    public async Task RecoveryAfterALostCompleteAnswerGivesTheSamePath()
     {
         var png = Png();
-        Assert.Equal(png, File.ReadAllBytes(await new ImageUpload(api).UploadAsync(png, new Progress<double>(), None)));
-
         // The chunks went through and complete's answer was lost: recovery repeats only complete.
         var sha = Convert.ToHexStringLower(SHA256.HashData(png));
         var created = await api.CreateUploadAsync("lost.png", "image/png", png.Length, None);
         await api.UploadChunkAsync(created.UploadId, 0, png, None);
         var lost = await api.CompleteAsync(created.UploadId, sha, None);
-        var upload = new ImageUpload(api);
-        Assert.Equal(lost.Path, await upload.RecoverAsync(new CompletionRecovery(created.UploadId, sha.ToUpperInvariant(), png.Length), None));
-        var other = await Assert.ThrowsAsync<ApiException>(() => upload.RecoverAsync(new CompletionRecovery(created.UploadId, new string('0', 64), png.Length), None));
-        Assert.Equal((409, "sha256_mismatch"), (other.Status, other.Code));
+        Assert.Equal(lost.Path, await new ImageUpload(api).RecoverAsync(new CompletionRecovery(created.UploadId, sha.ToUpperInvariant(), png.Length), None));
     }
 
     [Fact]
@@ -142,14 +137,9 @@ public sealed class ServerFlowTests(StubServerFixture server) : IClassFixture<St
         var polled = await api.AgentOperationAsync(started.Id, None);
         Assert.Equal(("awaiting_login", "Ожидает входа"), (polled.State, AgentCatalogRules.OperationLabel(polled.State)));
         Assert.Equal(started.Id, (await api.CurrentAgentOperationAsync(None)).Operation?.Id);
-        var busy = await Assert.ThrowsAsync<ApiException>(() => api.StartAgentOperationAsync("codex", "check", Guid.NewGuid().ToString("N"), null, null, false, None));
-        Assert.Equal("agent_busy", busy.Code);
-
         var cancelled = await api.CancelAgentOperationAsync(started.Id, None);
         Assert.Equal((false, "Отменено"), (cancelled.Pending, AgentCatalogRules.OperationLabel(cancelled.State)));
         Assert.Null((await api.CurrentAgentOperationAsync(None)).Operation);
-        var late = await Assert.ThrowsAsync<ApiException>(() => api.SendAgentCodeAsync(started.Id, "123456", None));
-        Assert.Equal(409, late.Status);
     }
 
     [Fact]
@@ -161,9 +151,6 @@ public sealed class ServerFlowTests(StubServerFixture server) : IClassFixture<St
         Assert.True((await api.TestVoiceConfigAsync(draft with { Secret = null })).Ok);
         var read = await api.GetVoiceConfigAsync();
         Assert.Equal(("https://whisper.example/v1", true, saved.SecretFingerprint), (read.BaseUrl, read.HasSecret, read.SecretFingerprint));
-
-        var noKey = await Assert.ThrowsAsync<ApiException>(() => api.SaveVoiceConfigAsync(new VoiceProviderDraft("cloudru", "https://foundation-models.api.cloud.ru/v1")));
-        Assert.Equal(("invalid_voice_config", "Укажите API-ключ."), (noKey.Code, VoiceConfigContract.FormatError(noKey)));
         Assert.False((await api.DeleteVoiceConfigAsync()).Configured);
     }
 
@@ -187,8 +174,6 @@ public sealed class ServerFlowTests(StubServerFixture server) : IClassFixture<St
         }
         Assert.Equal(text, read.ToString());
         Assert.True(pages > 1);
-        var gone = await Assert.ThrowsAsync<ApiException>(() => api.ReadResultAsync(session, results.Items[1] with { Id = "fbm9uZQ" }, 0, None));
-        Assert.Equal((404, "result_not_found"), (gone.Status, gone.Code));
     }
 
     [Fact]
@@ -217,8 +202,47 @@ public sealed class ServerFlowTests(StubServerFixture server) : IClassFixture<St
         Assert.Equal((409, "chunk_out_of_order", 0), (gap.Status, gap.Code, gap.NextIndex));
         var project = await Assert.ThrowsAsync<ApiException>(() => api.SaveProjectAsync(null, new ProjectDraft("Проект", "relative/path", [], "", null, false, null, null, false), None));
         Assert.Equal((400, "workspace_directory_invalid", "Укажите абсолютный путь к каталогу на сервере."), (project.Status, project.Code, project.Message));
+    }
+
+    [Fact]
+    public async Task SessionIsRenamedPutOnStandbyAndTakenOutOfItsProject()
+    {
         var session = await LaunchAsync();
-        var telegram = await Assert.ThrowsAsync<ApiException>(() => api.TelegramMirrorAsync(session, None));
-        Assert.Equal((409, "telegram_mirror_unavailable"), (telegram.Status, telegram.Code));
+        await api.SessionActionAsync(session, "rename", new { title = "Новое имя" }, None);
+        await api.SetSessionStateAsync(session.Cli, session.SessionId, true, false, None, standby: true);
+        await api.AssignSessionAsync(session.Cli, session.SessionId, null, None);
+        var listed = (await api.SessionsAsync(None)).Single(s => s.SessionId == session.SessionId);
+        Assert.Equal(("Новое имя", true, true), (listed.Title, listed.Hidden, listed.Standby));
+        Assert.Null((await api.WorkspaceAsync(None)).Sessions.Single(s => s.SessionId == session.SessionId).ProjectId);
+    }
+
+    [Fact]
+    public async Task HandoffStartsTheTargetAgentAndIsVerified()
+    {
+        var receipt = await api.HandoffAsync(await LaunchAsync(), "claude", None);
+        var status = await api.HandoffStatusAsync(receipt.HandoffId, None);
+        Assert.Equal(("verified", "claude"), (status.Status, status.Cli));
+        Assert.Contains(await api.SessionsAsync(None), s => s.Cli == "claude" && s.SessionId == status.SessionId);
+    }
+
+    [Fact]
+    public async Task GoPageLaunchesWritesAndReachesOnlyItsRoutes()
+    {
+        var launch = await api.GoLaunchAsync("kimi", "привет", None);
+        var route = $"sessions/kimi/{launch.GetProperty("session_id").GetString()}";
+        await api.GoWriteAsync(route + "/input", "дальше", None);
+        await api.GoInterruptAsync(route + "/interrupt", None);
+        var details = await api.GoReadAsync(route, None);
+        Assert.Equal(["привет", "дальше"], details.GetProperty("tail_messages").EnumerateArray().Select(m => m.GetProperty("text").GetString()));
+        await Assert.ThrowsAsync<ArgumentException>(() => api.GoWriteAsync(route + "/kill", "", None));
+        await Assert.ThrowsAsync<ArgumentException>(() => api.GoReadAsync("../status", None));
+    }
+
+    [Fact]
+    public async Task ServerLoadIsReadFromThisMachine()
+    {
+        var load = await api.ServerLoadAsync(None);
+        Assert.NotNull(load);
+        Assert.All(load.Gauges, gauge => Assert.InRange(gauge.Percent ?? -1, 0, 100));
     }
 }

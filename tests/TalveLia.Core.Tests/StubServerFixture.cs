@@ -27,7 +27,7 @@ public sealed class StubServerFixture : IAsyncLifetime
         var cert = Path.Combine(dir, "localhost.crt");
         if (!File.Exists(cert)) throw new InvalidOperationException($"No certificate at {cert}: run `bash stubs/TalveLiaServer/make-cert.sh` as root first.");
         // Kestrel cannot pick a dynamic port for "localhost", so a free one is taken from the OS.
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        using var probe = new TcpListener(Dns.GetHostAddresses("localhost")[0], 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
