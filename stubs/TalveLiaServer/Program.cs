@@ -111,7 +111,7 @@ public static class StubServer
         });
 
         // Agents, their operations, status and load.
-        api.MapGet("status", () => Results.Json(new { clis = st.Agents.Select(a => { var f = st.Facts(a); return new { cli = a.Id, binary = f.Binary, auth = f.Auth ?? "unknown", usage = new { } }; }) }));
+        api.MapGet("status", () => Results.Json(new { clis = st.Agents.Select(a => { var f = st.Facts(a); return new { cli = a.Id, binary = f.Installed ? (object?)f.Binary ?? true : null, auth = f.Auth ?? "unknown", usage = new { } }; }) }));
         api.MapGet("servers/load", async (HttpRequest r) => Results.Json(new { servers = new[] { new { reachable = true, name = Environment.MachineName, host = r.Host.Host,
             cores = Environment.ProcessorCount, load = LoadAverage(), cpu_percent = await CpuPercent(), mem_percent = MemoryPercent(), disk_percent = DiskPercent() } } }));
         api.MapGet("agents", () => Results.Json(new { generated_at = DateTimeOffset.UtcNow,

@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
-# Makes the self-signed loopback certificate (CN/SAN localhost) the stand-in server and the tests use,
-# in .cert/ next to this script, and trusts it system-wide when run as root. Safe to run again: a valid
-# certificate is kept and the trust store is only updated when its copy differs.
+# Makes the self-signed loopback certificate (CN/SAN localhost) the stand-in server and the tests use.
+# One certificate and key per machine, outside any checkout, in /usr/local/share/talvelia-stub
+# (TALVELIA_STUB_CERT_DIR overrides it), so every clone and its tests share what one run trusted.
+# Needs root to write there and to trust it system-wide. Safe to run again: a valid certificate is
+# kept and the trust store is only updated when its copy differs.
 set -euo pipefail
-dir="$(cd "$(dirname "$0")" && pwd)/.cert"
+dir="${TALVELIA_STUB_CERT_DIR:-/usr/local/share/talvelia-stub}"
 command -v openssl >/dev/null || { apt-get update -qq && apt-get install -y -qq openssl; }
 mkdir -p "$dir"
 if ! openssl x509 -in "$dir/localhost.crt" -noout -checkend 86400 >/dev/null 2>&1 || [ ! -f "$dir/localhost.key" ]; then
@@ -11,6 +13,8 @@ if ! openssl x509 -in "$dir/localhost.crt" -noout -checkend 86400 >/dev/null 2>&
     -addext "subjectAltName=DNS:localhost" -addext "basicConstraints=critical,CA:FALSE" \
     -addext "keyUsage=critical,digitalSignature,keyEncipherment" -addext "extendedKeyUsage=serverAuth" \
     -keyout "$dir/localhost.key" -out "$dir/localhost.crt" 2>/dev/null
+  # A loopback-only test key: the tests and the server may run as another user than the one who made it.
+  chmod 644 "$dir/localhost.key"
 fi
 trusted=/usr/local/share/ca-certificates/talvelia-stub-localhost.crt
 if [ "$(id -u)" -ne 0 ]; then

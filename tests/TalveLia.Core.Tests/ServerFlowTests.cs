@@ -143,6 +143,20 @@ public sealed class ServerFlowTests(StubServerFixture server) : IClassFixture<St
     }
 
     [Fact]
+    public async Task AgentInstalledAndLoggedInThroughOperationsBecomesLaunchable()
+    {
+        var install = await api.StartAgentOperationAsync("claude", "install", Guid.NewGuid().ToString("N"), null, "global", false, None);
+        Assert.Equal("installed", (await api.AgentOperationAsync(install.Id, None)).State);
+        var login = await api.StartAgentOperationAsync("claude", "login", Guid.NewGuid().ToString("N"), null, "global", false, None);
+        Assert.Equal("awaiting_login", (await api.AgentOperationAsync(login.Id, None)).State);
+        await api.SendAgentCodeAsync(login.Id, "CODE-1", None);
+        Assert.Contains("claude", QuotaChip.FromStatus(await api.StatusAsync(None)).Select(chip => chip.Cli));
+        var project = await api.SaveProjectAsync(null, new ProjectDraft("Проект", dir, [], "", null, false, null, null, false), None);
+        var launch = await api.LaunchProjectAsync(project.Id, "claude", "начни", None);
+        Assert.Equal("claude", (await api.SessionsAsync(None)).Single(s => s.SessionId == launch.SessionId).Cli);
+    }
+
+    [Fact]
     public async Task VoiceConfigIsSavedCheckedReadAndRemoved()
     {
         var draft = new VoiceProviderDraft("whisper_custom", "https://whisper.example/v1", "whisper-1", "ru", Secret: "key-1");

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Builder;
 using TalveLiaServer;
 using Xunit;
@@ -9,8 +8,8 @@ namespace TalveLia.Core.Tests;
 
 /// <summary>
 /// Starts the stand-in server (stubs/TalveLiaServer) in-process on a free loopback port with the
-/// certificate that stubs/TalveLiaServer/make-cert.sh makes and trusts; .ci/run calls that script.
-/// TALVELIA_STUB_CERT_DIR overrides where the certificate is looked for.
+/// machine's certificate that stubs/TalveLiaServer/make-cert.sh makes and trusts in /usr/local/share/talvelia-stub;
+/// .ci/run calls that script. TALVELIA_STUB_CERT_DIR overrides where the certificate is looked for, as in the script.
 /// </summary>
 public sealed class StubServerFixture : IAsyncLifetime
 {
@@ -23,7 +22,7 @@ public sealed class StubServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var dir = Environment.GetEnvironmentVariable("TALVELIA_STUB_CERT_DIR") ?? Path.Combine(RepoRoot(), "stubs", "TalveLiaServer", ".cert");
+        var dir = Environment.GetEnvironmentVariable("TALVELIA_STUB_CERT_DIR") ?? "/usr/local/share/talvelia-stub";
         var cert = Path.Combine(dir, "localhost.crt");
         if (!File.Exists(cert)) throw new InvalidOperationException($"No certificate at {cert}: run `bash stubs/TalveLiaServer/make-cert.sh` as root first.");
         // Kestrel cannot pick a dynamic port for "localhost", so a free one is taken from the OS.
@@ -42,6 +41,4 @@ public sealed class StubServerFixture : IAsyncLifetime
         if (app is not null) await app.DisposeAsync();
         Directory.Delete(uploads, true);
     }
-
-    private static string RepoRoot([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 }
