@@ -196,7 +196,7 @@ public partial class MainWindow : Window {
             // This call sits outside the inner try, so a failed install attempt never deletes the
             // downloaded job.
             TryApplyUpdate(manual);
-        } catch (Exception error) when (error is IOException or HttpRequestException or JsonException or InvalidOperationException or UnauthorizedAccessException or TaskCanceledException) {
+        } catch (Exception error) when (error is IOException or HttpRequestException or JsonException or InvalidOperationException or InvalidDataException or UnauthorizedAccessException or TaskCanceledException) {
             if (!closing) {
                 string message = error is UnauthorizedAccessException
                     ? "нет доступа к папке обновлений в профиле пользователя (" + UpdatesRoot + ")."
