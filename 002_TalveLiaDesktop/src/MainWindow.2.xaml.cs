@@ -356,15 +356,8 @@ public partial class MainWindow : Window
        }
        if (!Current(client, epoch)) return;
       }
-      // "*" is used when the source had no project. Archived rows are switched off so the new
-      // target shows up in the list.
-      selectedProject = projectId ?? "*";
-      ShowArchived.IsChecked = false;
-      await RefreshWorkspaceAsync(true);
-      if (!Current(client, epoch)) return;
-      await OpenAsync(target, false);
-      if (Current(client, epoch))
-       Status.Text = TerminalReady && active?.Cli == target.Cli && active.SessionId == target.SessionId
+      if (await OpenStartedSessionAsync(target, projectId, client, epoch) is { } connected)
+       Status.Text = connected
         ? "Контекст передан в " + targetCli + ". Открыта целевая сессия."
         : "Контекст передан в " + targetCli + ", но терминал не подключён. Откройте целевую сессию из списка.";
       return;

@@ -12,6 +12,22 @@ public partial class MainWindow
     /// <summary>True while the client and catalog generation captured before an await are still the live ones.</summary>
     private bool Current(ApiClient client, long epoch) => ReferenceEquals(client, api) && epoch == catalog.Generation && !closing;
 
+    /// <summary>
+    /// Opens a session that was just started or handed off to. "*" is used when the source had no project;
+    /// archived rows are switched off so the session shows up in the list. Null when the connection or list
+    /// changed meanwhile, else whether its terminal connected.
+    /// </summary>
+    private async Task<bool?> OpenStartedSessionAsync(SessionInfo target, string? projectId, ApiClient client, long epoch)
+    {
+        selectedProject = projectId ?? "*";
+        ShowArchived.IsChecked = false;
+        await RefreshWorkspaceAsync(true);
+        if (!Current(client, epoch)) return null;
+        await OpenAsync(target, false);
+        if (!Current(client, epoch)) return null;
+        return TerminalReady && active?.Cli == target.Cli && active.SessionId == target.SessionId;
+    }
+
     /// <summary>A menu item whose action reports its failure in the status line instead of escaping the click.</summary>
     private void AddMenu(ItemsControl menu, string header, Func<Task> action)
     {

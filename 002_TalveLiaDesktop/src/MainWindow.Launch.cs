@@ -99,14 +99,8 @@ public partial class MainWindow : Window
                 var target = catalog.Sessions.FirstOrDefault(s => s.Cli == cli && s.SessionId == sessionId);
                 if (target is not null)
                 {
-                    // Archived rows are switched off so the new session shows up in the list.
-                    selectedProject = projectId ?? "*";
-                    ShowArchived.IsChecked = false;
-                    await RefreshWorkspaceAsync(true);
-                    if (!Current(client, epoch)) return;
-                    await OpenAsync(target, false);
-                    if (Current(client, epoch))
-                        Status.Text = TerminalReady && active?.Cli == target.Cli && active.SessionId == target.SessionId
+                    if (await OpenStartedSessionAsync(target, projectId, client, epoch) is { } connected)
+                        Status.Text = connected
                             ? "Новая сессия " + cli + " открыта."
                             : "Сессия " + cli + " запущена, но терминал не подключён. Откройте её из списка.";
                     return;
