@@ -49,8 +49,8 @@ internal sealed class SshNetShell : IRemoteShell
 
         // The readers get a bounded time to deliver the remaining output.
         await Task.WhenAny(Task.WhenAll(pumps), Task.Delay(TimeSpan.FromSeconds(10))).ConfigureAwait(false);
-        // A missing exit status is reported as 0.
-        return cmd.ExitStatus ?? 0;
+        // A missing exit status (killed by a signal or channel closed) is reported as -1, never as success.
+        return cmd.ExitStatus ?? -1;
     }
 
     private static void Pump(Stream stream, StreamKind kind, Action<StreamKind, string> deliver)
