@@ -99,6 +99,7 @@ public sealed class UpdateClient : IDisposable
         {
             throw new InvalidDataException("Недопустимое обновление.");
         }
+        var created = false;
         try
         {
             using var response = await client.GetAsync(
@@ -115,6 +116,7 @@ public sealed class UpdateClient : IDisposable
             await using (var target = new FileStream(
                 file, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
+                created = true;
                 await CopyBounded(source, target, release.Size, ct);
             }
             if (new FileInfo(file).Length != release.Size)
@@ -126,7 +128,7 @@ public sealed class UpdateClient : IDisposable
         catch
         {
             // Removes a partial or unverified download before rethrowing.
-            if (File.Exists(file)) File.Delete(file);
+            if (created && File.Exists(file)) File.Delete(file);
             throw;
         }
     }

@@ -77,8 +77,11 @@ public sealed class UpdateTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadAsync(good with { Sha256 = Sha }, F("hash")));
         await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadAsync(good with { Size = body.Length + 1 }, F("size")));
         await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadAsync(good with { Url = new("https://evil.example/windows/a") }, F("evil")));
+        // A file already at the target is neither overwritten nor deleted.
+        await Assert.ThrowsAsync<IOException>(() => client.DownloadAsync(good, F("ok")));
+        Assert.Equal(body, File.ReadAllBytes(F("ok")));
         Assert.Equal(["ok"], Directory.GetFiles(dir).Select(Path.GetFileName));
-        Assert.Equal(3, handler.Requests.Count);
+        Assert.Equal(4, handler.Requests.Count);
     }
 
     string Zip(params (string Name, string Text)[] entries)
