@@ -217,7 +217,9 @@ public partial class AgentConnectionsWindow : Window
         finally
         {
             busy = false;
+            var message = Notice.Text;
             RenderOperation();
+            Notice.Text = message;
         }
     }
 
@@ -449,7 +451,9 @@ public partial class AgentConnectionsWindow : Window
         {
             code = "";
             busy = false;
+            var message = Notice.Text;
             RenderOperation();
+            Notice.Text = message;
         }
     }
 
@@ -466,7 +470,9 @@ public partial class AgentConnectionsWindow : Window
         finally
         {
             busy = false;
+            var message = Notice.Text;
             RenderOperation();
+            Notice.Text = message;
         }
     }
 
