@@ -58,10 +58,16 @@ public partial class MainWindow : Window
         core.WebMessageReceived += OnSecondaryWebMessage;
         // Fails a pending ready wait, so OpenAdjacentAsync throws at once instead of waiting out
         // its 30 seconds. The disconnect is not awaited.
-        core.ProcessFailed += (_, _) =>
+        core.ProcessFailed += (_, args) =>
         {
             secondaryReady = false;
             secondaryReadySignal?.TrySetException(new InvalidOperationException("Терминальный движок второй панели остановлен."));
+            // A closed browser process can't reload; the page comes back from any other failure.
+            if (args.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited)
+            {
+                secondaryReadySignal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                core.Reload();
+            }
             _ = DisconnectSecondaryAsync();
             Status.Text = "Вторая терминальная панель остановлена. Переподключите её.";
         };
