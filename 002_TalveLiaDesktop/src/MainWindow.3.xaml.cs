@@ -529,9 +529,8 @@ public partial class MainWindow : Window
             if (dialog.OwnServerRequested)
             {
                 openOwnServer = true;
-                return;
             }
-            if (result == true)
+            else if (result == true)
             {
                 await ReleaseConnectionAsync();
                 // View and Interface are always taken from the current settings, so the dialog's
