@@ -80,7 +80,7 @@ namespace TalveLia.Desktop
                     }
                     else if (request.Files != null && request.Target != null)
                     {
-                        await InsertAttachmentsAsync(request.Files, null, request.Target, request.Client);
+                        await InsertAttachmentsAsync(request.Files, request.Title, request.Target, request.Client);
                     }
                     else if (request.Files != null)
                     {

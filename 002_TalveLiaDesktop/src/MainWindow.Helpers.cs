@@ -95,7 +95,8 @@ internal sealed class LoadChip(Border box, TextBlock label, Border track, Rectan
 
 /// <summary>
 /// An attach request queued while other work is busy. Screenshot marks an image that offers a new
-/// session with the screenshot prompt.
+/// session with the screenshot prompt. For files with a target, Title is the task text put before
+/// their paths.
 /// </summary>
 internal sealed record PendingAttach(string[]? Paths, IReadOnlyList<Attachment>? Files, string Title, bool Screenshot,
     AttachTarget? Target, ApiClient? Client);

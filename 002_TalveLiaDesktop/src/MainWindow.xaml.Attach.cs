@@ -110,7 +110,7 @@ public partial class MainWindow
         // paths.
         if (clipboardBusy || opening)
         {
-            QueuePending(new PendingAttach(null, files, "", false, target, client));
+            QueuePending(new PendingAttach(null, files, prefix ?? "", false, target, client));
             return;
         }
         if (client is null)
