@@ -10,6 +10,7 @@ internal static class MonitorDisplay
     [DllImport("user32.dll")] static extern bool EnumDisplayMonitors(nint hdc, nint clip, EnumMonitorsProc callback, nint data);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern bool GetMonitorInfo(nint monitor, ref MonitorInfoEx info);
     [DllImport("user32.dll")] static extern nint MonitorFromRect(ref NativeRect rect, uint flags);
+    [DllImport("user32.dll")] static extern nint MonitorFromWindow(nint window, uint flags);
     [DllImport("user32.dll")] static extern bool GetWindowRect(nint window, out NativeRect rect);
     [DllImport("user32.dll")] static extern bool SetWindowPos(nint window, nint insertAfter, int x, int y, int width, int height, uint flags);
     [DllImport("user32.dll")] static extern bool GetWindowPlacement(nint window, ref WindowPlacement placement);
@@ -86,6 +87,14 @@ internal static class MonitorDisplay
         var placement = new WindowPlacement { Length = Marshal.SizeOf<WindowPlacement>() };
         var ok = GetWindowPlacement(handle, ref placement);
         rect = placement.NormalPosition;
+        // The normal position is in workspace coordinates; shift it to screen coordinates.
+        var monitorInfo = new MonitorInfoEx { Size = Marshal.SizeOf<MonitorInfoEx>(), DeviceName = "" };
+        if (ok && GetMonitorInfo(MonitorFromWindow(handle, MonitorDefaultToPrimary), ref monitorInfo))
+        {
+            var dx = monitorInfo.WorkArea.Left - monitorInfo.Monitor.Left;
+            var dy = monitorInfo.WorkArea.Top - monitorInfo.Monitor.Top;
+            rect.Left += dx; rect.Right += dx; rect.Top += dy; rect.Bottom += dy;
+        }
         // An empty or inverted normal rect counts as failure, so the caller keeps the actual rect.
         return ok && rect.Right > rect.Left && rect.Bottom > rect.Top;
     }
