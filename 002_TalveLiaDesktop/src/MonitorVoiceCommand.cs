@@ -11,8 +11,9 @@ public static class MonitorVoiceCommandParser
     {
         if (string.IsNullOrWhiteSpace(transcript)) return null;
         var text = transcript.Trim().ToLowerInvariant();
-        // Every run of digits counts as a number. A run above int.MaxValue makes int.Parse throw
-        // OverflowException.
+        // Every run of digits counts as a number. A run above int.MaxValue makes the phrase
+        // unrecognised.
+        if (Number.Matches(text).Any(m => !int.TryParse(m.Value, out _))) return null;
         var numbers = Number.Matches(text).Select(m => int.Parse(m.Value)).ToArray();
         // Select needs exactly one number, so "покажи 2 и 3" matches nothing here.
         if (numbers.Length == 1 && (text.StartsWith("покажи") || text.StartsWith("выбери") || text.StartsWith("открой"))) return new(MonitorVoiceCommandKind.Select, numbers[0]);
