@@ -97,20 +97,20 @@ namespace TalveLia.Desktop
                     // Tags are "group:value". Theme tags keep everything after "theme:" because
                     // custom ids contain a colon: "theme:custom:abc" gives "custom:abc", which
                     // matches v.Theme.
-                    var tag = (string)rb.Tag; var part = tag.Split(':'); var customTheme = tag.StartsWith("theme:", System.StringComparison.Ordinal) ? tag["theme:".Length..] : part[1];
-                    rb.IsChecked = part[0] switch
+                    var tag = (string)rb.Tag; var parts = tag.Split(':'); var themeValue = tag.StartsWith("theme:", System.StringComparison.Ordinal) ? tag["theme:".Length..] : parts[1];
+                    rb.IsChecked = parts[0] switch
                     {
-                        "theme" => v.Theme == customTheme,
-                        "newYearTheme" => v.NewYearTheme == part[1],
-                        "font" => v.FontSize.ToString() == part[1],
-                        "compact" => v.Compact.ToString().ToLowerInvariant() == part[1],
-                        "side" => v.Sidebar == part[1],
-                        "sidebarView" => v.SidebarView == part[1],
-                        "status" => v.StatusBar.ToString().ToLowerInvariant() == part[1],
-                        "loadPlace" => v.LoadPlacement == part[1],
-                        "limitsPlace" => v.LimitsPlacement == part[1],
-                        "composer" => v.ComposerMode == part[1],
-                        "update" => settings.UpdateChannel == part[1],
+                        "theme" => v.Theme == themeValue,
+                        "newYearTheme" => v.NewYearTheme == parts[1],
+                        "font" => v.FontSize.ToString() == parts[1],
+                        "compact" => v.Compact.ToString().ToLowerInvariant() == parts[1],
+                        "side" => v.Sidebar == parts[1],
+                        "sidebarView" => v.SidebarView == parts[1],
+                        "status" => v.StatusBar.ToString().ToLowerInvariant() == parts[1],
+                        "loadPlace" => v.LoadPlacement == parts[1],
+                        "limitsPlace" => v.LimitsPlacement == parts[1],
+                        "composer" => v.ComposerMode == parts[1],
+                        "update" => settings.UpdateChannel == parts[1],
                         _ => false
                     };
                 }
@@ -382,7 +382,7 @@ namespace TalveLia.Desktop
         /// <summary>
         /// Cycles full → rail → off → full; any unknown value goes to full.
         /// </summary>
-        private void CycleSidebar() { var v = settings.View; temporarySidebar = false; var n = CopyView(v); n.Sidebar = v.Sidebar == "full" ? "rail" : v.Sidebar == "rail" ? "off" : "full"; SetView(n); }
+        private void CycleSidebar() { var v = settings.View; temporarySidebar = false; var next = CopyView(v); next.Sidebar = v.Sidebar == "full" ? "rail" : v.Sidebar == "rail" ? "off" : "full"; SetView(next); }
         private void EndTemporarySidebar() { if (!temporarySidebar) return; temporarySidebar = false; ApplyView(); }
 
         private void ShowServer(TalveLia.Core.ConnectionProfile profile, ServerState state)

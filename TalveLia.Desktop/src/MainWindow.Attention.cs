@@ -139,7 +139,7 @@ public partial class MainWindow
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     VerticalAlignment = VerticalAlignment.Center,
                 });
-                var result = new Button
+                var button = new Button
                 {
                     Content = content,
                     HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -148,8 +148,8 @@ public partial class MainWindow
                 };
                 // Only cli and id are kept; OpenWaitingSessionAsync looks the session up again
                 // when clicked.
-                result.Click += async (_, _) => await OpenWaitingSessionAsync(session.Cli, session.SessionId);
-                AttentionItems.Children.Add(result);
+                button.Click += async (_, _) => await OpenWaitingSessionAsync(session.Cli, session.SessionId);
+                AttentionItems.Children.Add(button);
             }
         }
         if (attentionSessions.Length == 0)

@@ -227,7 +227,7 @@ public partial class MainWindow : Window
  private void AddHandoffMenu(ContextMenu menu, SessionInfo source)
  {
   var transfer = new MenuItem { Header = "Передать другому агенту", Icon = MenuIcon("Передать"), IsEnabled = SessionHandoff.CanTransfer(source) };
-  var origin = api;
+  var client = api;
   long epoch = catalog.Generation;
   // The source's own agent is never offered as a target. The menu is disabled when no other agent
   // is available.
@@ -235,16 +235,16 @@ public partial class MainWindow : Window
   {
    var item = new MenuItem { Header = target };
    // Clicks are ignored if the client or catalog generation changed since the menu was built.
-   item.Click += async (_, _) => { if (api == origin && catalog.Generation == epoch) await HandoffSessionAsync(source, target); };
+   item.Click += async (_, _) => { if (api == client && catalog.Generation == epoch) await HandoffSessionAsync(source, target); };
    transfer.Items.Add(item);
   }
   transfer.IsEnabled &= transfer.Items.Count > 0;
   menu.Items.Add(transfer);
   var mirror = new MenuItem { Header = "Дублировать в Telegram", Icon = MenuIcon("Дублировать в Telegram"),
    IsEnabled = SessionHandoff.CanMirrorToTelegram(source) };
-  mirror.Click += async (_, _) => { if (api == origin && catalog.Generation == epoch) await MirrorSessionToTelegramAsync(source); };
+  mirror.Click += async (_, _) => { if (api == client && catalog.Generation == epoch) await MirrorSessionToTelegramAsync(source); };
   menu.Items.Add(mirror);
-  AddMenu(menu, "FEVM: задачи и обучение…", async () => { if (api == origin && catalog.Generation == epoch) await OpenFevmAsync(source); });
+  AddMenu(menu, "FEVM: задачи и обучение…", async () => { if (api == client && catalog.Generation == epoch) await OpenFevmAsync(source); });
  }
  private void PublishHandoffState(SessionInfo source, bool busy)
  {
@@ -277,11 +277,11 @@ public partial class MainWindow : Window
    {
     await Task.Delay(1500, ct);
     if (!Current(client, epoch)) return;
-    var checked_ = await client.TelegramMirrorStatusAsync(source, ct);
+    var polled = await client.TelegramMirrorStatusAsync(source, ct);
     if (!Current(client, epoch)) return;
-    if (checked_.Status == "active") { ShowAttachResult(AttachNoticeKind.Success, "Тема в Telegram создана: " + (checked_.TopicName ?? "без названия") + "."); return; }
-    if (checked_.Status == "failed") { ShowAttachResult(AttachNoticeKind.Error, "Тема не создана: " + (checked_.Error ?? "неизвестная ошибка")); return; }
-    if (checked_.Status == "stopped") { ShowAttachResult(AttachNoticeKind.Info, "Дублирование остановлено."); return; }
+    if (polled.Status == "active") { ShowAttachResult(AttachNoticeKind.Success, "Тема в Telegram создана: " + (polled.TopicName ?? "без названия") + "."); return; }
+    if (polled.Status == "failed") { ShowAttachResult(AttachNoticeKind.Error, "Тема не создана: " + (polled.Error ?? "неизвестная ошибка")); return; }
+    if (polled.Status == "stopped") { ShowAttachResult(AttachNoticeKind.Info, "Дублирование остановлено."); return; }
    }
    if (Current(client, epoch)) ShowAttachResult(AttachNoticeKind.Error, "Бот пока не ответил. Тема появится, когда он заработает.");
   }

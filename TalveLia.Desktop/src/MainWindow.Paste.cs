@@ -43,23 +43,23 @@ public partial class MainWindow : Window
         pasteFinished = new(TaskCreationOptions.RunContinuationsAsynchronously);
         // These fields can change during the awaits below, because disconnecting nulls active and
         // replaces sessionCancel. Everything after this point uses these captured values.
-        var capturedPaste = active;
+        var sourceSession = active;
         var client = api;
         var sourceEpoch = catalog.Generation;
         var sourceServer = client.Profile.BaseUri.AbsoluteUri;
         var workflow = paste;
-        var epochToken = sessionCancel.Token;
-        var serverToken = profileCancel.Token;
+        var sessionToken = sessionCancel.Token;
+        var profileToken = profileCancel.Token;
         try
         {
-            var content = await ClipboardPaste.ReadAsync(serverToken, textOnly);
+            var content = await ClipboardPaste.ReadAsync(profileToken, textOnly);
             // Files skip the deliverability check here. They are attached after the finally block,
             // once clipboardBusy is cleared.
             if (content.Files is { Length: > 0 } files)
             {
                 attachmentFiles = files;
             }
-            else if (!tracker.CanDeliver(capturedPaste) || epochToken.IsCancellationRequested || SecondarySelected)
+            else if (!tracker.CanDeliver(sourceSession) || sessionToken.IsCancellationRequested || SecondarySelected)
             {
                 return;
             }
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                 Status.Text = $"Загрузка PNG · {png.Length / 1024.0:F1} КиБ…";
                 // Progress reports a fraction from 0 to 1, so 0.25 becomes 25 on the bar.
                 var progress = new Progress<double>(value => UploadProgress.Value = value * 100);
-                var uploaded = await workflow.PasteImageAsync(png, capturedPaste, progress, epochToken);
+                var uploaded = await workflow.PasteImageAsync(png, sourceSession, progress, sessionToken);
                 SavedPath.Text = uploaded.Path;
                 SavedPathPanel.Visibility = Visibility.Visible;
                 SavedSession.Text = $"Сервер: {sourceServer} · исходная сессия: {uploaded.Session.Cli} / {uploaded.Session.SessionId}";
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
             }
             else if (!string.IsNullOrEmpty(content.Text))
             {
-                Post(new { type = "pasteText", text = content.Text, generation = capturedPaste.Generation });
+                Post(new { type = "pasteText", text = content.Text, generation = sourceSession.Generation });
                 Status.Text = "Текст вставлен. Enter отправляется вручную.";
             }
             else
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
         {
             // The recovery is bound to the server and session captured before the upload. It is
             // kept in memory first, so recovery still works this run if saving to disk fails.
-            pendingRecovery = new UploadRecoveryState(sourceServer, capturedPaste, unknown.Recovery);
+            pendingRecovery = new UploadRecoveryState(sourceServer, sourceSession, unknown.Recovery);
             ShowRecovery();
             try { RecoveryStore.Save(pendingRecovery); }
             catch (IOException) { Status.Text += " Не удалось сохранить сведения на диск; оставьте окно открытым."; }
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
             UploadProgress.Visibility = Visibility.Collapsed;
         }
         if (attachmentFiles is not null)
-            await AttachFilesAsync(attachmentFiles, new AttachTarget(capturedPaste, sourceEpoch), client);
+            await AttachFilesAsync(attachmentFiles, new AttachTarget(sourceSession, sourceEpoch), client);
     }
     /// <summary>
     /// Before any paste has started there is nothing to wait for.

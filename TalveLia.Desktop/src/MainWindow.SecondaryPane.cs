@@ -130,11 +130,11 @@ public partial class MainWindow : Window
             // These are captured before the clipboard await. The check after it drops the paste if
             // the API, bridge, session or selected pane changed meanwhile.
             SessionContext captured = secondaryActive;
-            ApiClient request = api;
+            ApiClient client = api;
             TerminalBridge connection = secondaryBridge;
             long requestEpoch = catalog.Generation;
             ClipboardContent content = await ClipboardPaste.ReadAsync(profileCancel.Token, textOnly);
-            if (!ReferenceEquals(request, api) || !ReferenceEquals(connection, secondaryBridge) || !secondaryTracker.CanDeliver(captured) || !SecondarySelected) return;
+            if (!ReferenceEquals(client, api) || !ReferenceEquals(connection, secondaryBridge) || !secondaryTracker.CanDeliver(captured) || !SecondarySelected) return;
             if (!string.IsNullOrEmpty(content.Text))
             {
                 // Text is only inserted; no Enter is added.
@@ -143,14 +143,14 @@ public partial class MainWindow : Window
             }
             else if (content.Files is { Length: > 0 } files)
             {
-                await AttachFilesAsync(files, new AttachTarget(captured, requestEpoch), request);
+                await AttachFilesAsync(files, new AttachTarget(captured, requestEpoch), client);
             }
             else if (content.Png is not null)
             {
                 // The name has one-second resolution, so two image pastes in the same second share
                 // a name.
                 Attachment attachment = Attachment.FromBytes($"clipboard-{DateTime.Now:yyyyMMdd-HHmmss}.png", content.Png);
-                await InsertAttachmentsAsync(new Attachment[] { attachment }, null, new AttachTarget(captured, requestEpoch), request);
+                await InsertAttachmentsAsync(new Attachment[] { attachment }, null, new AttachTarget(captured, requestEpoch), client);
             }
             else
             {

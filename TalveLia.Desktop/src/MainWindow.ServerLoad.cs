@@ -589,7 +589,7 @@ public partial class MainWindow : Window
         {
             voiceSecondary = SecondarySelected;
             var client = api;
-            var base0 = client.Profile.BaseUri.AbsoluteUri;
+            var server = client.Profile.BaseUri.AbsoluteUri;
             var preset = SelectedProfile()?.Preset ?? "default";
             var microphone = new MicrophoneRecorder(settings.MicrophoneDevice);
             // The recording is cancelled when either the profile or the session it was started
@@ -605,7 +605,7 @@ public partial class MainWindow : Window
             voiceClock.Tick -= VoiceTick;
             voiceClock.Tick += VoiceTick;
             voiceClock.Start();
-            voiceWork = RecognizeRecordingAsync(microphone, client, base0, context, preset, voiceCancel);
+            voiceWork = RecognizeRecordingAsync(microphone, client, server, context, preset, voiceCancel);
         }
         catch (Exception error)
         {

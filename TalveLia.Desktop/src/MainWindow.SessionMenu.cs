@@ -17,8 +17,8 @@ public partial class MainWindow {
    AddMenu(menu,"Карта агентов",()=>{new AgentMapWindow(client,s,profileCancel.Token){Owner=this}.ShowDialog();return Task.CompletedTask;});
   AddPinAction(menu,s);
   AddMenu(menu,"Save & Clean",()=>SidebarSaveCleanAsync(new SessionDragPayload(s,epoch,client))); AddHandoffMenu(menu,s);
-  AddMenu(menu,"Переименовать…",async()=>{var t=PromptWindow.Ask(this,"Название сессии",s.Title??"");if(t is null)return;
-    await client.SessionActionAsync(s,"rename",new{title=t},profileCancel.Token);if(epoch==catalog.Generation)await RefreshSessionsAsync(true);});
+  AddMenu(menu,"Переименовать…",async()=>{var title=PromptWindow.Ask(this,"Название сессии",s.Title??"");if(title is null)return;
+    await client.SessionActionAsync(s,"rename",new{title},profileCancel.Token);if(epoch==catalog.Generation)await RefreshSessionsAsync(true);});
   AddMenu(menu,"Результаты сессии…",()=>ShowSessionResults(s));
   AddMenu(menu,"Скопировать ID",()=>{Clipboard.SetText(s.SessionId);return Task.CompletedTask;});
   menu.Items.Add(new Separator{Style=(Style)FindResource(typeof(Separator))});
@@ -27,7 +27,7 @@ public partial class MainWindow {
   {var captured=choice;var moveItem=new MenuItem{Header=captured.Path};moveItem.Click+=async(_,_)=>{if(client!=api||epoch!=catalog.Generation)return;await MoveSessionAsync(s,captured.Id);};move.Items.Add(moveItem);}
   menu.Items.Add(new Separator{Style=(Style)FindResource(typeof(Separator))});
   // A session counts as hidden if either its own flag or its metadata flag says so.
-  var flags=Meta(s);var hidden=s.Hidden||(flags?.Hidden??false);var archived=flags?.Archived??false;
+  var meta=Meta(s);var hidden=s.Hidden||(meta?.Hidden??false);var archived=meta?.Archived??false;
   bool standby=IsStandby(s);
   // The current hidden and archived values are sent back unchanged, so each command flips only one
   // flag.
@@ -87,7 +87,7 @@ public partial class MainWindow {
   // Hiding the voice UI also cancels any recording in progress and discards the voice draft.
   if(!voiceVisible){CancelVoice();ClearVoiceDraft("");RecordingPanel.Visibility=Visibility.Collapsed;RecordingSignalPanel.Visibility=Visibility.Collapsed;}
   else if(voiceDraft is not null)VoicePreviewPanel.Visibility=Visibility.Visible;
-  PostHotkeys();goView?.SetVoiceEnabled(voiceVisible);foreach(var add in monitorWindows.Values)add.SetVoiceEnabled(voiceVisible);
+  PostHotkeys();goView?.SetVoiceEnabled(voiceVisible);foreach(var monitor in monitorWindows.Values)monitor.SetVoiceEnabled(voiceVisible);
   SessionPanelButton.Visibility=Visible("session")?Visibility.Visible:Visibility.Collapsed;
   if(DockTabSession!=null)DockTabSession.Visibility=Visible("session")?Visibility.Visible:Visibility.Collapsed;
   if(!Visible("fleet")&&fleetShowing)HideFleet();
@@ -99,20 +99,20 @@ public partial class MainWindow {
   bool quickVisible=Visible("quickCommands");
   QuickCommandsPanel.Visibility=quickVisible?Visibility.Visible:Visibility.Collapsed;
   if(ComposerDivider!=null)ComposerDivider.Visibility=quickVisible?Visibility.Visible:Visibility.Collapsed;
-  if(FleetButton.Parent is System.Windows.Controls.StackPanel sidebar)
+  if(FleetButton.Parent is System.Windows.Controls.StackPanel toolbar)
   {
-   // Module ids that have no sidebar control map to null and are dropped. The remaining controls
+   // Module ids that have no toolbar control map to null and are dropped. The remaining controls
    // keep the order of settings.Interface.Modules.
    var controls=settings.Interface.Modules.Select<InterfaceModule,System.Windows.FrameworkElement?>(m=>m.Id switch
    {"load"=>LoadPanel,"limits"=>QuotaSummaryButton,"fleet"=>FleetButton,"notifications"=>BellButton,"session"=>SessionPanelButton,_=>null})
     .Where(x=>x is not null).Cast<System.Windows.UIElement>().ToArray();
-   // Controls are placed directly after PresetBar, or at the top of the sidebar if PresetBar is
+   // Controls are placed directly after PresetBar, or at the top of the toolbar if PresetBar is
    // missing.
-   int insertion=PresetBar!=null && sidebar.Children.Contains(PresetBar)?sidebar.Children.IndexOf(PresetBar)+1:0;
+   int insertion=PresetBar!=null && toolbar.Children.Contains(PresetBar)?toolbar.Children.IndexOf(PresetBar)+1:0;
    // Removing the controls first ensures each one appears only once. Math.Min keeps the insert
    // index within the current child count.
-   foreach(var c in controls)sidebar.Children.Remove(c);
-   for(int i=0;i<controls.Length;i++)sidebar.Children.Insert(Math.Min(insertion+i,sidebar.Children.Count),controls[i]);
+   foreach(var c in controls)toolbar.Children.Remove(c);
+   for(int i=0;i<controls.Length;i++)toolbar.Children.Insert(Math.Min(insertion+i,toolbar.Children.Count),controls[i]);
   }
   PublishFleetConfig();
   RenderAttention();

@@ -75,9 +75,9 @@ public partial class MainWindow : System.Windows.Window
         // The display is capped at 60 s, and recording is stopped once it reaches that limit.
         int seconds = Math.Min(60, (int)current.Elapsed.TotalSeconds);
         RecordingTime.Text = $"Идёт запись · {seconds} из 60 с";
-        bool signal = current.ReadWaveform(voiceWaveform);
+        bool quiet = current.ReadWaveform(voiceWaveform);
         DrawVoiceWaveform();
-        RecordingQuietWarning.Visibility = signal ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        RecordingQuietWarning.Visibility = quiet ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         if (seconds >= 60) current.Stop();
     }
     private void DrawVoiceWaveform()
@@ -105,7 +105,7 @@ public partial class MainWindow : System.Windows.Window
     private async System.Threading.Tasks.Task RecognizeRecordingAsync(
         MicrophoneRecorder current,
         TalveLia.Core.ApiClient client,
-        string source,
+        string server,
         TalveLia.Core.SessionContext context,
         string preset,
         System.Threading.CancellationTokenSource cancellation)
@@ -124,8 +124,8 @@ public partial class MainWindow : System.Windows.Window
             TalveLia.Core.VoiceTranscript transcript = await client.TranscribeAsync(audio, preset, cancellation.Token);
             cancellation.Token.ThrowIfCancellationRequested();
             if (transcript.NoSpeech || string.IsNullOrWhiteSpace(transcript.Text)) { VoiceStatus.Text = "Речь не обнаружена. Попробуйте ещё раз."; return; }
-            voiceDraft = new TalveLia.Core.VoiceDraft(source, context, transcript.Text); voiceInserted = false; InsertVoiceButton.IsEnabled = true; SendVoiceButton.IsEnabled = true;
-            VoicePreview.Text = voiceDraft.Text; VoiceTarget.Text = $"Исходная сессия: {context.Cli} / {context.SessionId} · {source}"; VoicePreviewPanel.Visibility = Visibility.Visible;
+            voiceDraft = new TalveLia.Core.VoiceDraft(server, context, transcript.Text); voiceInserted = false; InsertVoiceButton.IsEnabled = true; SendVoiceButton.IsEnabled = true;
+            VoicePreview.Text = voiceDraft.Text; VoiceTarget.Text = $"Исходная сессия: {context.Cli} / {context.SessionId} · {server}"; VoicePreviewPanel.Visibility = Visibility.Visible;
             if (settings.Interface.VoiceDeliveryMode == "immediate") { DeliverVoice(true); } else { VoiceStatus.Text = "Проверьте текст: отправьте его или вставьте без Enter."; }
         }
         catch (OperationCanceledException)
@@ -402,12 +402,12 @@ public partial class MainWindow : System.Windows.Window
     /// </summary>
     internal static string VoiceError(Exception ex)
     {
-        if (ex is TalveLia.Core.ApiException api)
+        if (ex is TalveLia.Core.ApiException apiError)
         {
-            if (api.Status == 404) return "Выбранный сервер не поддерживает голосовой ввод. Обратитесь к администратору.";
-            if (api.Code == "voice_not_configured") return "Голосовой ввод не настроен на выбранном сервере. Откройте «Настройки» → «Голосовой ввод» или обратитесь к администратору.";
-            if (api.Code is "voice_check_failed" or "invalid_voice_config") return TalveLia.Core.VoiceConfigContract.FormatError(ex);
-            if (api.Code == "voice_unavailable") return "Сервис распознавания недоступен. Запишите фразу ещё раз позже.";
+            if (apiError.Status == 404) return "Выбранный сервер не поддерживает голосовой ввод. Обратитесь к администратору.";
+            if (apiError.Code == "voice_not_configured") return "Голосовой ввод не настроен на выбранном сервере. Откройте «Настройки» → «Голосовой ввод» или обратитесь к администратору.";
+            if (apiError.Code is "voice_check_failed" or "invalid_voice_config") return TalveLia.Core.VoiceConfigContract.FormatError(ex);
+            if (apiError.Code == "voice_unavailable") return "Сервис распознавания недоступен. Запишите фразу ещё раз позже.";
         }
         if (ex is InvalidOperationException || ex is IOException) return ex.Message;
         return SafeError(ex);

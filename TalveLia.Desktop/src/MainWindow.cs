@@ -364,9 +364,9 @@ public partial class MainWindow : Window
             if (!fleetInitialized || closing || FleetView.CoreWebView2 is null) return;
             // In go mode the highlighted session comes from goSessionKey, otherwise from the
             // active terminal. If either part is missing, the page gets active: null.
-            var gitTarget = goSessionKey is { } key ? FindGoSession(key) : null;
-            var cli = goMode ? gitTarget?.Cli : active?.Cli;
-            var sessionId = goMode ? gitTarget?.SessionId : active?.SessionId;
+            var goSession = goSessionKey is { } key ? FindGoSession(key) : null;
+            var cli = goMode ? goSession?.Cli : active?.Cli;
+            var sessionId = goMode ? goSession?.SessionId : active?.SessionId;
             try { FleetView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new
             {
                 type = "active", active = cli is null || sessionId is null ? null : new { cli, sessionId },
