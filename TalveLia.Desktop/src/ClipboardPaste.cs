@@ -121,15 +121,15 @@ public static class ClipboardPaste
             return null;
         var raw = ms.ToArray();
         int headerSize = BitConverter.ToInt32(raw, 0);
-        int planes = BitConverter.ToUInt16(raw, 14);
+        int bitCount = BitConverter.ToUInt16(raw, 14);
         int compression = BitConverter.ToInt32(raw, 16);
         int colors = BitConverter.ToInt32(raw, 32);
         if (headerSize < 40 || headerSize > raw.Length || colors < 0 || colors > 256)
             return null;
         int maskSize = headerSize == 40 && compression == 3 ? 12 : 0;
-        int palette = (colors == 0 && planes <= 8 ? 1 << planes : colors) * 4;
-        // Example: header 40, planes field 8, colors 0 gives 14+40+0+1024=1078. Header 40,
-        // compression 3, planes field 32 gives 14+40+12+0=66.
+        int palette = (colors == 0 && bitCount <= 8 ? 1 << bitCount : colors) * 4;
+        // Example: header 40, bit count 8, colors 0 gives 14+40+0+1024=1078. Header 40,
+        // compression 3, bit count 32 gives 14+40+12+0=66.
         long pixelOffset = 14L + headerSize + maskSize + palette;
         if (pixelOffset > 14L + raw.Length)
             return null;

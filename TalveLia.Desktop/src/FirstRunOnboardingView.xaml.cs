@@ -1111,9 +1111,9 @@ public partial class FirstRunOnboardingView : UserControl
         // The list is rebuilt from scratch on every render, so removed agents disappear.
         DiscoveryAgentsList.Children.Clear();
         // With no discovery yet, the cards come from the catalog alone.
-        var d = stateMachine.Discovery ?? AgentDiscoverySummary.BuildFromCatalog(null);
-        DiscoveryReminderText.Text = d.AgentAuthReminder;
-        foreach (var agent in d.Agents)
+        var discovery = stateMachine.Discovery ?? AgentDiscoverySummary.BuildFromCatalog(null);
+        DiscoveryReminderText.Text = discovery.AgentAuthReminder;
+        foreach (var agent in discovery.Agents)
         {
             var card = new Border
             {

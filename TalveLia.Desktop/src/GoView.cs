@@ -26,7 +26,7 @@ internal sealed partial class GoView : ContentControl, IDisposable
     private bool disposed, open, browserReady;
     private string? selectedSession;
     public event Action<string>? Selected;
-    private readonly Func<(int Seconds, string Preset)> voiceSettings;
+    private readonly Func<(int MicrophoneDevice, string Preset)> voiceSettings;
     private bool voiceEnabled;
     private CancellationTokenSource? dictation;
     private MicrophoneRecorder? microphone;
@@ -128,7 +128,7 @@ internal sealed partial class GoView : ContentControl, IDisposable
         catch (System.Runtime.InteropServices.COMException) { }
     }
 
-    public GoView(ApiClient api, CancellationToken profile, bool dark, Func<(int Seconds, string Preset)> voiceSettings, bool voiceEnabled = true)
+    public GoView(ApiClient api, CancellationToken profile, bool dark, Func<(int MicrophoneDevice, string Preset)> voiceSettings, bool voiceEnabled = true)
     {
         this.api = api;
         this.voiceSettings = voiceSettings;
@@ -314,8 +314,8 @@ internal sealed partial class GoView : ContentControl, IDisposable
         dictation = capture; recordingId = id; byte[]? audio = null;
         try
         {
-            var (seconds, preset) = voiceSettings();
-            using var recorder = new MicrophoneRecorder(seconds);
+            var (microphoneDevice, preset) = voiceSettings();
+            using var recorder = new MicrophoneRecorder(microphoneDevice);
             microphone = recorder;
             recorder.Start();
             VoiceEvent(id, "recording");

@@ -99,12 +99,12 @@ public sealed class MonitorTerminalPanel : UserControl
             Padding = new Thickness(9, 0, 4, 0),
             AllowDrop = false
         };
-        var grid = new DockPanel();
+        var headerContent = new DockPanel();
         var buttons = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(buttons, Dock.Right);
         buttons.Children.Add(reconnectButton);
         buttons.Children.Add(closeButton);
-        grid.Children.Add(buttons);
+        headerContent.Children.Add(buttons);
         var title = new DockPanel();
         title.Children.Add(stateDot);
         var row = new SessionRow(session, "Без проекта", "", 0);
@@ -118,8 +118,8 @@ public sealed class MonitorTerminalPanel : UserControl
         });
         title.Children.Add(stateText);
         stateText.Margin = new Thickness(8, 0, 0, 0);
-        grid.Children.Add(title);
-        header.Child = grid;
+        headerContent.Children.Add(title);
+        header.Child = headerContent;
         header.MouseLeftButtonDown += HeaderMouseDown;
         header.MouseMove += HeaderMouseMove;
         header.MouseLeftButtonUp += HeaderMouseUp;

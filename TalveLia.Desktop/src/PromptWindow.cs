@@ -11,9 +11,9 @@ public static class PromptWindow
     /// </summary>
     public static string? Ask(Window owner, string title, string value)
     {
-        var f = new Window { Owner = owner, Title = title, Width = 460, Height = 170, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        f.SetResourceReference(Control.BackgroundProperty, "BgBrush");
-        f.SetResourceReference(Control.ForegroundProperty, "TextBrush");
+        var dialog = new Window { Owner = owner, Title = title, Width = 460, Height = 170, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        dialog.SetResourceReference(Control.BackgroundProperty, "BgBrush");
+        dialog.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         var box = new TextBox { Text = value, MaxLength = 80, Margin = new Thickness(0, 0, 0, 12) };
         var panel = new StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(box);
@@ -22,16 +22,16 @@ public static class PromptWindow
         {
             // Blank or whitespace-only input keeps the dialog open. Enter also triggers this
             // button because it is the default.
-            if (!string.IsNullOrWhiteSpace(box.Text)) f.DialogResult = true;
+            if (!string.IsNullOrWhiteSpace(box.Text)) dialog.DialogResult = true;
         };
         panel.Children.Add(ok);
-        f.Content = panel;
-        f.Loaded += (_, _) =>
+        dialog.Content = panel;
+        dialog.Loaded += (_, _) =>
         {
             // Selecting the preset value lets typing replace it at once.
             box.Focus();
             box.SelectAll();
         };
-        return f.ShowDialog() == true ? box.Text.Trim() : null;
+        return dialog.ShowDialog() == true ? box.Text.Trim() : null;
     }
 }

@@ -30,15 +30,15 @@ public static class Themes
             return Palettes.GetValueOrDefault(theme) ?? Palettes["dark"];
         // Any Base other than "light", including null or an unknown word, starts from the dark
         // palette.
-        var baseP = Palettes[custom.Definition.Base == "light" ? "light" : "dark"];
+        var basePalette = Palettes[custom.Definition.Base == "light" ? "light" : "dark"];
         // The dark and light base palettes leave Ok, Wait and Danger null, so a custom theme gets
         // these fixed colours unless its package sets them.
-        return new Palette(Color("bg", baseP.Bg), Color("panel", baseP.Panel), Color("panel2", baseP.Panel2),
-            Color("line", baseP.Line), Color("hover", baseP.Hover), Color("text", baseP.Text), Color("text2", baseP.Text2),
-            Color("text3", baseP.Text3), Color("accent", baseP.Accent), Color("accentInk", baseP.AccentInk),
-            Color("term", baseP.Term), Color("codex", baseP.Codex), Color("claude", baseP.Claude), Color("kimi", baseP.Kimi),
-            Color("input", baseP.Input), Color("ok", baseP.Ok ?? "#3FCF8E"), Color("wait", baseP.Wait ?? "#E5A43A"),
-            Color("danger", baseP.Danger ?? "#FF858B"));
+        return new Palette(Color("bg", basePalette.Bg), Color("panel", basePalette.Panel), Color("panel2", basePalette.Panel2),
+            Color("line", basePalette.Line), Color("hover", basePalette.Hover), Color("text", basePalette.Text), Color("text2", basePalette.Text2),
+            Color("text3", basePalette.Text3), Color("accent", basePalette.Accent), Color("accentInk", basePalette.AccentInk),
+            Color("term", basePalette.Term), Color("codex", basePalette.Codex), Color("claude", basePalette.Claude), Color("kimi", basePalette.Kimi),
+            Color("input", basePalette.Input), Color("ok", basePalette.Ok ?? "#3FCF8E"), Color("wait", basePalette.Wait ?? "#E5A43A"),
+            Color("danger", basePalette.Danger ?? "#FF858B"));
     }
 
     public static void Apply(string theme, TelmedexThemePackage? custom = null)
