@@ -146,17 +146,17 @@ public static class AgentCatalogRules
     /// named codes come next and prefer server detail. After that the HTTP status decides.
     /// conflictFallback is used only for a 409 that carries no detail.
     /// </summary>
-    public static string AgentErrorMessage(ApiException api, string? conflictFallback = null)
+    public static string AgentErrorMessage(ApiException error, string? conflictFallback = null)
     {
-        if (api.Status == 403 || api.Code == "forbidden") return "Нет прав управлять агентами на этом сервере";
-        if (api.Code == "agent_busy") return api.Detail ?? "Сначала завершите работающие сессии Claude на сервере.";
-        if (api.Code == "management_disabled") return api.Detail ?? "Управление агентами отключено на сервере.";
-        return api.Status switch
+        if (error.Status == 403 || error.Code == "forbidden") return "Нет прав управлять агентами на этом сервере";
+        if (error.Code == "agent_busy") return error.Detail ?? "Сначала завершите работающие сессии Claude на сервере.";
+        if (error.Code == "management_disabled") return error.Detail ?? "Управление агентами отключено на сервере.";
+        return error.Status switch
         {
-            409 => api.Detail ?? (conflictFallback ?? "Операция уже выполняется"),
-            400 or 422 => api.Detail ?? "Некорректный запрос",
-            404 => api.Detail ?? "Для управления агентами обновите сервер TalveLia.",
-            _ => api.Detail ?? api.Message
+            409 => error.Detail ?? (conflictFallback ?? "Операция уже выполняется"),
+            400 or 422 => error.Detail ?? "Некорректный запрос",
+            404 => error.Detail ?? "Для управления агентами обновите сервер TalveLia.",
+            _ => error.Detail ?? error.Message
         };
     }
 }

@@ -146,8 +146,8 @@ public sealed class ApiClient : IVoiceConfigClient, IDisposable
     /// currentState is not sent: the server keeps or drops the stored secret itself when the
     /// provider or endpoint changes.
     /// </summary>
-    public async Task<VoiceConfigSnapshot> SaveVoiceConfigAsync(VoiceProviderDraft draft, bool emptySecretClears = true, VoiceConfigSnapshot? currentState = null, CancellationToken ct = default) =>
-        VoiceConfigContract.ParseSnapshot(await SendAsync<JsonElement>(HttpMethod.Put, VoiceConfigContract.ConfigEndpoint, VoiceConfigContract.BuildPutPayload(draft, emptySecretClears), ct));
+    public async Task<VoiceConfigSnapshot> SaveVoiceConfigAsync(VoiceProviderDraft draft, bool check = true, VoiceConfigSnapshot? currentState = null, CancellationToken ct = default) =>
+        VoiceConfigContract.ParseSnapshot(await SendAsync<JsonElement>(HttpMethod.Put, VoiceConfigContract.ConfigEndpoint, VoiceConfigContract.BuildPutPayload(draft, check), ct));
     public async Task<VoiceConnectionCheckResult> TestVoiceConfigAsync(VoiceProviderDraft draft, VoiceConfigSnapshot? currentState = null, CancellationToken ct = default) =>
         VoiceConfigContract.ParseTestResponse(await SendAsync<JsonElement>(HttpMethod.Post, VoiceConfigContract.TestEndpoint, VoiceConfigContract.BuildTestPayload(draft), ct));
     public async Task<VoiceConfigSnapshot> DeleteVoiceConfigAsync(CancellationToken ct = default) =>

@@ -9,13 +9,13 @@ public sealed record PasteResult(
 public sealed class PasteWorkflow
 {
     private readonly ApiClient api;
-    private readonly SessionTracker state;
+    private readonly SessionTracker tracker;
     private int busy;
 
-    public PasteWorkflow(ApiClient api, SessionTracker state)
+    public PasteWorkflow(ApiClient api, SessionTracker tracker)
     {
         this.api = api;
-        this.state = state;
+        this.tracker = tracker;
     }
 
     /// <summary>Uploads the PNG, then inserts its server path into the session, without Enter.</summary>
@@ -26,7 +26,7 @@ public sealed class PasteWorkflow
         try
         {
             var path = await new ImageUpload(api).UploadAsync(png, progress, ct);
-            if (!state.CanDeliver(session))
+            if (!tracker.CanDeliver(session))
                 return new(PasteStatus.SavedOnly, path, session, "Файл сохранён на сервере, но сессия сменилась: путь не вставлен.");
             try { await api.InsertPathsAsync(session, [path], ct); }
             catch (Exception ex) when (!ct.IsCancellationRequested && ex is HttpRequestException or TaskCanceledException)

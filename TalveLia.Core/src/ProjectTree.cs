@@ -44,7 +44,7 @@ public static class ProjectTree
         var branch = new Dictionary<string, int>();
         // The subtree total is the project's own live count plus all descendants, collapsed ones
         // included. It is memoised in branch, so each project is summed once per build.
-        static int Own(WorkspaceProject p, IReadOnlyDictionary<string, int> live,
+        static int BranchTotal(WorkspaceProject p, IReadOnlyDictionary<string, int> live,
             Dictionary<string, WorkspaceProject[]> byParent, Dictionary<string, int> branch, HashSet<string> seen)
         {
             if (branch.TryGetValue(p.Id, out var cached)) return cached;
@@ -53,7 +53,7 @@ public static class ProjectTree
             if (!seen.Add(p.Id)) return 0;
             var total = live.GetValueOrDefault(p.Id);
             foreach (var child in byParent.GetValueOrDefault(p.Id) ?? [])
-                total += Own(child, live, byParent, branch, seen);   // seen обрывает цикл
+                total += BranchTotal(child, live, byParent, branch, seen);   // seen обрывает цикл
             return branch[p.Id] = total;
         }
         void Walk(string parent, int depth, string[] ancestors, string? path, string? inherited, HashSet<string> seen)
@@ -74,7 +74,7 @@ public static class ProjectTree
                 // The indent stops growing at MaxVisualDepth, so depth 5 is drawn at 3.
                 rows.Add(new(project, depth, Math.Min(depth, MaxVisualDepth), hasChildren, expanded, ancestors,
                     fullPath, color, live.GetValueOrDefault(project.Id),
-                    Own(project, live, byParent, branch, [])));
+                    BranchTotal(project, live, byParent, branch, [])));
                 // A collapsed row is still added with its branch total; only its children are
                 // skipped.
                 if (hasChildren && expanded)

@@ -50,7 +50,7 @@ public sealed record ServerLoadSnapshot(string Name, string Host, int? Cores, do
                 ? values.EnumerateArray().Where(v => v.ValueKind == JsonValueKind.Number).Select(v => v.GetDouble()).Where(double.IsFinite).Take(3).ToArray() : [];
             var server = $"{name}" + (string.IsNullOrWhiteSpace(host) || host == name ? "" : $" ({host})");
             var cpuPercent = Percent(role, "cpu_percent");
-            var usedPercent = Percent(role, "mem_percent");
+            var memoryPercent = Percent(role, "mem_percent");
             var diskPercent = Percent(role, "disk_percent");
             // CPU не заменяем load average: это два разных сигнала — текущая занятость
             // и очередь задач. Без свежего процента остаётся только load average.
@@ -62,14 +62,14 @@ public sealed record ServerLoadSnapshot(string Name, string Host, int? Cores, do
             // The load line is added only when exactly three finite numbers arrived. With fewer,
             // the array is still returned but no hint line is added.
             if (load.Length == 3) cpuHint += "\nLoad average 1/5/15 мин: " + string.Join(" / ", load.Select(v => v.ToString("0.00", CultureInfo.InvariantCulture)));
-            string memoryHint = usedPercent is null
+            string memoryHint = memoryPercent is null
                 ? $"Память сервера {server}: нет данных."
-                : $"Память сервера {server}: занято {Format(usedPercent)} (без учёта кэша, который система может освободить).";
+                : $"Память сервера {server}: занято {Format(memoryPercent)} (без учёта кэша, который система может освободить).";
             string diskHint = diskPercent is null
                 ? $"Диск сервера {server}: нет данных."
                 : $"Корневой раздел сервера {server}: заполнен на {Format(diskPercent)}.";
             return new(name, host, cores, load,
-                new("cpu", "CPU", cpuPercent, cpuHint), new("mem", "ОЗУ", usedPercent, memoryHint), new("disk", "Диск", diskPercent, diskHint));
+                new("cpu", "CPU", cpuPercent, cpuHint), new("mem", "ОЗУ", memoryPercent, memoryHint), new("disk", "Диск", diskPercent, diskHint));
         }
         // Returns null when the body has the wrong shape or no server is reachable.
         return null;

@@ -150,13 +150,13 @@ public static class SidebarBuilder
             // A query forces expansion without changing the saved collapsed set.
             bool expanded = query.Length > 0 || !collapsed.Contains(p.Id);
             // Depth 5 gives a group indent of 3 and a session indent of 4.
-            var v = Math.Min(depth, 3); // отступ группы не глубже 3
+            var indent = Math.Min(depth, 3); // отступ группы не глубже 3
             rows.Add(new SidebarProjectNode(
-                p.Id, p.Name, ProjectTree.Path(projects, p.Id), v, expandGroup, expanded,
+                p.Id, p.Name, ProjectTree.Path(projects, p.Id), indent, expandGroup, expanded,
                 colors.GetValueOrDefault(p.Id), shownHere.Count, branch, Shown(p, []), false, ancestors));
             string[] chain = [.. ancestors, p.Id];
             if (expanded)
-                rows.AddRange(shownHere.Select(s => node(s, Math.Min(v + 1, 4)) with { Ancestors = chain }));
+                rows.AddRange(shownHere.Select(s => node(s, Math.Min(indent + 1, 4)) with { Ancestors = chain }));
             foreach (var c in children)
                 if (expanded) Walk(c, depth + 1, chain);
                 else Absorb(c);
@@ -177,23 +177,23 @@ public static class SidebarBuilder
         // collapses under NoProjectKey.
         if (noProject.Count > 0) // без проекта — последняя корневая группа, свой ключ
         {
-            var exp = query.Length > 0 || !collapsed.Contains(NoProjectKey);
+            var expanded = query.Length > 0 || !collapsed.Contains(NoProjectKey);
             rows.Add(new SidebarProjectNode(
-                null, "Без проекта", "Без проекта", 0, true, exp, null,
+                null, "Без проекта", "Без проекта", 0, true, expanded, null,
                 noProject.Count, noProject.Count, noProject.Count(IsLive), true));
-            if (exp) rows.AddRange(noProject.Select(s => node(s, 1) with { Ancestors = [NoProjectKey] }));
+            if (expanded) rows.AddRange(noProject.Select(s => node(s, 1) with { Ancestors = [NoProjectKey] }));
         }
         // The empty-projects section appears only without a query. During a search an empty branch
         // only means nothing matched.
         if (query.Length == 0 && empties.Count > 0) // пустые проекты — внизу, без поиска
         {
             // This section is collapsed by default, and a toggle expands it.
-            var exp = toggled(EmptyProjectsKey);
+            var expanded = toggled(EmptyProjectsKey);
             rows.Add(new SidebarSectionNode(
                 EmptyProjectsKey, "Без активных сессий", empties.Count,
-                SidebarSectionKind.EmptyProjects, true, exp));
+                SidebarSectionKind.EmptyProjects, true, expanded));
             // Empty projects are listed flat at indent 0, with no counts.
-            if (exp) foreach (var p in empties)
+            if (expanded) foreach (var p in empties)
                     rows.Add(new SidebarProjectNode(p.Id, p.Name, ProjectTree.Path(projects, p.Id),
                         0, false, false, colors.GetValueOrDefault(p.Id), 0, 0, 0));
         }
@@ -216,16 +216,16 @@ public static class SidebarBuilder
         foreach (var group in Enum.GetValues<SidebarStatusGroup>())
         {
             if (!groups.TryGetValue(group, out var list) || list.Count == 0) continue;
-            bool paus = group is SidebarStatusGroup.Pause or SidebarStatusGroup.Standby;
+            bool paused = group is SidebarStatusGroup.Pause or SidebarStatusGroup.Standby;
             var key = group switch {
                 SidebarStatusGroup.Pause => PauseKey, SidebarStatusGroup.Standby => StandbyKey,
                 _ => "status:" + group.ToString().ToLowerInvariant()
             };
-            bool expanded = !paus || query.Length > 0
+            bool expanded = !paused || query.Length > 0
                 || (othersShown ? toggled(key) : !toggled(key));
             // Only pause and standby can be collapsed, and only while no query is active.
             rows.Add(new SidebarSectionNode(key, SidebarDisplay.StatusLabel(group), list.Count,
-                SidebarSectionKind.StatusGroup, paus && query.Length == 0, expanded,
+                SidebarSectionKind.StatusGroup, paused && query.Length == 0, expanded,
                 group));
             if (expanded) rows.AddRange(list.Select(s => node(s, 0)));
         }

@@ -443,9 +443,9 @@ public sealed class TelmedexThemeStore
             if (string.IsNullOrEmpty(id) || id[0] == '.' || string.Equals(id, "snowfall", StringComparison.Ordinal) || !TelmedexThemePackageReader.IsThemeId(id)) continue;
             try
             {
-                var package = TelmedexThemePackageReader.ReadDirectory(directory).Definition;
+                var definition = TelmedexThemePackageReader.ReadDirectory(directory).Definition;
                 // A folder is listed only when its name equals the id inside its theme.xml.
-                if (string.Equals(package.Id, id, StringComparison.Ordinal)) list.Add(package);
+                if (string.Equals(definition.Id, id, StringComparison.Ordinal)) list.Add(definition);
             }
             catch (TelmedexThemeException) { }
             catch (IOException) { }

@@ -121,12 +121,12 @@ public static class VoiceConfigContract
         if (root.ValueKind != JsonValueKind.Object)
             return new VoiceConnectionCheckResult(true, "Подключение к провайдеру подтверждено.", null, false, null);
         // ok takes precedence over checked. With neither present, the check counts as passed.
-        var checked_ = ReadBool(root, "ok") ?? ReadBool(root, "checked") ?? true;
+        var passed = ReadBool(root, "ok") ?? ReadBool(root, "checked") ?? true;
         var latency = ReadInt(root, "latency_ms");
         var message = SanitizeMessage(ReadString(root, "message") ?? ReadString(root, "detail"));
         if (string.IsNullOrWhiteSpace(message))
-            message = checked_ ? "Подключение к провайдеру подтверждено." : "Проверка подключения не пройдена.";
-        return new VoiceConnectionCheckResult(checked_, message, null, false, latency);
+            message = passed ? "Подключение к провайдеру подтверждено." : "Проверка подключения не пройдена.";
+        return new VoiceConnectionCheckResult(passed, message, null, false, latency);
     }
 
     /// <summary>
@@ -158,8 +158,8 @@ public static class VoiceConfigContract
         // Int32 values are returned as is, negatives included. Other numbers are rounded to even
         // only within 0 to int.MaxValue, so 12.5 gives 12.
         if (value.TryGetInt32(out var integer)) return integer;
-        if (value.TryGetDouble(out var decimalValue) && double.IsFinite(decimalValue) && decimalValue is >= 0 and <= int.MaxValue)
-            return (int)Math.Round(decimalValue);
+        if (value.TryGetDouble(out var number) && double.IsFinite(number) && number is >= 0 and <= int.MaxValue)
+            return (int)Math.Round(number);
         return null;
     }
     private static string? SanitizeFingerprint(string? raw)

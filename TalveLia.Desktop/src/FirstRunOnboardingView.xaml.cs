@@ -1021,7 +1021,7 @@ public partial class FirstRunOnboardingView : UserControl
         try
         {
             onboardVoiceState = await connectedApi.SaveVoiceConfigAsync(
-                draft, emptySecretClears: true, onboardVoiceState, lifetimeCts.Token);
+                draft, check: true, onboardVoiceState, lifetimeCts.Token);
             if (lifetimeCts.IsCancellationRequested) { return; }
             onboardVoiceProviderId = targetProvider;
             // After saving, the draft is rebuilt from the state the server returned, not from the

@@ -78,7 +78,7 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
         while (attempt < Math.Max(1, this.verifyAttempts))
         {
             ct.ThrowIfCancellationRequested();
-            (bool ok, string? version, string? error, bool transients) = await ProbeOnceAsync(held.Result, ct).ConfigureAwait(false);
+            (bool ok, string? version, string? error, bool transient) = await ProbeOnceAsync(held.Result, ct).ConfigureAwait(false);
             if (ok)
                 return new(true, string.IsNullOrWhiteSpace(version) ? held.Result.Version : version, null);
 
@@ -86,7 +86,7 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
             // A non-transient failure ends the loop at once. No delay follows the last attempt.
             // Example: with 3 attempts and the default 2 s delay, a host that keeps failing
             // transiently costs three probes and 4 s of waiting.
-            if (!transients)
+            if (!transient)
                 break;
 
             // Cancellable, so Отмена mid-wait stops the retry loop immediately rather than riding
@@ -99,11 +99,11 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
         return new(false, null, lastError);
     }
 
-    // One probe of the installed container. `transients` says whether this failure is the kind
+    // One probe of the installed container. `transient` says whether this failure is the kind
     // worth retrying (an exception) rather than the server's own verdict on a probe that ran (an
     // HTTP failure status, or a body that failed verification) — that one is never retried.
     // `version` is carried out separately; `held.Result.Version` is the fallback.
-    private async Task<(bool Ok, string? Version, string? Error, bool Transients)> ProbeOnceAsync(InstallResult r, CancellationToken ct)
+    private async Task<(bool Ok, string? Version, string? Error, bool Transient)> ProbeOnceAsync(InstallResult r, CancellationToken ct)
     {
         string key = r.Token;
         using CancellationTokenSource limit = new(cleanupLimit);
