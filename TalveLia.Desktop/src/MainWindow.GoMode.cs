@@ -11,14 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TalveLia.Core;
-using BrushBrush = System.Windows.Media.Brush;
-using Clipboard = System.Windows.Clipboard;
 using ContextMenu = System.Windows.Controls.ContextMenu;
-using PanelOrientation = System.Windows.Controls.Orientation;
-using IOPath = System.IO.Path;
-using MediaColor = System.Windows.Media.Color;
-using MediaPoint = System.Windows.Point;
-using TextBoxView = System.Windows.Controls.TextBox;
 namespace TalveLia.Desktop;
 public partial class MainWindow : Window
 {

@@ -1,8 +1,6 @@
 namespace TalveLia.Desktop;
 
 using TalveLia.Core;
-using DesktopPath = System.IO.Path;
-using IoFile = System.IO.File;
 
 using System;
 using System.Linq;
@@ -225,7 +223,7 @@ public partial class MainWindow : Window
             chip.Box.Opacity = 1;
             chip.Box.ToolTip = gauge.Hint + updated;
             chip.Value.Text = gauge.Text;
-            AutomationPropertiesName(chip.Box, gauge.Label + " " + gauge.Text);
+            AutomationProperties.SetName(chip.Box, gauge.Label + " " + gauge.Text);
             // A null percent leaves the bar empty. Any reported percent, even 0, shows at least 1
             // unit of fill. For example, 25 fills a quarter of LoadBarWidth.
             chip.Fill.Width = gauge.Percent is null ? 0 : Math.Max(1, LoadBarWidth * gauge.Percent.Value / 100.0);
@@ -290,9 +288,6 @@ public partial class MainWindow : Window
             chip.Box.ToolTip = reason;
         }
     }
-
-    private static void AutomationPropertiesName(DependencyObject element, string name)
-        => AutomationProperties.SetName(element, name);
 
     /// <summary>
     /// Chips are keyed by gauge.Key and appended in the order they are first seen. Label text is

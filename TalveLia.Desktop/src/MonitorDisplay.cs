@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
-using WpfWindow = System.Windows.Window;
-using WindowInteropHelper = System.Windows.Interop.WindowInteropHelper;
-using WindowStateValue = System.Windows.WindowState;
+using System.Windows;
+using System.Windows.Interop;
 
 namespace TalveLia.Desktop;
 
@@ -40,7 +39,7 @@ internal static class MonitorDisplay
         return displays;
     }
 
-    public static void Apply(WpfWindow window, MonitorRestoredPlacement placement)
+    public static void Apply(Window window, MonitorRestoredPlacement placement)
     {
         // EnsureHandle creates the native window before it is shown, so placement can be applied
         // before Show.
@@ -48,17 +47,17 @@ internal static class MonitorDisplay
         // Values go to SetWindowPos unscaled as device pixels, without activating the window or
         // changing z-order. Maximizing afterwards keeps this rect as the restore size.
         SetWindowPos(handle, 0, Round(placement.Left), Round(placement.Top), Round(placement.Width), Round(placement.Height), SetWindowPosNoActivate | SetWindowPosNoZOrder);
-        if (placement.Maximized) window.WindowState = WindowStateValue.Maximized;
+        if (placement.Maximized) window.WindowState = WindowState.Maximized;
     }
 
-    public static MonitorLayout Capture(WpfWindow window, string profileId, IEnumerable<MonitorSessionId> sessions)
+    public static MonitorLayout Capture(Window window, string profileId, IEnumerable<MonitorSessionId> sessions)
     {
         var handle = new WindowInteropHelper(window).Handle;
         GetWindowRect(handle, out var actualRect);
         var rect = actualRect;
         // For a maximized or minimized window the restore rect is stored, so the layout reopens at
         // normal size rather than full screen.
-        if (window.WindowState != WindowStateValue.Normal && TryGetNormalRect(handle, out var normalRect)) rect = normalRect;
+        if (window.WindowState != WindowState.Normal && TryGetNormalRect(handle, out var normalRect)) rect = normalRect;
         // The monitor comes from the actual rect, so a maximized window records the screen it
         // covers. Off-screen falls back to the primary monitor.
         var monitor = MonitorFromRect(ref actualRect, MonitorDefaultToPrimary);
@@ -78,7 +77,7 @@ internal static class MonitorDisplay
             MonitorId = info.DeviceName ?? "",
             DpiX = display?.DpiX ?? 96,
             DpiY = display?.DpiY ?? 96,
-            Maximized = window.WindowState == WindowStateValue.Maximized
+            Maximized = window.WindowState == WindowState.Maximized
         };
     }
 
