@@ -49,7 +49,7 @@ public interface IWindowsAnimationProvider
 /// </summary>
 public interface IVoiceConfigClient
 {
-    /// <summary>Reads effective DeepSeek/ElevenLabs capabilities without exposing saved secrets.</summary>
+    /// <summary>Reads effective voice provider capabilities without exposing saved secrets.</summary>
     Task<VoiceConfigSnapshot> GetVoiceConfigAsync(CancellationToken ct = default);
 
     /// <summary>Saves the desktop draft and returns its immediate effective capability snapshot.</summary>

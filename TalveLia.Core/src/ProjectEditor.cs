@@ -15,8 +15,8 @@ public sealed record ProjectDraft(
 
 /// <summary>
 /// Чистая схема модалки «Править проект». Контекст проекта по умолчанию —
-/// ровно «Скоуп: &lt;имя&gt;\nЛокальная карта: /home/staging/web/talveliainal/workspaces/README.md»
-/// (ТЗ §12); выбор родителя исключает сам проект при правке и его же потомков.
+/// ровно «Скоуп: &lt;имя&gt;\nЛокальная карта: /home/staging/web/talveliainal/workspaces/README.md»;
+/// выбор родителя исключает сам проект при правке и его же потомков.
 /// </summary>
 public static class ProjectEditor
 {
@@ -36,7 +36,7 @@ public static class ProjectEditor
     }
 
     /// <summary>
-    /// Варианты родителя проекта (ТЗ §12): «Без родителя — верхний уровень», затем проекты по
+    /// Варианты родителя проекта: «Без родителя — верхний уровень», затем проекты по
     /// дереву с отступами; при правке исключаются сам проект и его потомки.
     /// </summary>
     public static IReadOnlyList<ProjectParentChoice> ParentChoices(IReadOnlyList<WorkspaceProject> projects, string? editingId = null)
@@ -115,7 +115,7 @@ public static class ProjectEditor
     ];
 
     /// <summary>
-    /// Значок проекта — один символ из приватной зоны PUA (нативные глифы Fluent, ТЗ @3):
+    /// Значок проекта — один символ из приватной зоны PUA (нативные глифы Fluent):
     /// строки с латинскими буквами считаются старым текстовым бейджем и не показываются.
     /// </summary>
     public static bool IsNativeIcon(string? icon) =>

@@ -25,7 +25,7 @@ public static class ProjectTree
     /// разворачивает.
     /// </param>
     /// <param name="liveByProject">
-    /// Активные атомы поимённо (<see cref="AtomInventory.ActiveByProject"/>):
+    /// Активные атомы поимённо:
     /// учитывается и несохранённый проект — без этого дерево расходилось с плоской
     /// строкой бейджа.
     /// </param>

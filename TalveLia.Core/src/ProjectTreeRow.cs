@@ -15,7 +15,7 @@ public sealed record ProjectTreeRow(
     int OwnLive,
     int BranchLive)
 {
-    /// <summary>Свёрнутый родитель считает вкладки всего своего поддерева; открытый — только свои (ТЗ §12).</summary>
+    /// <summary>Свёрнутый родитель считает вкладки всего своего поддерева; открытый — только свои.</summary>
     public int ShownLive => HasChildren && !Expanded ? BranchLive : OwnLive;
 
     /// <summary>Свёрнутый родитель с вкладками в потомках показывает «Σ n» вместо «n».</summary>

@@ -19,9 +19,9 @@ using Microsoft.Win32;
 namespace TalveLia.Desktop;
 
 /// <summary>
-/// FirstRun-7: первичный мастер на первом экране рабочего окна. Включает выбор
-/// существующего сервера, ожидание SSH-установки через атомарный адаптер
-/// FirstRun-8, аренду от FirstRun-11, удалённый проброс через FirstRun-12 и
+/// Первичный мастер на первом экране рабочего окна. Включает выбор
+/// существующего сервера, ожидание SSH-установки через атомарный адаптер,
+/// аренду, удалённый проброс и
 /// обзор агентов. Секреты не сериализуются и очищаются после попытки или выхода.
 /// </summary>
 public partial class FirstRunOnboardingView : UserControl
@@ -458,7 +458,7 @@ public partial class FirstRunOnboardingView : UserControl
         sshRunCts?.Cancel();
     }
 
-    // --- Аренда (FirstRun-11) ---
+    // --- Аренда ---
 
     private async Task LoadRentalQuoteAsync()
     {
@@ -762,7 +762,7 @@ public partial class FirstRunOnboardingView : UserControl
         RentCountdownText.Text = rentalState.Quote?.DemoTtlText ?? "Срок демо задаётся администратором";
     }
 
-    // --- Обзор агентов (FirstRun-9 диагностика) ---
+    // --- Обзор агентов (диагностика) ---
 
     private async void OpenAgentManagerClick(object sender, RoutedEventArgs e)
     {
@@ -1257,7 +1257,7 @@ public partial class FirstRunOnboardingView : UserControl
     }
 
     /// <summary>
-    /// FirstRun-12 скрывает любые ссылки (host-urls) и секретные параметры перед выводом в UI.
+    /// Скрывает любые ссылки (host-urls) и секретные параметры перед выводом в UI.
     /// </summary>
     private static string SanitizeLog(string? value)
     {

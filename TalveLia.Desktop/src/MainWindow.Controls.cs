@@ -364,8 +364,8 @@ public partial class MainWindow : Window
     {
         for (var i = 0; i < count; i++)
         {
-            // No GroupName is set, so WPF groups these with every other RadioButton directly in
-            // ViewPanel, and checking one unchecks the rest.
+            // TagViewPanel gives each setting's choices their own GroupName; until then they would
+            // all form one group in ViewPanel.
             var option = new RadioButton();
             option.Checked += ViewChoice;
             // Its position in ViewPanel depends on how many children were added before this call.

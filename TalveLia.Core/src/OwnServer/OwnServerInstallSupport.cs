@@ -278,8 +278,8 @@ internal static class InstallLineParser
         var line = rawLine.TrimEnd('\r', '\n');
         if (fromStdout)
         {
-            // "TELMEDEX-STEP 3/7 fetch Downloading" gives Step(3, 7, "fetch", "Downloading").
-            // "TELMEDEX-STEP 0/7 fetch" matches no other grammar and ends up as plain log text.
+            // "APLO-STEP 3/7 fetch Downloading" gives Step(3, 7, "fetch", "Downloading").
+            // "APLO-STEP 0/7 fetch" matches no other grammar and ends up as plain log text.
             var step = Step.Match(line);
             if (step.Success)
             {

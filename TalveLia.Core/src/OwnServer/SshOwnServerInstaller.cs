@@ -254,8 +254,8 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
 
         private InstallEvent.Failed? failure;     // first failure wins; later events are noise from a dying connection
         private InstallEvent.Succeeded? success;
-        private bool stepSeen;                    // a bash-body install.sh emits no AT_STEP, so no AT_STEP means not to suggest `-t`
-        private string? resultPath;               // set by a trusted AT_RESULT_FILE= line, read back after a clean exit
+        private bool stepSeen;                    // a bash-body install.sh emits no APLO-STEP, so no APLO-STEP means not to suggest `-t`
+        private string? resultPath;               // set by a trusted APLO-RESULT-FILE line, read back after a clean exit
         private int logCount;
         private IRemoteShell? shell;
         private string? tempDir;
@@ -532,7 +532,7 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
                     resultPath = r.Path;
                     break;
                 case ParsedLine.ResultFile:
-                    break; // a second AT_RESULT_FILE= is malformed; the first one stands
+                    break; // a second APLO-RESULT-FILE is malformed; the first one stands
                 case ParsedLine.Event { Value: InstallEvent.Step step }:
                     // Once a step is seen, a non-zero exit is reported as an installer failure,
                     // never as a sudo password problem.
