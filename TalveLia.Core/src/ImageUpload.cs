@@ -23,7 +23,7 @@ public sealed partial class ImageUpload(ApiClient api)
         // The checksum must be exactly 64 hex digits, and a null checksum fails the length test.
         // Size must be 1 to 26,214,400 bytes (25 MiB).
         if (recovery.Sha256?.Length != 64 || !recovery.Sha256.All(char.IsAsciiHexDigit)
-            || recovery.Size is < 1 or > 25 * 1024 * 1024) throw new InvalidDataException("Недопустимые сведения для восстановления.");
+            || recovery.Size is < 1 or > MaxUploadBytes) throw new InvalidDataException("Недопустимые сведения для восстановления.");
         UploadCompleted done = await Retry(() => api.CompleteAsync(recovery.UploadId, recovery.Sha256, ct), ct);
         ApiClient.ValidatePath(done.Path);
         // The server's answer must match the caller's expected size and checksum, ignoring hex

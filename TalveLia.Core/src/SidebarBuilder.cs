@@ -150,13 +150,13 @@ public static class SidebarBuilder
             // A query forces expansion without changing the saved collapsed set.
             bool expanded = query.Length > 0 || !collapsed.Contains(p.Id);
             // Depth 5 gives a group indent of 3 and a session indent of 4.
-            var indent = Math.Min(depth, 3); // отступ группы не глубже 3
+            var indent = Math.Min(depth, ProjectTree.MaxVisualDepth); // отступ группы не глубже 3
             rows.Add(new SidebarProjectNode(
                 p.Id, p.Name, ProjectTree.Path(projects, p.Id), indent, expandGroup, expanded,
                 colors.GetValueOrDefault(p.Id), shownHere.Count, branch, Shown(p, []), false, ancestors));
             string[] chain = [.. ancestors, p.Id];
             if (expanded)
-                rows.AddRange(shownHere.Select(s => node(s, Math.Min(indent + 1, 4)) with { Ancestors = chain }));
+                rows.AddRange(shownHere.Select(s => node(s, Math.Min(indent + 1, ProjectTree.MaxVisualDepth + 1)) with { Ancestors = chain }));
             foreach (var c in children)
                 if (expanded) Walk(c, depth + 1, chain);
                 else Absorb(c);

@@ -114,10 +114,10 @@ public static class SidebarDisplay
 
     /// <summary>
     /// Longer text is cut to 63 characters plus "…", exactly MicroStatusLimit, while a 64-character
-    /// text passes unchanged. The 63 must stay MicroStatusLimit minus one.
+    /// text passes unchanged.
     /// </summary>
     private static string Short(string text)
-        => text.Length > MicroStatusLimit ? text[..63] + "…" : text;
+        => text.Length > MicroStatusLimit ? text[..(MicroStatusLimit - 1)] + "…" : text;
 
     /// <summary>
     /// One calm micro-status line ("" for Pause). Error/Working and Waiting

@@ -103,7 +103,7 @@ public static class TelmedexThemePackageReader
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Every name is checked before any entry is decompressed.
             foreach (var entry in entries) if (!seen.Add(entry.FullName) || IsUnsafePath(entry.FullName)) throw Error("unsafe_path");
-            if (source.CanSeek && source.Length > 10_485_760) throw Error("archive_too_large");
+            if (source.CanSeek && source.Length > MaxArchiveBytes) throw Error("archive_too_large");
             var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
             long total = 0;
             foreach (var entry in entries)

@@ -105,7 +105,6 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
     // `version` is carried out separately; `held.Result.Version` is the fallback.
     private async Task<(bool Ok, string? Version, string? Error, bool Transient)> ProbeOnceAsync(InstallResult r, CancellationToken ct)
     {
-        string key = r.Token;
         using CancellationTokenSource limit = new(cleanupLimit);
         byte[]? healthBytes;
         try
@@ -113,9 +112,8 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
             // The installed server's own status route, asked with the new token: only that server
             // and that token answer it. Url carries no trailing slash.
             using HttpRequestMessage request = new(HttpMethod.Get, r.Url + "/api/v1/status");
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
-            HttpResponseMessage response = await verifyHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token).ConfigureAwait(false);
-            using HttpResponseMessage _ = response;
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", r.Token);
+            using HttpResponseMessage response = await verifyHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 return (false, null,
@@ -347,7 +345,7 @@ internal sealed class SshOwnServerInstaller : IOwnServerInstaller
             // Stored in the field before the privilege probe, so CleanupAsync disposes the session
             // even if a later step throws.
             IRemoteShell sh = shell = await OpenShellAsync(ct).ConfigureAwait(false);
-            PrivilegeMode m = mode = await DetectPrivilegeAsync(sh, ct).ConfigureAwait(false);
+            mode = await DetectPrivilegeAsync(sh, ct).ConfigureAwait(false);
 
             Emit(new InstallEvent.Preparing("upload", "Загружаю установщик на сервер"));
             string dir = await UploadInstallerAsync(sh, installer, manifest, ct).ConfigureAwait(false);
