@@ -13,54 +13,54 @@ namespace TalveLia.Desktop
         {
             try
             {
-                var m = this; var theme = m.RenderTheme; var custom = m.CurrentCustomTheme; var background = custom?.Definition.Decorations.TerminalBackground;
-                m.animationDecision.Update(m.RequestedTerminalAnimation); var animate = m.animationDecision.Current;
+                var theme = RenderTheme; var custom = CurrentCustomTheme; var background = custom?.Definition.Decorations.TerminalBackground;
+                animationDecision.Update(RequestedTerminalAnimation); var animate = animationDecision.Current;
                 // The key identifies the posted background, e.g. theme "snow" with image "bg.gif"
                 // gives "snow:bg.gif". It is "none" when there is no custom theme, no background,
                 // or decorations are off.
-                var backgroundKey = custom is not null && m.settings.View.NewYearDecorations && background is not null ? custom.Definition.Id + ":" + background.Image : "none";
+                var backgroundKey = custom is not null && settings.View.NewYearDecorations && background is not null ? custom.Definition.Id + ":" + background.Image : "none";
                 object imagePayload = null;
                 // Images are encoded only when the key changed or a resend is forced. Otherwise
                 // the view keeps the image it already has.
-                if (forceBackground || (backgroundKey != m.lastPostedTerminalBackgroundKey))
+                if (forceBackground || (backgroundKey != lastPostedTerminalBackgroundKey))
                 {
-                    if (background is not null && custom is not null && m.settings.View.NewYearDecorations)
+                    if (background is not null && custom is not null && settings.View.NewYearDecorations)
                     {
                         // The animated and static versions are encoded in parallel and sent
                         // together. Later animation changes can then be sent as a flag alone,
                         // without re-encoding.
-                        var animatedTask = ThemeImageData.ToDataUrlAsync(custom, background, DisplayWidth(m.Terminal.ActualWidth), DisplayHeight(m.Terminal.ActualHeight), true);
-                        var staticTask = ThemeImageData.ToDataUrlAsync(custom, background, DisplayWidth(m.Terminal.ActualWidth), DisplayHeight(m.Terminal.ActualHeight), false);
+                        var animatedTask = ThemeImageData.ToDataUrlAsync(custom, background, DisplayWidth(Terminal.ActualWidth), DisplayHeight(Terminal.ActualHeight), true);
+                        var staticTask = ThemeImageData.ToDataUrlAsync(custom, background, DisplayWidth(Terminal.ActualWidth), DisplayHeight(Terminal.ActualHeight), false);
                         await System.Threading.Tasks.Task.WhenAll(animatedTask, staticTask).ConfigureAwait(true);
                         // A stale result is dropped before the last-posted state changes, so the
                         // newer call still sees the old key and sends its own image.
-                        if (version != m.appearanceVersion) return;
+                        if (version != appearanceVersion) return;
                         imagePayload = new { animatedDataUrl = animatedTask.Result, staticDataUrl = staticTask.Result, animate, opacity = background.Opacity, fit = background.Fit };
                     }
                     // The key is recorded even when imagePayload stays null. A null
                     // terminalBackground then clears the image in the view, and "none" matches
                     // that.
-                    m.lastPostedTerminalBackgroundKey = backgroundKey;
-                    m.lastPostedTerminalAnimation = animate;
-                    var payload = new { type = "appearance", fontSize = m.settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom), terminalBackground = imagePayload };
-                    m.Post(payload); m.PostSecondary(payload);
+                    lastPostedTerminalBackgroundKey = backgroundKey;
+                    lastPostedTerminalAnimation = animate;
+                    var payload = new { type = "appearance", fontSize = settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom), terminalBackground = imagePayload };
+                    Post(payload); PostSecondary(payload);
                 }
-                else if (m.lastPostedTerminalAnimation is bool current && current != animate)
+                else if (lastPostedTerminalAnimation is bool current && current != animate)
                 {
                     // Only the animation choice changed since the last image was sent, so just the
                     // flag goes out. When lastPostedTerminalAnimation is null (after a failure),
                     // this branch is skipped.
-                    m.lastPostedTerminalAnimation = animate;
+                    lastPostedTerminalAnimation = animate;
                     // With no background there is nothing to animate, so terminalBackground is
                     // left out.
                     if (backgroundKey != "none")
                     {
-                        var payload = new { type = "appearance", fontSize = m.settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom), terminalBackground = (object)new { animate } };
-                        m.Post(payload); m.PostSecondary(payload);
+                        var payload = new { type = "appearance", fontSize = settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom), terminalBackground = (object)new { animate } };
+                        Post(payload); PostSecondary(payload);
                     }
-                    else { var payload = new { type = "appearance", fontSize = m.settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom) }; m.Post(payload); m.PostSecondary(payload); }
+                    else { var payload = new { type = "appearance", fontSize = settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom) }; Post(payload); PostSecondary(payload); }
                 }
-                else { var payload = new { type = "appearance", fontSize = m.settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom) }; m.Post(payload); m.PostSecondary(payload); }
+                else { var payload = new { type = "appearance", fontSize = settings.View.FontSize, theme = Themes.Terminal(theme, custom), minimumContrastRatio = Themes.TerminalContrast(theme, custom) }; Post(payload); PostSecondary(payload); }
             }
             catch (System.Exception)
             {
@@ -171,15 +171,14 @@ namespace TalveLia.Desktop
 
         private async void InstallThemeClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            System.Windows.Window owner = this;
             try
             {
                 var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Темы TalveLia (*.aplotheme;*.zip)|*.aplotheme;*.zip|Все файлы (*.*)|*.*", CheckFileExists = true, Multiselect = false };
-                if (dialog.ShowDialog(owner) is not true) return;
+                if (dialog.ShowDialog(this) is not true) return;
                 // The size check and parsing run off the UI thread. Files over 10 MiB (10,485,760
                 // bytes) are rejected with "archive_too_large", which ThemeErrorMessage turns into
                 // text.
-                var package = await System.Threading.Tasks.Task.Run(() => { if (new System.IO.FileInfo(dialog.FileName).Length > 10 * 1024 * 1024) throw new TalveLia.Core.TelmedexThemeException("archive_too_large"); return TalveLia.Core.TelmedexThemePackageReader.ReadFile(dialog.FileName); });
+                var package = await System.Threading.Tasks.Task.Run(() => { if (new System.IO.FileInfo(dialog.FileName).Length > TalveLia.Core.TelmedexThemePackageReader.MaxArchiveBytes) throw new TalveLia.Core.TelmedexThemeException("archive_too_large"); return TalveLia.Core.TelmedexThemePackageReader.ReadFile(dialog.FileName); });
                 // A folder under the store root named by the theme id means the theme is already
                 // installed. Any answer but Yes cancels.
                 if (System.IO.Directory.Exists(System.IO.Path.Combine(themeStore.Root, package.Definition.Id)) && System.Windows.MessageBox.Show("Тема «" + package.Definition.Name + "» уже установлена. Заменить её?", "TalveLia", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes) return;
@@ -361,9 +360,9 @@ namespace TalveLia.Desktop
         {
             if (syncingView || sender is not System.Windows.Controls.CheckBox check || check.Tag is not string tag) return;
             var next = CopyView(settings.View);
-            switch (tag) { case "newYearAuto": next.NewYearAuto = (sender as System.Windows.Controls.CheckBox)?.IsChecked == true; break;
-                case "newYearDecorations": next.NewYearDecorations = (sender as System.Windows.Controls.CheckBox)?.IsChecked == true; break;
-                case "newYearAnimation": next.NewYearAnimation = (sender as System.Windows.Controls.CheckBox)?.IsChecked == true; break;
+            switch (tag) { case "newYearAuto": next.NewYearAuto = check.IsChecked == true; break;
+                case "newYearDecorations": next.NewYearDecorations = check.IsChecked == true; break;
+                case "newYearAnimation": next.NewYearAnimation = check.IsChecked == true; break;
                 default: return; }
             SetView(next);
         }

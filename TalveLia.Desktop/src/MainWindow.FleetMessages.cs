@@ -277,10 +277,9 @@ public partial class MainWindow : Window
                 response = await client.FleetReadAsync(relative, profileCancel.Token);
             else
             {
-                var route = new FleetPostRoute();
                 // Only POST is accepted besides GET, and the path must parse as a FleetPostRoute,
                 // otherwise the request is answered with 400.
-                if (method != "POST" || !FleetPostRoute.TryParse(relative, out route))
+                if (method != "POST" || !FleetPostRoute.TryParse(relative, out var route))
                     throw new ArgumentException();
                 if (route.Action == "state")
                 {
@@ -335,8 +334,7 @@ public partial class MainWindow : Window
                         info = WorkspaceFindSession(route.Cli, route.Id);
                     }
                     if (info is null) throw new ArgumentException();
-                    var body = FleetText.String(data, "body");
-                    using var inputBody = JsonDocument.Parse(body);
+                    using var inputBody = JsonDocument.Parse(FleetText.String(data, "body"));
                     var text = FleetText.String(inputBody.RootElement, "text");
                     // Input text must be between 1 and 65536 characters, for example 64 * 1024 =
                     // 65536; empty text is rejected.

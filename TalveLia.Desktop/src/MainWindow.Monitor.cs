@@ -41,10 +41,10 @@ public partial class MainWindow : Window
         var explicitSelection = new List<MonitorSessionId>();
         if (message.TryGetProperty("sessions", out var requestedSessions) && requestedSessions.ValueKind == JsonValueKind.Array)
         {
-            // More than 9 requested sessions are rejected before any entry is parsed.
-            if (requestedSessions.GetArrayLength() > 9)
+            // More than MonitorSelection.Capacity requested sessions are rejected before any entry is parsed.
+            if (requestedSessions.GetArrayLength() > MonitorSelection.Capacity)
             {
-                Status.Text = $"В монитор помещается не более {9} сессий.";
+                Status.Text = $"В монитор помещается не более {MonitorSelection.Capacity} сессий.";
                 return;
             }
             foreach (var requested in requestedSessions.EnumerateArray())

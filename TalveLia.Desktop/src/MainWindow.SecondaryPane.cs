@@ -149,8 +149,7 @@ public partial class MainWindow : Window
             {
                 // The name has one-second resolution, so two image pastes in the same second share
                 // a name.
-                Attachment attachment = Attachment.FromBytes($"clipboard-{DateTime.Now:yyyyMMdd-HHmmss}.png", content.Png);
-                await InsertAttachmentsAsync(new Attachment[] { attachment }, null, new AttachTarget(captured, requestEpoch), client);
+                await InsertAttachmentsAsync([Attachment.FromBytes($"clipboard-{DateTime.Now:yyyyMMdd-HHmmss}.png", content.Png)], null, new AttachTarget(captured, requestEpoch), client);
             }
             else
             {

@@ -24,7 +24,7 @@ public partial class MainWindow {
   menu.Items.Add(new Separator{Style=(Style)FindResource(typeof(Separator))});
   var move=new MenuItem{Header="Переместить в проект",Icon=MenuIcon("Переместить")}; menu.Items.Add(move);
   foreach(var choice in new[]{(Id:(string?)null,Path:"Без проекта")}.Concat(ProjectTree.Build(workspace.Projects,new HashSet<string>(),new Dictionary<string,int>()).Select(t=>(Id:(string?)t.Project.Id,Path:t.Path))))
-  {var captured=choice;var moveItem=new MenuItem{Header=captured.Path};moveItem.Click+=async(_,_)=>{if(client!=api||epoch!=catalog.Generation)return;await MoveSessionAsync(s,captured.Id);};move.Items.Add(moveItem);}
+  {var moveItem=new MenuItem{Header=choice.Path};moveItem.Click+=async(_,_)=>{if(client!=api||epoch!=catalog.Generation)return;await MoveSessionAsync(s,choice.Id);};move.Items.Add(moveItem);}
   menu.Items.Add(new Separator{Style=(Style)FindResource(typeof(Separator))});
   // A session counts as hidden if either its own flag or its metadata flag says so.
   var meta=Meta(s);var hidden=s.Hidden||(meta?.Hidden??false);var archived=meta?.Archived??false;

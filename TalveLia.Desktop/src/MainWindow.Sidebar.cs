@@ -281,8 +281,7 @@ public partial class MainWindow : Window
       case SidebarSectionRow section when (select || e.Key == Key.Right || e.Key == Key.Left) && section.Collapsible:
         e.Handled = true;
         ToggleSection(section.Key);
-        var sectionKey = section.Key;
-        FocusSidebarItem(x => x is SidebarSectionRow item && item.Key == sectionKey);
+        FocusSidebarItem(x => x is SidebarSectionRow item && item.Key == section.Key);
         break;
     }
   }

@@ -507,8 +507,7 @@ public partial class MainWindow : System.Windows.Window
     {
         e.Handled = true;
         e.Effects = DragDropEffects.None;
-        object? data = e.Data.GetData("TalveLia.Session");
-        if (data is not SessionDragPayload payload || !CurrentDrag(payload)) return;
+        if (e.Data.GetData("TalveLia.Session") is not SessionDragPayload payload || !CurrentDrag(payload)) return;
         e.Effects = DragDropEffects.Move;
         SidebarSaveCleanPopup.IsOpen = false;
         // Queued on the dispatcher rather than called directly, so the drop handler returns and

@@ -203,8 +203,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void BeginAttach()
     {
-        var before = attachNoticeState.Current;
-        bool wasError = before?.Kind == AttachNoticeKind.Error;
+        bool wasError = attachNoticeState.Current?.Kind == AttachNoticeKind.Error;
         attachNoticeState.StartNext();
         if (wasError)
         {
@@ -308,8 +307,7 @@ public partial class MainWindow : Window
         // An empty or unparsable gesture leaves the hotkey unregistered, and the tooltip reports
         // it as off or in-app only.
         if (!GlobalGesture.TryParse(gesture, out var modifiers, out var key)) return;
-        // 0x4000 = MOD_NOREPEAT
-        captureRegistered = RegisterHotKey(hotkeySource.Handle, CaptureHotkeyId, modifiers | 0x4000u, key);
+        captureRegistered = RegisterHotKey(hotkeySource.Handle, CaptureHotkeyId, modifiers | GlobalGesture.ModNoRepeat, key);
         if (!captureRegistered)
             Status.Text = "Сочетание " + gesture + " для снимка области занято другой программой. Внутри TalveLia оно работает; для всей системы выберите другое в настройках интерфейса.";
         CaptureButton.ToolTip = "Снимок области → новая сессия · " + (gesture == ""
