@@ -202,8 +202,7 @@ public partial class AgentConnectionsWindow : Window
             regionSelections.Remember(agent.Id, region);
             // Each start gets a fresh id: 32 hex digits, without hyphens. Only Kimi sends a
             // region.
-            var started = await client.StartAgentOperationAsync(agent.Id, action, Guid.NewGuid().ToString("N"), email, agent.Id == "kimi" ? regionSelections.Get(agent.Id) : null, force, stop.Token);
-            operation = started;
+            operation = await client.StartAgentOperationAsync(agent.Id, action, Guid.NewGuid().ToString("N"), email, agent.Id == "kimi" ? regionSelections.Get(agent.Id) : null, force, stop.Token);
             Show(operation);
             // Clear busy before polling, which can run for a long time, so the Cancel and Send
             // buttons work during it. The finally block runs only after polling ends.

@@ -22,7 +22,7 @@ public static class ClipboardPaste
     /// 25 MiB is 26,214,400 bytes. This cap covers PNG read from the clipboard and PNG produced by
     /// EncodePng.
     /// </summary>
-    const int MaxPngBytes = 25 * 1024 * 1024;
+    const int MaxPngBytes = PngImage.MaxBytes;
 
     public static async Task<ClipboardContent> ReadAsync(
         CancellationToken ct,

@@ -255,9 +255,9 @@ public partial class FirstRunOnboardingView : UserControl
             var info = new FileInfo(dialog.FileName);
             // The file length is checked before reading to reject large files cheaply. It is
             // checked again after the read because the file can change between the two calls.
-            if (info.Length > 64 * 1024) { throw new InvalidDataException("Файл приватного ключа должен быть не больше 64 КиБ."); }
+            if (info.Length > OwnServerValidation.MaxKeyBytes) { throw new InvalidDataException("Файл приватного ключа должен быть не больше 64 КиБ."); }
             var raw = File.ReadAllBytes(dialog.FileName);
-            if (raw.Length > 64 * 1024)
+            if (raw.Length > OwnServerValidation.MaxKeyBytes)
             {
                 // The oversized buffer is zeroed before throwing, so its contents do not stay in
                 // memory.

@@ -235,8 +235,7 @@ internal sealed class GoWindow : Window
         if (!IsLoaded || lifetime.IsCancellationRequested || id == 0) return;
         try
         {
-            var message = JsonSerializer.Serialize(new { type = "response", id, page, status, data });
-            view.CoreWebView2.PostWebMessageAsJson(message);
+            view.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "response", id, page, status, data }));
         }
         catch (InvalidOperationException) { }
         catch (COMException) { }

@@ -46,12 +46,11 @@ public partial class InterfaceSettingsWindow : Window
         }
         // Validated may throw; callers show the message in ErrorText. With no voice mode selected,
         // "preview" is used.
-        var resultProfile = new InterfaceProfile
+        return new InterfaceProfile
         {
             View = Profile.View.Normalized(),
             Interface = new InterfaceSettings { Hotkeys = Profile.Interface.Hotkeys, QuickCommands = commands.ToList(), Modules = modules.ToList(), VoiceDeliveryMode = VoiceDeliveryModeComboBox.SelectedValue?.ToString() ?? "preview" }.Validated()
         };
-        return resultProfile;
     }
 
     private void ApplyClick(object sender, RoutedEventArgs e)
@@ -78,10 +77,9 @@ public partial class InterfaceSettingsWindow : Window
             // Checked before reading: 256 * 1024 = 262144 bytes.
             if (new FileInfo(file.FileName).Length > 256 * 1024)
                 throw new ArgumentException("XML-профиль превышает 256 КБ.");
-            var imported = InterfaceProfileXml.Import(File.ReadAllText(file.FileName));
             // Bind rebuilds the grid lists from the imported profile; nothing reaches the caller
             // until Apply.
-            Profile = imported;
+            Profile = InterfaceProfileXml.Import(File.ReadAllText(file.FileName));
             Bind();
             ErrorText.Text = "Профиль загружен. Нажмите «Применить», чтобы сохранить.";
         }

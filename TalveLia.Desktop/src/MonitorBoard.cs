@@ -56,12 +56,10 @@ public sealed partial class MonitorBoard {
         // Pinned slots never exchange sessions. Only the sessions move; the slot objects keep
         // their positions.
         if (!Valid(source) || !Valid(target) || source == target || slots[source].Pinned || slots[target].Pinned) return false;
-        var currentSource = slots[source];
-        var currentTarget = slots[target];
         var targetSession = slots[target].Session;
         var sourceSession = slots[source].Session;
-        currentSource.Session = targetSession;
-        currentTarget.Session = sourceSession;
+        slots[source].Session = targetSession;
+        slots[target].Session = sourceSession;
         NormalizeSlotIndexes();
         return true;
     }
@@ -101,7 +99,7 @@ public sealed partial class MonitorBoard {
         Layout.Grid = grid.Name; Layout.Rows = grid.Rows; Layout.Columns = grid.Columns;
         int required = grid.Rows * grid.Columns;
         // The board never holds more than 9 slots, so a larger grid gets fewer slots than cells.
-        while (slots.Count < required && slots.Count < 9)
+        while (slots.Count < required && slots.Count < MonitorSelection.MaxSlots)
             slots.Add(new MonitorSlotState { Index = slots.Count });
         // Extra slots are hidden, not removed, so their sessions remain available to Rotate.
         for (int i = 0; i < slots.Count; i++) slots[i].Hidden = i >= required;
@@ -112,20 +110,18 @@ public sealed partial class MonitorBoard {
     }
 
     public bool Split(int index, MonitorSplitOrientation orientation, double ratio = 0.5) {
-        if (!Valid(index) || slots.Count >= 9) return false;
+        if (!Valid(index) || slots.Count >= MonitorSelection.MaxSlots) return false;
         slots.Add(new MonitorSlotState { Index = slots.Count });
         // A grid is first expanded into an explicit tree, so the slot's leaf can be found and
         // split.
         if (Layout.Tree.Orientation == "grid") Layout.Tree = TreeForGrid(Layout.Rows, Layout.Columns);
         string direction = orientation == MonitorSplitOrientation.Vertical ? "horizontal" : "vertical";
-        var beforeSplit = Layout.Tree;
-        var splitLeaf = index;
         var replacement = new MonitorLayoutTree {
             Orientation = direction,
             Ratio = Math.Clamp(double.IsFinite(ratio) ? ratio : 0.5, 0.1, 0.9),
             Children = [new() { Slot = index }, new() { Slot = slots.Count - 1 }]
         };
-        if (!ReplaceLeaf(beforeSplit, splitLeaf, replacement)) {
+        if (!ReplaceLeaf(Layout.Tree, index, replacement)) {
             // When the leaf is not found, the added slot is removed so the slot count is
             // unchanged.
             slots.RemoveAt(slots.Count - 1);

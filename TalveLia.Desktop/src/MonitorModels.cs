@@ -151,7 +151,7 @@ public sealed class MonitorLayout
         var used = new HashSet<MonitorSessionId>();
         foreach (var candidate in source.OrderBy(s => s.Index))
         {
-            if (slots.Count >= 9) break;
+            if (slots.Count >= MonitorSelection.MaxSlots) break;
             var s = candidate.Clone();
             s.Index = slots.Count;
             s.Width = FiniteSize(s.Width);
@@ -164,7 +164,7 @@ public sealed class MonitorLayout
             s.Hidden = s.Index >= visibleCount;
             slots.Add(s);
         }
-        while (slots.Count < visibleCount && slots.Count < 9) slots.Add(new MonitorSlotState { Index = slots.Count });
+        while (slots.Count < visibleCount && slots.Count < MonitorSelection.MaxSlots) slots.Add(new MonitorSlotState { Index = slots.Count });
         return slots;
     }
     private static NamedMonitorLayout NormalizeNamed(NamedMonitorLayout value)
@@ -172,7 +172,7 @@ public sealed class MonitorLayout
         var preset = MonitorGridPreset.Normalize(value.Grid, value.Rows, value.Columns);
         var slots = NormalizeSlots(value.Slots ?? [], preset.Rows * preset.Columns);
         // Slot references are checked against 9 here, not against this layout's slot count.
-        var tree = NormalizeTree(value.Tree, 9);
+        var tree = NormalizeTree(value.Tree, MonitorSelection.MaxSlots);
         if (tree.Orientation != "grid")
         {
             var visible = TreeSlots(tree);

@@ -340,8 +340,7 @@ public sealed class MonitorWindow : Window
     {
         lastUserInput = DateTime.UtcNow;
         var ok = false;
-        var direct = e.Data.GetData(typeof(MonitorTerminalPanel));
-        var panel = direct as MonitorTerminalPanel;
+        var panel = e.Data.GetData(typeof(MonitorTerminalPanel)) as MonitorTerminalPanel;
         if (panel is not null)
         {
             var source = board.Slots.ToList().FindIndex(s => s.Session == panel.MonitorId);
@@ -801,8 +800,7 @@ public sealed class MonitorWindow : Window
         currentFontSize = fontSize;
         // All panels share one WebView2 environment, with its user data folder under the
         // application data directory.
-        var data = Path.Combine(SecretStore.DataDirectory, "WebView2");
-        environment = await CoreWebView2Environment.CreateAsync(null, data);
+        environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(SecretStore.DataDirectory, "WebView2"));
         await StartVisiblePanelsAsync();
     }
     public void Restore(MonitorLayout? layout)

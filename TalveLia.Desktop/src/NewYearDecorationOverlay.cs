@@ -46,7 +46,7 @@ internal sealed class NewYearDecorationOverlay
     {
         this.garland = garland;
         this.ornament = ornament;
-        _animationPreferences = animationPreferences ?? new WindowsAnimationPreferences((IWindowsAnimationProvider?)null);
+        _animationPreferences = animationPreferences ?? new WindowsAnimationPreferences();
         // Clipping keeps halos and header tiles that overhang the strip from drawing outside it.
         garland.Height = GarlandStripHeight;
         garland.ClipToBounds = true;

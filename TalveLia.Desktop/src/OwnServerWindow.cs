@@ -69,10 +69,10 @@ public partial class OwnServerWindow : Window
         {
             var info = new FileInfo(dialog.FileName);
             // The size is checked before reading and again after reading, because the file can
-            // change in between. 65536 bytes = 64 KiB.
-            if (info.Length > 65536) throw new InvalidDataException("Файл приватного ключа должен быть не больше 64 КиБ.");
+            // change in between.
+            if (info.Length > OwnServerValidation.MaxKeyBytes) throw new InvalidDataException("Файл приватного ключа должен быть не больше 64 КиБ.");
             var bytes = File.ReadAllBytes(dialog.FileName);
-            if (bytes.Length > 65536)
+            if (bytes.Length > OwnServerValidation.MaxKeyBytes)
             {
                 // Rejected key bytes are zeroed before they are dropped.
                 Array.Clear(bytes);
@@ -371,8 +371,7 @@ public partial class OwnServerWindow : Window
 
     private void AddLog(string line)
     {
-        var safe = Sanitize(line);
-        journal.Add(safe);
+        journal.Add(Sanitize(line));
         // The journal keeps at most 500 lines, and the oldest line is dropped first.
         if (journal.Count > 500) journal.RemoveAt(0);
         Journal.Text = string.Join(Environment.NewLine, journal);

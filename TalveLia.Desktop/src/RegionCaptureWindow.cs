@@ -45,8 +45,7 @@ public sealed class RegionCaptureWindow : Window
         Background = Brushes.Black;
         Cursor = Cursors.Cross;
         FontFamily = new("Segoe UI");
-        var accent = TryFindResource("AccentBrush") as Brush ?? Brushes.Turquoise;
-        frame.Stroke = accent;
+        frame.Stroke = TryFindResource("AccentBrush") as Brush ?? Brushes.Turquoise;
         sizeBadge.Background = new SolidColorBrush(Color.FromArgb(216, 16, 21, 31));
         sizeBadge.Child = sizeText;
 

@@ -42,7 +42,7 @@ public sealed record SessionRow(SessionInfo Info, string Project = "Без пр�
     /// <summary>
     /// 14 px per level, so Depth 2 indents by 28.
     /// </summary>
-    public Thickness Indent => new(Depth * 14, 0, 0, 0);
+    public Thickness Indent => new(Depth * ProjectRow.Step, 0, 0, 0);
     /// <summary>
     /// A fresh brush is built on every read. Values that are not a colour fall back to the
     /// Text3Brush resource.

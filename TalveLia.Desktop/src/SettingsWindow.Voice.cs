@@ -67,7 +67,7 @@ public partial class SettingsWindow
             timeout = int.TryParse(VoiceTimeoutBox.Text.Trim(),
                 System.Globalization.NumberStyles.Integer,
                 System.Globalization.CultureInfo.InvariantCulture, out var parsed)
-                ? parsed : (int?)null;
+                ? parsed : null;
         // The secret is always null and clear-secret always false, so a stored draft never keeps
         // either.
         return new VoiceProviderDraft(
@@ -290,7 +290,7 @@ public partial class SettingsWindow
             VoiceBaseUrlBox.Text.Trim(),
             VoiceModelBox.Text.Trim(),
             spec.ShowLanguage ? VoiceLanguageBox.Text.Trim() : language,
-            timeout.HasValue ? timeout.Value : null,
+            timeout,
             string.IsNullOrEmpty(VoiceSecretBox.Password) ? null : VoiceSecretBox.Password,
             VoiceClearSecretCheck.IsChecked == true,
             spec.ShowAllowPrivateNetwork && VoiceAllowPrivateNetworkCheck.IsChecked == true);

@@ -57,7 +57,7 @@ internal static class ThemeImageData
         {
             try
             {
-                DecodeCore(package,image,2048,2048,false);
+                DecodeCore(package,image,TelmedexThemePackageReader.MaxImageSide,TelmedexThemePackageReader.MaxImageSide,false);
             }
             catch(TelmedexThemeException)
             {
@@ -79,7 +79,7 @@ internal static class ThemeImageData
     }
 
     private static CacheKey Key(TelmedexThemePackage package,TelmedexThemeImage image,int width,int height,bool animate)=>
-        new(package.Definition.Id,image.Image,Math.Clamp(width,1,2048),Math.Clamp(height,1,2048),animate);
+        new(package.Definition.Id,image.Image,Math.Clamp(width,1,TelmedexThemePackageReader.MaxImageSide),Math.Clamp(height,1,TelmedexThemePackageReader.MaxImageSide),animate);
 
     private static IEnumerable<TelmedexThemeImage> ReferencedImages(TelmedexThemePackage package)
     {

@@ -106,7 +106,7 @@ internal sealed class WorkSessionWindow : Window
             if (token.IsCancellationRequested) return;
             if (ConfirmedGit(snapshot)) new GitChangesWindow(snapshot, session.Title ?? session.SessionId) { Owner = this }.ShowDialog();
             else git.Visibility = Visibility.Collapsed;
-        } catch (Exception) { if (!token.IsCancellationRequested) overview!.Text += "\nНе удалось получить изменения Git."; }
+        } catch (Exception) { if (!token.IsCancellationRequested) overview.Text += "\nНе удалось получить изменения Git."; }
         finally { openingGit = false; git.IsEnabled = true; }
     }
     /// <summary>
