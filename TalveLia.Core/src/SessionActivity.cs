@@ -30,7 +30,7 @@ public sealed record SessionActivity(string Symbol, string Label, string Hint, s
     public static int FleetWorkingCount(System.Collections.Generic.IEnumerable<SessionInfo> sessions) =>
         System.Linq.Enumerable.Count(sessions, IsFleetWorking);
 
-    private static bool True(System.Text.Json.JsonElement value, string key) =>
+    private static bool IsTrue(System.Text.Json.JsonElement value, string key) =>
         value.ValueKind == System.Text.Json.JsonValueKind.Object &&
         value.TryGetProperty(key, out var property) &&
         property.ValueKind == System.Text.Json.JsonValueKind.True;
@@ -39,7 +39,7 @@ public sealed record SessionActivity(string Symbol, string Label, string Hint, s
     /// Any one of the three standby signals is enough.
     /// </summary>
     public static bool IsStandby(SessionInfo session) =>
-        session.Standby || FleetText.String(session.Fleet, "display_state", "") == "STANDBY" || True(session.Fleet, "standby");
+        session.Standby || FleetText.String(session.Fleet, "display_state", "") == "STANDBY" || IsTrue(session.Fleet, "standby");
 
     public static SessionActivity From(SessionInfo session)
     {
@@ -54,7 +54,7 @@ public sealed record SessionActivity(string Symbol, string Label, string Hint, s
         // missing source, then the raw state.
         if (IsStandby(session))
             return Make("○", "Ожидание", "#77AFE9", "В режиме ожидания; выйдет автоматически при отправке сообщения или начале работы");
-        if (state == "WAITING_USER" || True(fleet, "requires_user"))
+        if (state == "WAITING_USER" || IsTrue(fleet, "requires_user"))
             return Make("?", "Ждёт ответа", "#F2B85B", "Требуется ответ или действие пользователя");
         // A source counts as available unless "source_available" is explicitly false. A missing
         // fleet object or key counts as available.

@@ -92,13 +92,13 @@ public partial class MainWindow : Window
         Choice(SidebarViewProjects, "sidebarView", "sidebarView:projects", "Проекты"); Choice(SidebarViewStatus, "sidebarView", "sidebarView:status", "Статус"); Choice(SidebarViewTime, "sidebarView", "sidebarView:time", "Время");
         SidebarModeBar.Children.Add(Across(SidebarViewProjects, SidebarViewStatus, SidebarViewTime));
         // Dropping a dragged session on a project row moves it there.
-        var item = new Style(typeof(ListBoxItem));
-        item.Setters.Add(new Setter(AllowDropProperty, true));
-        item.Setters.Add(new Setter(HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
-        item.Setters.Add(new EventSetter(DragOverEvent, new DragEventHandler(SidebarItemDragOver)));
-        item.Setters.Add(new EventSetter(DragLeaveEvent, new DragEventHandler(ProjectDragLeave)));
-        item.Setters.Add(new EventSetter(DropEvent, new DragEventHandler(SidebarItemDrop)));
-        SessionList.ItemContainerStyle = item; SessionList.Background = Brushes.Transparent; SessionList.BorderThickness = new Thickness(0);
+        var itemStyle = new Style(typeof(ListBoxItem));
+        itemStyle.Setters.Add(new Setter(AllowDropProperty, true));
+        itemStyle.Setters.Add(new Setter(HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
+        itemStyle.Setters.Add(new EventSetter(DragOverEvent, new DragEventHandler(SidebarItemDragOver)));
+        itemStyle.Setters.Add(new EventSetter(DragLeaveEvent, new DragEventHandler(ProjectDragLeave)));
+        itemStyle.Setters.Add(new EventSetter(DropEvent, new DragEventHandler(SidebarItemDrop)));
+        SessionList.ItemContainerStyle = itemStyle; SessionList.Background = Brushes.Transparent; SessionList.BorderThickness = new Thickness(0);
         Ref(SessionList, ForegroundProperty, "TextBrush"); ScrollViewer.SetHorizontalScrollBarVisibility(SessionList, ScrollBarVisibility.Disabled);
         EmptyList.Margin = new Thickness(8); EmptyList.TextWrapping = TextWrapping.Wrap; EmptyList.IsHitTestVisible = false; Ref(EmptyList, TextElement.ForegroundProperty, "Text3Brush");
         FirOrnamentCanvas.Width = 64; FirOrnamentCanvas.Height = 22; FirOrnamentCanvas.HorizontalAlignment = HorizontalAlignment.Right; FirOrnamentCanvas.IsHitTestVisible = false;

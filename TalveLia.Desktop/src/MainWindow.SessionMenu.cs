@@ -151,18 +151,18 @@ public partial class MainWindow {
   // previous session remains visible. Refreshes of current ones stay visible.
   if(detailTarget is not{} expected||expected.Epoch!=epoch||expected.Cli!=s.Cli||expected.Id!=s.SessionId)
   {detailTarget=(epoch,s.Cli,s.SessionId);SessionDetails.Text="Загрузка…";SessionTranscript.Text="";}
-  try{var d=await client.SessionDetailsAsync(s,profileCancel.Token);
+  try{var details=await client.SessionDetailsAsync(s,profileCancel.Token);
    if(gen!=detailGeneration||epoch!=catalog.Generation||api!=client)return;
    // The selection may have changed during the await. The result is applied only if the details
    // target is still the same Cli and SessionId.
    var current=SessionForDetails;if(current is null||current.SessionId!=s.SessionId||current.Cli!=s.Cli)return;
-   var f=d.TryGetProperty("fleet",out var fleetValue)?fleetValue:default;var activity=SessionActivity.From(s);
-   SessionDetails.Text=$"{activity.Symbol} {activity.Label}\n{activity.Hint}\n\n{s.Title}\n{s.Cli} · {s.SessionId}\nПроект: {ProjectName(s)}\nКаталог: {FleetText.String(d,"cwd","неизвестен")}\n{FleetText.Label(FleetText.String(f,"state","UNKNOWN"))}\n{FleetText.String(f,"action","")}\nМодель: {FleetText.String(f,"model","не опубликована")}\nКонтекст: {SessionContextUsage.Display(d)}";
+   var fleet=details.TryGetProperty("fleet",out var fleetValue)?fleetValue:default;var activity=SessionActivity.From(s);
+   SessionDetails.Text=$"{activity.Symbol} {activity.Label}\n{activity.Hint}\n\n{s.Title}\n{s.Cli} · {s.SessionId}\nПроект: {ProjectName(s)}\nКаталог: {FleetText.String(details,"cwd","неизвестен")}\n{FleetText.Label(FleetText.String(fleet,"state","UNKNOWN"))}\n{FleetText.String(fleet,"action","")}\nМодель: {FleetText.String(fleet,"model","не опубликована")}\nКонтекст: {SessionContextUsage.Display(details)}";
    // tail_messages takes priority over tail. A message's text falls back to its content field. If
    // neither array is present, the transcript keeps whatever text it already had.
-   if(d.TryGetProperty("tail_messages",out var messages)&&messages.ValueKind==System.Text.Json.JsonValueKind.Array)
+   if(details.TryGetProperty("tail_messages",out var messages)&&messages.ValueKind==System.Text.Json.JsonValueKind.Array)
     SessionTranscript.Text=string.Join("\n\n",messages.EnumerateArray().Select(m=>FleetText.String(m,"role","")+": "+FleetText.String(m,"text",FleetText.String(m,"content",""))));
-   else if(d.TryGetProperty("tail",out var tail)&&tail.ValueKind==System.Text.Json.JsonValueKind.Array)
+   else if(details.TryGetProperty("tail",out var tail)&&tail.ValueKind==System.Text.Json.JsonValueKind.Array)
     SessionTranscript.Text=string.Join("\n",tail.EnumerateArray().Select(x=>x.ToString()));
   }catch{if(gen==detailGeneration&&epoch==catalog.Generation)SessionDetails.Text="Не удалось обновить сведения. Проверьте подключение.";}
  }
